@@ -1,0 +1,8 @@
+namespace RalviNor.Core.License;
+
+public enum LicenseKind
+{
+    Full,
+    Trial,
+    Beta,
+}
