@@ -53,7 +53,7 @@ namespace RalviNor.Core;
             var alternative = "(" + string.Join("|", Months) + ")";
             // US puts the month first ("May 21"); every other variant puts the day first ("21
             // May").
-            string Sentence(int number, string name) => variant == EnglishVariant.US ? $"{name} {number}" : $"{number} {name}";
+            string Sentence(int number, string name) => variant == EnglishVariant.Us ? $"{name} {number}" : $"{number} {name}";
 
             // Day first: "twenty first of May", "twenty-first of May".
             var result = Rx.Replace(
@@ -83,7 +83,7 @@ namespace RalviNor.Core;
         // Frequency abbreviations per tone: BID vs BD, TID vs TDS, QID vs QDS;
         // at bedtime (QHS) only in the US form.
         private static (string Spoken, string Written)[] Frequencies(EnglishVariant variant) =>
-            variant == EnglishVariant.US
+            variant == EnglishVariant.Us
                 ? [("p r n", "PRN"), ("b i d", "BID"), ("t i d", "TID"), ("q i d", "QID"), ("q h s", "QHS")]
                 : [("p r n", "PRN"), ("b d", "BD"), ("t d s", "TDS"), ("q d s", "QDS")];
 
@@ -109,7 +109,7 @@ namespace RalviNor.Core;
                     if (units.FirstOrDefault(u => u.Spoken == spoken) is not { Spoken: not null } unit) return null;
                     // Outside the US a unit with no Long form is spelled out, choosing the
                     // singular only for exactly "1": "1 microgram", "2 micrograms".
-                    var written = variant != EnglishVariant.US
+                    var written = variant != EnglishVariant.Us
                         ? unit.Long ?? (digits == "1" ? "microgram" : "micrograms")
                         : unit.Written;
                     return $"{digits} {written}";
@@ -161,7 +161,7 @@ namespace RalviNor.Core;
         {
             var result = text;
 
-            if (variant == EnglishVariant.US)
+            if (variant == EnglishVariant.Us)
             {
                 // Code citation: title, U.S.C. or C.F.R., section sign and section.
                 result = Rx.Replace(

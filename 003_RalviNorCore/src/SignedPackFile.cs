@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using RalviNor.Core.License;
-using RalviNor.SpeechToText;
 
 namespace RalviNor.Core;
 
@@ -119,12 +118,12 @@ public static partial class SignedPackFile
     /// <summary>
     /// A file that failed verification: <see cref="Reason" /> tells why.
     /// </summary>
-    public sealed partial class Invalid : Exception
+    public sealed partial class Invalid(Failure reason) : Exception("Signed file rejected: " + reason)
     {
         /// <summary>
         /// Gets the <see cref="Failure"/> that caused the file to be invalid.
         /// </summary>
-        public Failure Reason { get; }
+        public Failure Reason { get; } = reason;
     }
 
     /// <summary>
@@ -140,6 +139,8 @@ public static partial class SignedPackFile
         /// signature holds, the JSON does not).
         /// </summary>
         Content,
+        /// <summary>The verified document does not match where it was found (another pack's id).</summary>
+        Inconsistent,
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using RalviNor.Core.Support;
 
 namespace RalviNor.Core.License;
 

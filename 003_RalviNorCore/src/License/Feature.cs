@@ -1,29 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RalviNor.Core.Support;
 
 namespace RalviNor.Core.License;
-
-/// <summary>
-/// Registry ids map onto these names with the first letter upper-cased, so the JSON id must match a
-/// member name apart from that first letter.
-/// </summary>
-public enum FeatureId
-{
-    Dictation, Commands, Speak, WholeScreenSpeak, Translation, Subtitles, Image, Idle, Local, Models,
-    PrintSpeak, ScreenshotOcr, ClipboardApps, Glossary, Snippets, Abbreviations, Utilities, HistoryFull, LogExport, Languages, Feedback,
-    VoiceFingerprint, VoiceCorrections, NotesText, NotesSearch, NotesFiles, NotesAi, NotesImageAnalysis,
-    PerfectMic, StarterProfile,
-    StenoProfiles, PhoneticVoiceCommands, KeyboardCompatibility, CountingMode,
-    RdProfiles, ControlsAlternative, PedalAlternative, DialogAlternatives, StatusSounds, SpeakQueueAll, StandaloneVersion, Distraction, Translate,
-    TherapyModule, Medical, Legal, LegalAcceleratedHearings, Findex, Ir, KiContextFiller,
-    MedicalL2, LegalL2, MultiPatient, ScreenButtons, PhysicianCoding, MedicalL3, Xnat, StructuredWriting, ReportCompare, PrecisionMode,
-    LetterAssistant, NoFillerWords, AutoEmojiForTexting, AiBackup, HistoryAccessFull,
-    MedicationDx, So1Dictation, StateSound, GoalMode, DictToTerminal, RecordingDownscale, WhisperPrecision,
-    AccessibilityPack, Legal2026Models, LegalLockstep, AutofillForms, SuffixDictionaries, MedicalCache, MedicalDictationMarks, MedicalResultAction,
-    Emdr, Pedagogy, PrecisionModeLt, BestOfEvaluation, PedagogyForData, LegalInspectDetail, LegalInspectTranscribe,
-}
 
 /// <summary>One catalogue entry: the packages that unlock a feature, when it was introduced, and in which wave.</summary>
 public sealed record Feature(

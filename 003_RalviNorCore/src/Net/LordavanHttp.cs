@@ -38,9 +38,9 @@ public static class LordavanHttp
         return new HttpClient(guard) { Timeout = timeout ?? TimeSpan.FromSeconds(30) };
     }
 
-    public sealed class BlockedHostException : HttpRequestException
+    public sealed class BlockedHostException(Uri uri) : HttpRequestException("Blocked host: " + uri.Host)
     {
-        public Uri Uri { get; }
+        public Uri Uri { get; } = uri;
     }
 
     /// <summary>
