@@ -121,7 +121,7 @@ public sealed class ServerStandInTests(ServerStandInFixture standIn) : IClassFix
     [Fact]
     public async Task DownloadNotMatchingTheListedHashIsRemoved()
     {
-        var spec = new ModelSpec("changed", "Changed", "test/changed", "main", new[] { "model.bin" }, "changed", null);
+        var spec = new ModelSpec("changed", "Changed", "test/changed", "main", new[] { "model.bin" }, "changed");
         standIn.Publish(spec, "model.bin", 100_000);
         var (downloader, root) = Downloader();
         // Once the listing is read, the mirror's file is replaced by other bytes of the same size.
