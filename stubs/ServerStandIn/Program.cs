@@ -91,10 +91,11 @@ public static class ServerStandIn
             var entries = Directory.EnumerateFileSystemEntries(folder, "*",
                     recursive == true ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                 .Order(StringComparer.Ordinal)
-                .Select(path => Path.GetRelativePath(folder, path).Replace(Path.DirectorySeparatorChar, '/') is var relative
-                                && Directory.Exists(path)
-                    ? (object)new { type = "directory", size = 0, path = relative }
-                    : Listed(path, relative));
+                .Select(path =>
+                {
+                    var relative = Path.GetRelativePath(folder, path).Replace(Path.DirectorySeparatorChar, '/');
+                    return Directory.Exists(path) ? new { type = "directory", size = 0, path = relative } : Listed(path, relative);
+                });
             return Results.Json(entries);
         });
 
