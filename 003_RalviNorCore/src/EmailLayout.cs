@@ -226,6 +226,15 @@ public static partial class EmailLayout
     }
 
     /// <summary>
+    /// A name counts as spoken when every one of its words stands among the spoken words.
+    /// </summary>
+    private static bool Spoken(string phrase, string[] words)
+    {
+        var parts = Words(phrase);
+        return parts.Length > 0 && parts.All(words.Contains);
+    }
+
+    /// <summary>
     /// Also a prefix match: "anreden" counts as asking through "anrede".
     /// </summary>
     private static bool Asks(string[] instruction, string[] requests) =>

@@ -38,6 +38,14 @@ public static partial class SectionHeadings
     }
 
     /// <summary>
+    /// The entries of a table key for a language: those under the dialect key, then those
+    /// under the language key; a missing key adds none.
+    /// </summary>
+    private static IEnumerable<string> Lookup(IReadOnlyDictionary<string, IReadOnlyList<string>> table,
+        string baseKey, string language, EnglishVariant variant)
+        => Keys(baseKey, language, variant).SelectMany(key => table.GetValueOrDefault(key) ?? []);
+
+    /// <summary>
     /// Reads the table out of a JSON object: every array property becomes a list of
     /// its string entries. Broken JSON comes out empty.
     /// </summary>
