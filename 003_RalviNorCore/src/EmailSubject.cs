@@ -9,12 +9,12 @@ public static class EmailSubject
 {
     /// <summary>
     /// The subject and the text after it, or null when the dictation does not
-    /// open with "Betreff" or "subject". A subject without a sentence end takes
+    /// open with "Betreff" or "subject" ("Subject to approval" is no subject). A subject without a sentence end takes
     /// the whole dictation and leaves the body empty.
     /// </summary>
     public static (string Subject, string Body)? Split(string raw)
     {
-        var opening = Rx.Get(@"^\s*(?:betreff(?:zeile)?|subject(?:\s+line)?)(?![\p{L}\p{N}])(?:\s*[:,.-]|\s+(?:doppelpunkt|colon)(?![\p{L}]))?[ \t]*").Match(raw);
+        var opening = Rx.Get(@"^\s*(?:betreff(?:zeile)?|subject(?:\s+line)?(?!\s+(?:to|of)(?![\p{L}])))(?![\p{L}\p{N}])(?:\s*[:,.-]|\s+(?:doppelpunkt|colon)(?![\p{L}]))?[ \t]*").Match(raw);
         if (!opening.Success) return null;
 
         var rest = raw[opening.Length..];

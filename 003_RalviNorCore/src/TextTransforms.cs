@@ -46,7 +46,8 @@ public static class TextTransforms
 
     /// <summary>Hesitation sounds in any language; "um" and "er" are words in German, so English only.</summary>
     private const string fillers = @"ä+h+m*|ö+h+m*|u+h+m*|e+h+m+|h+m+";
-    private const string englishFillers = fillers + @"|u+m+|erm*";
+    /// <summary>"ER" in capitals is the emergency room, not a filler.</summary>
+    private const string englishFillers = fillers + @"|u+m+|erm+|(?-i:[Ee]r)";
 
     /// <summary>
     /// Removes hesitation sounds ("äh", "ähm", "uh", "um") with the commas
@@ -129,7 +130,7 @@ public static class TextTransforms
     [
         (@"(?:anführungszeichen|gänsefüßchen)(?:\s+(?:auf|unten|anfang))?", @"(?:anführungszeichen|gänsefüßchen)(?:\s+(?:zu|oben|ende))?", "„{0}“"),
         (@"zitat(?:\s+anfang)?", @"zitat\s*ende", "„{0}“"),
-        (@"(?:open(?:ing)?\s+)?(?:quote|quotation\s+marks?)", @"(?:(?:close|closing|end)\s+(?:quote|quotation\s+marks?)|end\s+of\s+quote|unquote|quote)", "“{0}”"),
+        (@"(?:open(?:ing)?\s+)?(?:quote|quotation\s+marks?)", @"(?:(?:close|closing|end)\s+(?:quote|quotation\s+marks?)|end\s+of\s+quote|unquote)", "“{0}”"),
     ];
 
     /// <summary>

@@ -78,4 +78,72 @@ public class PipelineRulesTests
         var result = await Cleanup("Der Patient erhält zwei Komma fünf Milligramm Ramipril am Morgen.", options);
         Assert.Equal("Der Patient erhält 2,5 mg Ramipril am Morgen.", result.FinalText);
     }
+
+    [Theory]
+    [InlineData("Wir treffen uns um zehn, ähm, am Bahnhof.", "de", "Wir treffen uns um zehn am Bahnhof.")]
+    [InlineData("We meet, um, at ten.", "en", "We meet at ten.")]
+    [InlineData("Gut. Äh, wir gehen.", "de", "Gut. Wir gehen.")]
+    [InlineData("Das war's, äh.", "de", "Das war's.")]
+    [InlineData("Er kommt, ähm... später", "de", "Er kommt später")]
+    [InlineData("Uh-oh, that broke.", "en", "Uh-oh, that broke.")]
+    [InlineData("She went to the ER, er, yesterday.", "en", "She went to the ER yesterday.")]
+    public void FillersGoWithTheirCommasAndLeaveWords(string text, string language, string expected) =>
+        Assert.Equal(expected, TextTransforms.RemoveFillers(text, language));
+
+    [Theory]
+    [InlineData("Schick es an anna at firma punkt de.", "Schick es an anna@firma.de.")]
+    [InlineData("mail john underscore doe at example dot co dot uk today", "mail john_doe@example.co.uk today")]
+    [InlineData("Max Punkt Muster Klammeraffe Firma Punkt de", "max.muster@firma.de")]
+    [InlineData("Wir treffen uns at home.", "Wir treffen uns at home.")]
+    public void SpokenAddressesNeedADomainWithATopLevel(string text, string expected) =>
+        Assert.Equal(expected, TextTransforms.EmailAddresses(text));
+
+    [Fact]
+    public void AddressTheModelRespacedIsRestored() =>
+        Assert.Equal("Schreib an max.muster@firma.de bitte.",
+            TextTransforms.RestoreEmailAddresses("Schreib an Max. Muster@Firma.de bitte.", "schreib an max.muster@firma.de bitte"));
+
+    [Theory]
+    [InlineData("He said quote see you unquote and left.", "He said “see you” and left.")]
+    [InlineData("Sie sagte Zitat morgen Zitat Ende.", "Sie sagte „morgen“.")]
+    [InlineData("Das Zitat ist schön.", "Das Zitat ist schön.")]
+    [InlineData("Send a quote for the job and a quote for the roof.", "Send a quote for the job and a quote for the roof.")]
+    public void QuotesNeedBothMarks(string text, string expected) =>
+        Assert.Equal(expected, TextTransforms.SpokenQuotes(text));
+
+    [Theory]
+    [InlineData("Zweitens hat er recht.", "Zweitens hat er recht.")]
+    [InlineData("Erstens kommt er morgen.", "Erstens kommt er morgen.")]
+    [InlineData("The first step is hard, the second is easy.", "The first step is hard, the second is easy.")]
+    [InlineData("First, we plan. Second, we build.", "1. We plan.\n2. We build.")]
+    public void EnumerationNeedsItsFirstBeats(string text, string expected) =>
+        Assert.Equal(expected, TextTransforms.FormatEnumerations(text));
+
+    [Fact]
+    public void SnippetFiresOnlyAsTheWholeDictation() =>
+        Assert.False(TextTransforms.ExpandSnippets("Das ist meine Adresse hier", [new Snippet("meine Adresse", "Musterweg 1")]).Fired);
+
+    [Fact]
+    public void DictionaryRespellsTermsAndPrefersLongerAliases()
+    {
+        DictionaryEntry[] entries = [new("Kubernetes"), new("Visual Studio", ["visual studio"]), new("VS Code", ["visual studio code"])];
+        Assert.Equal(("Kubernetes in VS Code", 2), TextTransforms.ApplyDictionaryCounting("kubernetes in visual studio code", entries));
+        Assert.Equal(("Kubernetes läuft", 0), TextTransforms.ApplyDictionaryCounting("Kubernetes läuft", entries));
+    }
+
+    [Theory]
+    [InlineData("Hallo Welt.", "hallo Welt", 0)]
+    [InlineData("Wir gehen heute ins Kino", "Wir gehen morgen ins Theater", 2)]
+    [InlineData("a b c", "a x y z c", 3)]
+    public void ChangedWordsCountTheLongerSideOfEachChange(string inserted, string current, int expected) =>
+        Assert.Equal(expected, TextTransforms.ChangedWordCount(inserted, current));
+
+    [Theory]
+    [InlineData("Betreffend deiner Frage, ja.", null, null)]
+    [InlineData("Betreff Termin bei Dr. Müller. Hallo Max", "Termin bei Dr. Müller", "Hallo Max")]
+    [InlineData("Betreff: Kommst du? Hallo Max", "Kommst du?", "Hallo Max")]
+    [InlineData("Betreff Angebot", "Angebot", "")]
+    [InlineData("Subject to approval, we agree.", null, null)]
+    public void SubjectRunsToTheFirstSentenceEnd(string raw, string? subject, string? body) =>
+        Assert.Equal(subject is null ? null : (subject, body!), EmailSubject.Split(raw));
 }
