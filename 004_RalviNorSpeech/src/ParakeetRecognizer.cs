@@ -135,7 +135,7 @@ public sealed class ParakeetRecognizer : IWordRecognizer, IDisposable
         // Quiet background talkers before the audio reaches the recognizer.
         if (ignoringBackgroundVoices)
         {
-            var gated = BackgroundVoiceGate.Apply(samples, segments);
+            var gated = BackgroundVoiceGate.Apply(samples, segments, null);
             // The message is only written when something was muted and a reference level exists.
             if (logged && gated.Stretches > 0 && gated.Reference is float level)
                 Log?.Invoke($"Stimmen im Hintergrund: {gated.Stretches} Stellen, " +
