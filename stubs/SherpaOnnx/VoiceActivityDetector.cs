@@ -111,10 +111,11 @@ public sealed class VoiceActivityDetector : IDisposable
         }
     }
 
-    /// <summary>Queues the open segment up to its last speech window and starts listening afresh.</summary>
+    /// <summary>Queues the open segment up to its last speech window and starts listening afresh.
+    /// After a buffer-bound split that no more speech followed there is nothing to queue.</summary>
     private void Emit()
     {
-        segments.Enqueue(new SpeechSegment(heldStart, held.GetRange(0, speechEnd - heldStart).ToArray()));
+        if (speechEnd > heldStart) segments.Enqueue(new SpeechSegment(heldStart, held.GetRange(0, speechEnd - heldStart).ToArray()));
         held.Clear();
         triggered = false;
         speechRun = silenceRun = 0;

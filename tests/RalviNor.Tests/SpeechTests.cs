@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using RalviNor.Core;
 using RalviNor.Speech;
+using Xunit;
 
 namespace RalviNor.Tests;
 
