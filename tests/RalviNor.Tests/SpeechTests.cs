@@ -104,13 +104,15 @@ public class SpeechTests
     [Fact]
     public async Task Dictation_FromAudioToText()
     {
-        var options = new PipelineOptions { UseLlm = false, DictationLanguage = "en", OutputLanguage = "en" };
+        // The user's dictionary writes the spoken "four" as a digit.
+        var options = new PipelineOptions { UseLlm = false, DictationLanguage = "en", OutputLanguage = "en", Dictionary = [new("4", ["four"])] };
         var pipeline = new DictationPipeline(cleaner: null!, prompts: new PromptBuilder("", ""));
         var dictation = new ChunkedDictation(pipeline, Recognizer, options);
 
         var result = await dictation.FinishAsync(Spoken("one two three four five six"));
 
         Assert.Contains("three four five", result.RawText);
-        Assert.StartsWith("One", result.FinalText);
+        Assert.Contains("three 4 five", result.FinalText);
+        Assert.Equal(1, result.DictionaryHits);
     }
 }
