@@ -117,7 +117,7 @@ public sealed class SharedFilesTests
         Assert.True(library.ForBothPlatforms);
         var ids = library.Chapters.Select(c => c.Id).ToHashSet();
         // Chapters the App and the package table name.
-        Assert.Superset(ids, new HashSet<string> { "02-dictation", "09-privacy", "10-troubleshooting", "11-settings", "12-medical", "13-legal", "14-coding" });
+        Assert.Subset(ids, new HashSet<string> { "02-dictation", "09-privacy", "10-troubleshooting", "11-settings", "12-medical", "13-legal", "14-coding" });
         Assert.All(library.Chapters, c => Assert.NotEmpty(c.Title));
         Assert.DoesNotContain(library.Chapters.SelectMany(c => c.Document.Blocks).OfType<ParagraphBlock>(), p => p.Text.Text.Contains("{{"));
 
@@ -125,7 +125,7 @@ public sealed class SharedFilesTests
         Assert.Equal(["tour"], library.VisibleTours(new HashSet<string>()).Select(t => t.Id));
         Assert.Equal("tour-medical", library.PracticeOf("medical"));
         Assert.Equal("14-coding", library.PracticeOf("coding"));
-        Assert.All(library.Tours, t => Assert.Contains(t.Content.Chapter, ids));
+        Assert.All(library.Tours, t => Assert.Contains(t.Content.Chapter!, ids));
         Assert.All(library.Tours, t => Assert.Equal(2, t.Content.StepLabel.Split("%d").Length - 1));
 
         // Every key the App's settings ask for, each pointing at a chapter that exists.
