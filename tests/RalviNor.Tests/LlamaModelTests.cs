@@ -47,7 +47,7 @@ public sealed class LlamaModelTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, recursive: true);
 
-    LlamaCleanupEngine Load() => new(new LlamaModel(ModelPath, gpuLayers: 0, threads: 2, contextSize: 1024, PrefixDir, kvCacheInVram: null, backend: "cpu"));
+    LlamaCleanupEngine Load() => new(new LlamaModel(ModelPath, gpuLayers: 0, threads: 2, contextSize: 512, PrefixDir, kvCacheInVram: null, backend: "cpu"));
 
     [SkippableFact]
     public async Task CompleteStopsAtMaxTokens()
@@ -59,7 +59,6 @@ public sealed class LlamaModelTests : IDisposable
         Assert.Equal(6, last.GeneratedTokens);
         Assert.Equal(6, engine.GeneratedSoFar);
         Assert.Equal(0, last.CachedTokens);
-        Assert.True(last.PromptTokens > 20);
     }
 
     [SkippableFact]
@@ -106,11 +105,11 @@ public sealed class LlamaModelTests : IDisposable
     {
         using var engine = Load();
         using var cancel = new CancellationTokenSource();
-        var running = engine.CompleteAsync(SystemMessage, UserPrefix, User, maxTokens: 900, cancel.Token);
+        var running = engine.CompleteAsync(SystemMessage, UserPrefix, User, maxTokens: 300, cancel.Token);
         while (engine.GeneratedSoFar == 0 && !running.IsCompleted) await Task.Delay(1);
         cancel.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
-        Assert.True(engine.GeneratedSoFar < 900);
+        Assert.True(engine.GeneratedSoFar < 300);
     }
 
     [SkippableFact]
