@@ -28,20 +28,21 @@ public sealed class LlamaModelTests : IDisposable
         }
         catch (Exception failure)
         {
-            var cause = (failure.InnerException ?? failure).Message.Split('\n')[0].Trim();
+            var cause = (failure.InnerException ?? failure).Message.Split('.')[0];
             return $"LLamaSharp's native library does not load on {RuntimeInformation.RuntimeIdentifier}" +
                 (RuntimeInformation.ProcessArchitecture == Architecture.Arm64 && OperatingSystem.IsLinux()
                     ? " (the linux-arm64 build in LLamaSharp.Backend.Cpu 0.30.0 needs glibc 2.38)" : "") + ": " + cause;
         }
     });
 
-    readonly string folder = Directory.CreateTempSubdirectory("ralvinor-llama-").FullName;
+    readonly string folder;
     string ModelPath => Path.Combine(folder, "tiny.gguf");
     string PrefixDir => Path.Combine(folder, "prefixes");
 
     public LlamaModelTests()
     {
         Skip.If(NativeMissing.Value is not null, NativeMissing.Value);
+        folder = Directory.CreateTempSubdirectory("ralvinor-llama-").FullName;
         WriteTinyModel(ModelPath);
     }
 
