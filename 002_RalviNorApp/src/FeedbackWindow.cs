@@ -83,19 +83,19 @@ internal sealed class FeedbackWindow : Window
 
         stack.Children.Add(Ui.Segmented(
             [
-                (Feedback.Kind.Problem, "Problem"),
-                (Feedback.Kind.Idea, "Idee oder Wunsch"),
+                (Feedback.Kind.Bug, "Problem"),
+                (Feedback.Kind.Wish, "Idee oder Wunsch"),
                 (Feedback.Kind.Other, "Sonstiges")
             ],
             kind, value =>
             {
                 kind = value;
-                prompt.Text = value == Feedback.Kind.Problem ? "Was ist passiert, und was hast du erwartet?" : "Deine Nachricht";
+                prompt.Text = value == Feedback.Kind.Bug ? "Was ist passiert, und was hast du erwartet?" : "Deine Nachricht";
                 // The report box follows the kind only until the user sets it against the default.
                 // After that, the kind selector leaves it alone.
                 if (!diagnosticsTouched)
                 {
-                    attach.IsChecked = value == Feedback.Kind.Problem;
+                    attach.IsChecked = value == Feedback.Kind.Bug;
                 }
                 UpdatePrivacyText();
             }));
@@ -127,8 +127,8 @@ internal sealed class FeedbackWindow : Window
         // checking while on Problem does not, since that matches the default. Unchecking mirrors
         // this. A later kind change therefore keeps overriding the box only while it still shows
         // that kind's default.
-        attach.Checked += (_, _) => { diagnosticsTouched = kind != Feedback.Kind.Problem; UpdatePrivacyText(); };
-        attach.Unchecked += (_, _) => { diagnosticsTouched = kind == Feedback.Kind.Problem; UpdatePrivacyText(); };
+        attach.Checked += (_, _) => { diagnosticsTouched = kind != Feedback.Kind.Bug; UpdatePrivacyText(); };
+        attach.Unchecked += (_, _) => { diagnosticsTouched = kind == Feedback.Kind.Bug; UpdatePrivacyText(); };
         view.Click += async (_, _) => await ShowReportAsync();
         stack.Children.Add(Ui.Row(attach, view));
         stack.Children.Add(privacy);
@@ -219,7 +219,7 @@ internal sealed class FeedbackWindow : Window
     private void SendByEmail(string message, bool withReport)
     {
         string subject = "RalviNor für Windows: Feedback";
-        string body = (kind == Feedback.Kind.Problem ? "Problem" : kind == Feedback.Kind.Idea ? "Idee oder Wunsch" : "Sonstiges") + "\n\n" + message;
+        string body = (kind == Feedback.Kind.Bug ? "Problem" : kind == Feedback.Kind.Wish ? "Idee oder Wunsch" : "Sonstiges") + "\n\n" + message;
         if (withReport)
         {
             // The report is written to the temp folder and Explorer selects it, so the user can

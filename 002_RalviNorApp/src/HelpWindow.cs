@@ -23,7 +23,7 @@ internal sealed class HelpWindow : Window
         {
             ["taste"] = L.T(Settings.KeyLabel(state.Settings.Key)),
             ["einfügen"] = a ? "Ctrl+V" : "Strg+V",
-            ["befehlstaste"] = state.Settings.Key == TriggerKey.LeftShift ? (a ? "Shift" : "Umschalt") : (a ? "left Ctrl" : "linke Strg-Taste"),
+            ["befehlstaste"] = state.Settings.Key == DictationKey.RightCtrl ? (a ? "Shift" : "Umschalt") : (a ? "left Ctrl" : "linke Strg-Taste"),
             ["alles"] = a ? "Ctrl+A" : "Strg+A",
             ["symbol"] = a ? "icon in the notification area" : "Symbol im Infobereich der Taskleiste",
         };
@@ -325,7 +325,7 @@ internal sealed class HelpWindow : Window
         {
             // A key run is shown as a boxed label and skips bold, italic and links, since only its
             // text goes into the box.
-            if (run.Style.HasFlag(RunStyle.Key))
+            if (run.Style.HasFlag(RunStyle.Code))
             {
                 paragraph.Inlines.Add(new Microsoft.UI.Xaml.Documents.InlineUIContainer
                 {

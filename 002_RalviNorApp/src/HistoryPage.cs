@@ -31,7 +31,7 @@ internal static class HistoryPage
                 state.Settings.KeepHistory = true;
                 state.SettingsChanged();
                 window.Refresh();
-            }, primary: true));
+            }, accent: true));
             return sv;
         }
 
@@ -222,7 +222,7 @@ internal static class HistoryPage
 
         // Actions that work on one entry or on all of them.
         actions.Children.Add(Ui.Button(selected.Count == 1 ? "Kopieren" : $"{selected.Count} kopieren",
-            () => ClipboardText.SetAsync(string.Join("\n\n", selected.Select(i => i.FinalText))), primary: true));
+            () => ClipboardText.SetAsync(string.Join("\n\n", selected.Select(i => i.FinalText))), accent: true));
         if (selected.Count == 1)
             actions.Children.Add(Ui.Button("Original kopieren", () => ClipboardText.SetAsync(selected[0].RawText)));
 

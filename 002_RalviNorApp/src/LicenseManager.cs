@@ -51,7 +51,7 @@ sealed class LicenseManager
         : new License.AppVersion(0, 0, 0);
 
     /// <summary>Ist dies ein Beta-Build?</summary>
-    public static bool IsBetaBuild => License.BetaBuild.IsBetaVersion(AppVersion, DateTime.Now);
+    public static bool IsBetaBuild => Core.Updates.BetaBuild.IsBetaVersion(AppVersion, DateTime.Now);
 
     public static bool NetworkAudit { get; } = Environment.GetEnvironmentVariable("RALVINOR_NETWORK_AUDIT") == "1";
 
@@ -77,7 +77,7 @@ sealed class LicenseManager
     public static IReadOnlyDictionary<FeatureId, Feature> Registry { get; } =
         FeatureRegistry.Load(SharedFiles.Locate());
 
-    public static DateTime SalesStart => License.BetaBuild.SalesStart;
+    public static DateTime SalesStart => Core.Updates.BetaBuild.SalesStart;
 
     public bool SalesOpen => Which == Server.Test || DateTime.Now >= SalesStart;
 
@@ -185,7 +185,7 @@ sealed class LicenseManager
         {
             case "beta":
                 // Die Frist wie im Betrieb; ist sie schon vorbei, laufen noch 90 Tage.
-                var fallback = License.BetaBuild.FallbackEnd > now ? License.BetaBuild.FallbackEnd : now.AddDays(90);
+                var fallback = Core.Updates.BetaBuild.FallbackEnd > now ? Core.Updates.BetaBuild.FallbackEnd : now.AddDays(90);
                 Status = Evaluate(record, Payload("beta",
                         License.LicenseStatus.PackageOrder.ToDictionary(p => p, _ => "2027-01-31"),
                         now.AddDays(7), fallback),
@@ -224,7 +224,7 @@ sealed class LicenseManager
         Log.Write($"Lizenz simuliert: {name}" + (words == null ? "" : $", {words} Wörter"));
     }
 
-    public string BetaLastDay => L.Date((Status.BetaUntil ?? License.BetaBuild.FallbackEnd)
+    public string BetaLastDay => L.Date((Status.BetaUntil ?? Core.Updates.BetaBuild.FallbackEnd)
         .LocalDateTime.AddSeconds(-1), "d. MMMM yyyy");
 
     public string? BetaLine => IsBeta || Status.BetaUntil != null
@@ -310,7 +310,7 @@ sealed class LicenseManager
         try
         {
             var beta = Verified(Record.BetaToken);
-            if (IsBeta && License.BetaBuild.WantsBetaRequest(force, Record.BetaEnded, beta, Record.EarlyCode, now))
+            if (IsBeta && Core.Updates.BetaBuild.WantsBetaRequest(force, Record.BetaEnded, beta, Record.EarlyCode, now))
             {
                 try
                 {
@@ -497,7 +497,7 @@ sealed class LicenseManager
         Save();
     }
 
-    public string? EarlyCode => Record.EarlyCode is { } k && DateTimeOffset.UtcNow < License.BetaBuild.EarlyPriceEnd ? k : null;
+    public string? EarlyCode => Record.EarlyCode is { } k && DateTimeOffset.UtcNow < Core.Updates.BetaBuild.EarlyPriceEnd ? k : null;
 
     /// <summary>
     /// Kauf. <paramref name="otherEarlyCode"/> gilt nur, wenn in der Lizenz noch kein Code liegt.
@@ -508,7 +508,7 @@ sealed class LicenseManager
         // A code stored in the record takes precedence; a code entered by hand is used only while
         // the early price is still running.
         var code = EarlyCode
-            ?? (otherEarlyCode?.Trim() is { Length: > 0 } o && DateTimeOffset.UtcNow < License.BetaBuild.EarlyPriceEnd ? o : null);
+            ?? (otherEarlyCode?.Trim() is { Length: > 0 } o && DateTimeOffset.UtcNow < Core.Updates.BetaBuild.EarlyPriceEnd ? o : null);
         return OpenCheckoutAsync(() => client.CheckoutAsync(packages, seats, Locale, Device, code));
     }
 
@@ -609,7 +609,7 @@ sealed class LicenseManager
         if (IsSimulated) return;
         var before = Status.Entitlements;
         Status = License.LicenseStatus.Evaluate(Record, Verified(Record.BetaToken), Verified(Record.TrialToken),
-            Verified(Record.LicenseToken), DateTimeOffset.Now, IsBeta, Version, License.BetaBuild.FallbackEnd, Registry);
+            Verified(Record.LicenseToken), DateTimeOffset.Now, IsBeta, Version, Core.Updates.BetaBuild.FallbackEnd, Registry);
 
         // Entitlements are logged only when they change, not on every Recompute.
         if (!Status.Entitlements.Equals(before))

@@ -1,6 +1,7 @@
 using RalviNor.Core.Hardware;
 using RalviNor.Core.License;
 using RalviNor.Core.Net;
+using RalviNor.Core.Updates;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -36,13 +37,13 @@ internal static class LicensePage
         // buttons show the busy state. It then awaits the action and renders again. A non-null
         // string from the action is shown in red under the license status, and null means no
         // message.
-        Func<Func<Task<string?>>, Task> busy = async action =>
+        async Task busy(Func<Task<string?>> action)
         {
             message = null;
             Render();
             message = await action();
             Render();
-        };
+        }
 
         // Render throws away and rebuilds every control on each call. Anything the user enters has
         // to live in the locals above (seats, packages, earlyInput, message), or it would be lost
@@ -90,13 +91,13 @@ internal static class LicensePage
                     })));
             }
 
-            if (status.Trial == LicenseStatus.TrialPhase.Running && status.TrialEnds is { } trialEnds)
+            if (status.Trial == LicenseStatus.TrialPhase.Active && status.TrialEnds is { } trialEnds)
             {
                 content.Children.Add(Ui.Card(
                     "Testphase: Pro mit allen Paketen bis " + LastDay(trialEnds),
                     UpgradeHints.TrialDaysLeft(status.TrialDaysLeft(now) ?? 1), null));
             }
-            else if (status.Trial == LicenseStatus.TrialPhase.Ended)
+            else if (status.Trial == LicenseStatus.TrialPhase.Expired)
             {
                 content.Children.Add(Ui.Card(
                     "Die Testphase ist vorbei. RalviNor läuft mit dem Umfang von Free weiter.",
@@ -145,7 +146,7 @@ internal static class LicensePage
             switch (status.License)
             {
                 case LicenseStatus.LicenseState.Active:
-                case LicenseStatus.LicenseState.GraceDue:
+                case LicenseStatus.LicenseState.NeedsCheck:
                     if (status.LicensePayload is { } licensed)
                     {
                         // Package names follow PackageOrder, not the order in the license payload,
@@ -164,9 +165,9 @@ internal static class LicensePage
                             + (names.Length > 0 ? "\n" + L.T("Pakete") + ": " + names : "") + devices, null));
                         var expiry = licensed.Expires.LocalDateTime;
                         var expires = L.Date(expiry, "d. MMMM yyyy");
-                        // During GraceDue the next check date is replaced by the expiry date. The
+                        // During NeedsCheck the next check date is replaced by the expiry date. The
                         // wording depends on whether checks have already failed or are only due.
-                        var details = status.License != LicenseStatus.LicenseState.GraceDue
+                        var details = status.License != LicenseStatus.LicenseState.NeedsCheck
                             ? "Nächste Prüfung: " + L.Date(licensed.NextCheck.LocalDateTime, "d. MMMM yyyy")
                             : record.FailedChecks > 0
                                 ? "Letzte Prüfung fehlgeschlagen. Gültig bis " + expires + "."
@@ -174,7 +175,7 @@ internal static class LicensePage
                         content.Children.Add(Ui.Card(details, null, CheckButton()));
                     }
                     break;
-                case LicenseStatus.LicenseState.Offline:
+                case LicenseStatus.LicenseState.GraceExpired:
                     content.Children.Add(Ui.Card(
                         "Die Lizenz konnte seit mehr als 44 Tagen nicht geprüft werden. Verbinde den PC mit dem Internet und prüfe erneut.",
                         null, CheckButton()));
@@ -183,7 +184,7 @@ internal static class LicensePage
                     content.Children.Add(Ui.Card(RevokedText(status.RevokedReason), null,
                         Ui.Button("Von diesem PC entfernen", license.ClearLicense)));
                     break;
-                case LicenseStatus.LicenseState.DeviceReleased:
+                case LicenseStatus.LicenseState.DeviceRemoved:
                     var released = Ui.Row(
                         Ui.Button("Entfernen", license.ClearLicense));
                     // The key is read into a local now, so the reactivate button uses the key as
@@ -225,10 +226,10 @@ internal static class LicensePage
                                 "Abmelden"))
                             await busy(license.DeactivateAsync);
                     });
-                // Signing out is allowed only while the license is Active or GraceDue and no other
+                // Signing out is allowed only while the license is Active or NeedsCheck and no other
                 // request is running.
                 sign.IsEnabled = !license.IsBusy
-                    && status.License is LicenseStatus.LicenseState.Active or LicenseStatus.LicenseState.GraceDue;
+                    && status.License is LicenseStatus.LicenseState.Active or LicenseStatus.LicenseState.NeedsCheck;
                 content.Children.Add(Ui.Card(LicenseKey.Masked(key), null, sign));
             }
             else
@@ -240,7 +241,7 @@ internal static class LicensePage
                     FontFamily = new FontFamily("Consolas"),
                 };
                 var button = Ui.Button("Aktivieren",
-                    () => busy(() => license.ActivateAsync(input.Text)), primary: true);
+                    () => busy(() => license.ActivateAsync(input.Text)), accent: true);
                 button.IsEnabled = !license.IsBusy;
                 input.KeyDown += (_, e) =>
                 {
@@ -257,7 +258,7 @@ internal static class LicensePage
             // already include. Without a license the page shows either the not-yet-on-sale note or
             // the purchase form.
             if (status.LicensePayload is { } licenseKey
-                && status.License is LicenseStatus.LicenseState.Active or LicenseStatus.LicenseState.GraceDue)
+                && status.License is LicenseStatus.LicenseState.Active or LicenseStatus.LicenseState.NeedsCheck)
             {
                 var addable = LicenseStatus.PackageOrder.Where(p => !licenseKey.Pkg.ContainsKey(p)).ToList();
                 if (addable.Count > 0)
@@ -279,7 +280,7 @@ internal static class LicensePage
             else
             {
                 content.Children.Add(Ui.Header("RalviNor kaufen"));
-                if (state.Support.Level is SystemSupport.Level.MacTooOld or SystemSupport.Level.Unsupported)
+                if (state.Support.Level is SystemSupport.Level.NotSupported)
                     content.Children.Add(Ui.ProNotice(
                         L.T("Dieser PC") + ": " + L.T(state.Support.Label) + ". "
                         + string.Join(" ", state.Support.Reasons.Select(r => L.T(r))) + " "
@@ -322,7 +323,7 @@ internal static class LicensePage
                 // Chosen packages are sent in PackageOrder, whatever order they were toggled in.
                 // The early code may be empty.
                 var buy = Ui.Button("Weiter zur Kasse …", () => busy(() => license.BuyAsync(
-                    LicenseStatus.PackageOrder.Where(packages.Contains).ToList(), seats, earlyInput)), primary: true);
+                    LicenseStatus.PackageOrder.Where(packages.Contains).ToList(), seats, earlyInput)), accent: true);
                 buy.IsEnabled = !license.IsBusy;
                 content.Children.Add(Ui.Card(
                     "Die Kasse öffnet sich im Browser. Wer RalviNor vor dem Verkaufsstart genutzt hat, bekommt den Launch-Preis.",

@@ -58,7 +58,7 @@ internal static class PackageIntro
             var (text, click) = buttons[i];
             // Only the first button is emphasized, which is the exercise when the library has a
             // tour for the package and otherwise the next one that exists.
-            row.Children.Add(prominent ? Ui.Button(text, click, emphasized: i == 0) : Link(text, click));
+            row.Children.Add(prominent ? Ui.Button(text, click, accent: i == 0) : Link(text, click));
         }
         return panel;
     }

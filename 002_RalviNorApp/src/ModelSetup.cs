@@ -16,7 +16,7 @@ internal sealed class ModelSetup
             LicenseManager.AppVersion,
             LicenseManager.NetworkAudit ? line => Log.Write("network-audit " + line) : null,
             timeout: TimeSpan.FromMinutes(2),
-            models: Mirror == RalviNor.Core.Net.Endpoints.Models ? null : Mirror),
+            testOrigin: Mirror == RalviNor.Core.Net.Endpoints.Models ? null : Mirror),
         Mirror, AppPaths.Models);
     private readonly Dictionary<string, Item> items = new();
     private readonly Dictionary<string, Task<bool>> running = new();

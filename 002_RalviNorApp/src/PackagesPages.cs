@@ -138,11 +138,11 @@ internal static class PackagesPages
             // The automatic choice is labelled with what the current Windows region resolves to,
             // so "Automatisch" states the variant it will really use.
             var automatic = EnglishVariants.Automatic(RegionInfo.CurrentRegion.TwoLetterISORegionName)
-                == EnglishVariant.BritishEnglish ? "Automatisch (britisches Englisch)" : "Automatisch (US-Englisch)";
+                == EnglishVariant.Uk ? "Automatisch (britisches Englisch)" : "Automatisch (US-Englisch)";
             body.Children.Add(Ui.Card("Englisch", "Schreibweise, Einheiten und Zitate, wenn du auf Englisch diktierst. "
                 + "Deutsche Diktate behalten die deutschen Regeln.",
                 Ui.Picker<EnglishVariant?>(
-                    [(null, automatic), (EnglishVariant.AmericanEnglish, "US-Englisch"), (EnglishVariant.BritishEnglish, "Britisches Englisch")],
+                    [(null, automatic), (EnglishVariant.Us, "US-Englisch"), (EnglishVariant.Uk, "Britisches Englisch")],
                     s.EnglishVariant,
                     variant => { s.EnglishVariant = variant; state.SettingsChanged(); window.Refresh(); }, 220)));
         }
@@ -305,19 +305,19 @@ internal static class PackagesPages
         if (PackageLicense.HasWordLists("coding", entitlements))
             body.Children.Add(Lists(state, "coding"));
         // Projects appear if either project feature is granted.
-        if (entitlements.IsEnabled(FeatureId.CodingProjectContext)
-            || entitlements.IsEnabled(FeatureId.CodingProjectDictionaries))
+        if (entitlements.IsEnabled(FeatureId.ProjectProfiles)
+            || entitlements.IsEnabled(FeatureId.RepoVocabulary))
             body.Children.Add(Projects(state, window));
         body.Children.Add(Ui.Header("Terminal"));
         body.Children.Add(Ui.Card("Befehle im Terminal formatieren",
             "„git commit minus m fix login bug“ → git commit -m \"fix login bug\", ohne KI. Nicht, wenn ein Agent wie Claude Code im Terminal läuft (Fenstertitel).",
-            Curated(FeatureId.TerminalDictationMode, s.TerminalMode, on => { s.TerminalMode = on; state.SettingsChanged(); })));
+            Curated(FeatureId.TerminalMode, s.TerminalMode, on => { s.TerminalMode = on; state.SettingsChanged(); })));
         body.Children.Add(Ui.Header("Prompts auf Englisch"));
         body.Children.Add(Ui.Paragraph("Deutsch sprechen, Englisch schreiben; Bezeichner bleiben, wie sie sind."));
         body.Children.Add(Ui.Card("In Editoren", "VS Code, Cursor, Visual Studio, JetBrains",
-            Curated(FeatureId.EnglishPromptsInEditors, s.EnglishPromptsInEditors, on => { s.EnglishPromptsInEditors = on; state.SettingsChanged(); })));
+            Curated(FeatureId.PromptTranslation, s.EnglishPromptsInEditors, on => { s.EnglishPromptsInEditors = on; state.SettingsChanged(); })));
         body.Children.Add(Ui.Card("In Terminals", "Windows Terminal, PowerShell, Eingabeaufforderung",
-            Curated(FeatureId.EnglishPromptsInEditors, s.EnglishPromptsInTerminals, on => { s.EnglishPromptsInTerminals = on; state.SettingsChanged(); })));
+            Curated(FeatureId.PromptTranslation, s.EnglishPromptsInTerminals, on => { s.EnglishPromptsInTerminals = on; state.SettingsChanged(); })));
         body.Children.Add(Ui.Header("Schreibweisen per Sprache"));
         body.Children.Add(Ui.Block(null, Ui.Paragraph(
             "In jeder App: „camel case user id“ → userId · „pascal case user id“ → UserId · „snake case user id“ → user_id · "
@@ -571,8 +571,8 @@ internal static class PackagesPages
         // Cancelling the picker returns null, and then nothing is written.
         if (folder is null) return;
 
-        var backup = BackupFile.Export(state, includeHistory);
-        await System.IO.File.WriteAllTextAsync(folder.Path, backup.Serialize(pretty: true));
+        var backup = BackupFile.Make(state, includeHistory);
+        await System.IO.File.WriteAllTextAsync(folder.Path, backup.ToJson());
         Log.Write($"Sicherung exportiert nach {folder.Path}");
     }
 
@@ -660,8 +660,8 @@ internal static class PackagesPages
             {
                 Updates.Phase.Ready when updates.NewNotes is not null => Ui.Row(
                     Ui.Button("Neuerungen …", () => ReleaseNotesWindow.ShowUpdate(state)),
-                    Ui.Button("Jetzt neu starten", updates.RequestRestart, prominent: true)),
-                Updates.Phase.Ready => Ui.Button("Jetzt neu starten", updates.RequestRestart, prominent: true),
+                    Ui.Button("Jetzt neu starten", updates.RequestRestart, accent: true)),
+                Updates.Phase.Ready => Ui.Button("Jetzt neu starten", updates.RequestRestart, accent: true),
                 Updates.Phase.NotInstalled or Updates.Phase.Checking or Updates.Phase.Downloading => null,
                 _ => Ui.Button("Nach Updates suchen", () => updates.CheckAsync()),
             };
@@ -691,7 +691,7 @@ internal static class PackagesPages
         if (HelpWindow.Available(state))
             body.Children.Add(Ui.Card("Anleitung", "Alle Funktionen Schritt für Schritt, mit Beispielen.",
                 Ui.Row(
-                    Ui.Button("Anleitung öffnen", () => HelpWindow.Show(state), prominent: true),
+                    Ui.Button("Anleitung öffnen", () => HelpWindow.Show(state), accent: true),
                     Ui.Button("Geführte Übung", () => HelpWindow.Show(state, "tour")))));
         body.Children.Add(Ui.Card(HelpWindow.Available(state) ? "Anleitung online" : "Anleitung",
             "Alle Funktionen Schritt für Schritt, mit Bildern, auf dictation.example.",
@@ -699,7 +699,7 @@ internal static class PackagesPages
 
         body.Children.Add(Ui.Header("Feedback"));
         body.Children.Add(Ui.Card("Feedback senden", "Probleme, Ideen und Wünsche. Jede Nachricht wird gelesen.",
-            Ui.Button("Feedback senden …", () => FeedbackWindow.Show(state), prominent: true)));
+            Ui.Button("Feedback senden …", () => FeedbackWindow.Show(state), accent: true)));
         return scroll;
     }
 }

@@ -261,10 +261,10 @@ internal sealed class AppState : IDisposable
     /// Ob der vertrauliche Betrieb gilt: Lizenz und ein vertraulicher Bereich. Vertraulich heißt dort, wo
     /// der Text Personen oder Fälle betrifft.
     /// </summary>
-    public bool SecrecyApplies => Entitlements.IsEnabled(FeatureId.PrivacyMode) && (PackageOn("medical") || PackageOn("legal"));
+    public bool SecrecyApplies => Entitlements.IsEnabled(FeatureId.SecrecyMode) && (PackageOn("medical") || PackageOn("legal"));
 
     /// <summary>Ob der Fernbetrieb gilt: Lizenz und ein vertraulicher Bereich (PaketB §4.1).</summary>
-    public bool RemoteModeApplies => Entitlements.IsEnabled(FeatureId.DesktopMode) && (PackageOn("medical") || PackageOn("legal"));
+    public bool RemoteModeApplies => Entitlements.IsEnabled(FeatureId.RemoteMode) && (PackageOn("medical") || PackageOn("legal"));
 
     /// <summary>Die auswertbaren Woerterbuch-Zeilen: bis zur Obergrenze, der Rest bleibt gespeichert (PaketB §4.2).</summary>
     public IReadOnlyList<DictionaryEntry> ActiveDictionary =>
@@ -430,7 +430,7 @@ internal sealed class AppState : IDisposable
     {
         Phase.Loading => "Spracherkennung " + SpeechStatus,
         Phase.Failed => "Spracherkennung konnte nicht geladen werden",
-        _ => EffectiveModel != CleanupModel.None && engine is null
+        _ => EffectiveModel != CleanupModel.Off && engine is null
             ? "Bereit – KI-Überarbeitung " + ModelStatus
             : "Bereit – halte " + Settings.KeyPhrase(Settings.Key) + " zum Diktieren",
     };
@@ -634,7 +634,7 @@ internal sealed class AppState : IDisposable
         var target = EffectiveModel;
         // Nothing to do when the requested tier is already loaded, or when the tier is None and
         // therefore needs no engine at all.
-        if (loadedModel == target && (engine is not null || target == CleanupModel.None)) return;
+        if (loadedModel == target && (engine is not null || target == CleanupModel.Off)) return;
 
         // The old engine is kept in a local so the field and the pipeline stop pointing at it
         // before it is disposed further down; a dictation reading engine never finds one that is
@@ -1002,7 +1002,7 @@ internal sealed class AppState : IDisposable
     public void ApplyKeys()
     {
         if (Keys is null) return;
-        bool fullRate = Entitlements.IsEnabled(FeatureId.ExtraKeys);
+        bool fullRate = Entitlements.IsEnabled(FeatureId.CustomHotkeys);
         Keys.DictationKey = Settings.VirtualKey(Settings.Key);
         Keys.Shortcuts = Settings.ShortcutMap;
         // Hands-free and command keys need the ExtraKeys feature; without it they are cleared.
@@ -1042,11 +1042,11 @@ internal sealed class AppState : IDisposable
         // Coding-Bereich (PaketB §2.3.6): Projektwortschatz, englische Prompts und Bezeichner gelten nur hier.
         bool coding = PackageOn("coding");
         var codingTool = app is null ? (StyleCatalog.CodingTool?)null : Catalog.CodingToolFor(app.BundleId);
-        bool englishPrompts = coding && access.IsEnabled(FeatureId.CodingPackBeyond)
+        bool englishPrompts = coding && access.IsEnabled(FeatureId.PromptTranslation)
             && codingTool switch
             {
-                StyleCatalog.CodingTool.Ide => Settings.EnglishPromptsInEditors,
-                StyleCatalog.CodingTool.Shell => Settings.EnglishPromptsInTerminals,
+                StyleCatalog.CodingTool.Editor => Settings.EnglishPromptsInEditors,
+                StyleCatalog.CodingTool.Terminal => Settings.EnglishPromptsInTerminals,
                 _ => false,
             };
 
@@ -1063,29 +1063,29 @@ internal sealed class AppState : IDisposable
         var setup = bySetup[DictationLanguage(LanguageHint)];
         return new PipelineOptions
         {
-            UseLlm = EffectiveModel != CleanupModel.None,
-            Dictionary = projectId is not null && access.IsEnabled(FeatureId.ProjectSnippets)
+            UseLlm = EffectiveModel != CleanupModel.Off,
+            Dictionary = projectId is not null && access.IsEnabled(FeatureId.ProjectProfiles)
                 ? [.. Projects.Dictionary(projectId), .. ActiveDictionary]
                 : ActiveDictionary,
-            Snippets = projectId is not null && access.IsEnabled(FeatureId.ProjectSnippets)
+            Snippets = projectId is not null && access.IsEnabled(FeatureId.ProjectProfiles)
                 ? ProjectStore.Merged(Projects.Snippets(projectId), ActiveSnippets)
                 : ActiveSnippets,
-            Project = projectId is not null && access.IsEnabled(FeatureId.ProjectVocabulary)
+            Project = projectId is not null && access.IsEnabled(FeatureId.RepoVocabulary)
                 ? Projects.Vocabulary(projectId)
                 : PackLexicon.Empty,
             AppName = Catalog.PromptLabel(category),
             StyleInstruction = Catalog.Instruction(category, level, email),
             EmailLayout = email,
-            CustomStyle = access.IsEnabled(FeatureId.CustomEditStyle)
+            CustomStyle = access.IsEnabled(FeatureId.CustomStyleInstructions)
                 ? PromptBuilder.NormalizedCustomStyle(overrides?.CustomStyle) : null,
-            OutputLanguage = englishPrompts ? "en" : access.IsEnabled(FeatureId.TranslateOutput) ? overrides?.OutputLanguage : null,
+            OutputLanguage = englishPrompts ? "en" : access.IsEnabled(FeatureId.OutputLanguage) ? overrides?.OutputLanguage : null,
             KeepIdentifiers = englishPrompts,
             Packs = setup.Packs,
             Rules = rulesOn,
             Specialty = setup.Specialty,
-            Casing = coding && access.IsEnabled(FeatureId.SpokenIdentifiers),
-            Shell = coding && access.IsEnabled(FeatureId.ShellText) && Settings.TerminalMode
-                && codingTool == StyleCatalog.CodingTool.Shell && app is not null && !Catalog.ShowsAgent(app.Title),
+            Casing = coding && access.IsEnabled(FeatureId.CasingCommands),
+            Shell = coding && access.IsEnabled(FeatureId.TerminalMode) && Settings.TerminalMode
+                && codingTool == StyleCatalog.CodingTool.Terminal && app is not null && !Catalog.ShowsAgent(app.Title),
             Headings = setup.Headings,
             HeadingsNotAfter = setup.HeadingsNotAfter,
             ByLanguage = bySetup,
@@ -1100,7 +1100,7 @@ internal sealed class AppState : IDisposable
     /// <summary>Das Projekt des Fensters, mit dem letzten Treffer zwischengespeichert (PaketB §3.3.1).</summary>
     string? ProjectIdFor(ForegroundApp app)
     {
-        if (!PackageOn("coding") || (!Entitlements.IsEnabled(FeatureId.ProjectVocabulary) && !Entitlements.IsEnabled(FeatureId.ProjectSnippets))) return null;
+        if (!PackageOn("coding") || (!Entitlements.IsEnabled(FeatureId.RepoVocabulary) && !Entitlements.IsEnabled(FeatureId.ProjectProfiles))) return null;
         // The cached hit is reused for the same window and title, unless its project has been
         // removed meanwhile; a cached miss is also reused.
         if (lastProject is { } hit && hit.Window == app.Window && hit.Title == app.Title
@@ -1155,7 +1155,7 @@ internal sealed class AppState : IDisposable
             ? (int)manager.Quota.Record(WordQuota.CountedWords(result.FinalText), Entitlements.WeeklyWords, DateTimeOffset.Now) : 0;
         if (blocked is not 0) Changed();
         if (blocked is 2) pill.ShowMessage("Wochenlimit erreicht. Mit Pro unbegrenzt.", PillWindow.Tone.Warning);
-        else if (limitReached) pill.ShowMessage(UpgradeHints.LengthLimitReached(Entitlements.IsEnabled(FeatureId.LongDictations)), PillWindow.Tone.Warning);
+        else if (limitReached) pill.ShowMessage(UpgradeHints.LengthLimitReached(Entitlements.IsEnabled(FeatureId.LongDictation)), PillWindow.Tone.Warning);
         else pill.Hide();
     }
 
@@ -1450,7 +1450,7 @@ internal sealed class AppState : IDisposable
             Log.Write($"Aufnahme an der Längengrenze beendet ({Entitlements.MaxDictationSeconds} s)");
             OnFinished(limitReached: true);
         }
-        else if (phase.Kind is DictationLimit.Kind.Warn)
+        else if (phase.Kind is DictationLimit.Kind.Countdown)
             pill.SetRecordingLabel(DictationLimit.Format(phase.Seconds), flash: true);
     }
 
@@ -1790,7 +1790,7 @@ internal sealed class AppState : IDisposable
         // Im Fernzugriff gerade Anführungszeichen.
         if (remote) text = text.WithStraightQuotes();
         // Leerzeichen nach dem Satzende überall außer im Terminal.
-        return Catalog.CodingToolFor(target.BundleId) == StyleCatalog.CodingTool.Shell ? text
+        return Catalog.CodingToolFor(target.BundleId) == StyleCatalog.CodingTool.Terminal ? text
             : text.WithSpaceAfterSentence();
     }
 
@@ -1884,7 +1884,7 @@ internal sealed class AppState : IDisposable
         else if (result.TranslationFailed)
             pill.ShowMessage("Übersetzung nicht möglich, der Text wurde wie gesprochen eingefügt.", PillWindow.Tone.Warning);
         else if (limitReached)
-            pill.ShowMessage(UpgradeHints.LengthLimitReached(Entitlements.IsEnabled(FeatureId.LongDictations)), PillWindow.Tone.Warning);
+            pill.ShowMessage(UpgradeHints.LengthLimitReached(Entitlements.IsEnabled(FeatureId.LongDictation)), PillWindow.Tone.Warning);
         // Ein einmaliger Hinweis zur Testphase (PaketB §5.2), nur nach erfolgreichem Einfügen.
         else if (inserted && license is not null &&
                  UpgradeHints.TrialNotice(license.Status, DateTimeOffset.Now, Settings.Once) is { } notice)
@@ -1982,7 +1982,7 @@ internal sealed class AppState : IDisposable
         while (State == Phase.Loading) await Task.Delay(200);
         // Waits until the model is loaded, or its status says it is missing or failed; with tier
         // None no wait.
-        while (EffectiveModel != CleanupModel.None && engine is null
+        while (EffectiveModel != CleanupModel.Off && engine is null
                && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte"))
             await Task.Delay(200);
 
@@ -1997,7 +1997,7 @@ internal sealed class AppState : IDisposable
     public async Task SimulateRealtimeAsync(string wavFile)
     {
         while (State == Phase.Loading) await Task.Delay(200);
-        while (EffectiveModel != CleanupModel.None && engine is null
+        while (EffectiveModel != CleanupModel.Off && engine is null
                && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte"))
             await Task.Delay(200);
 

@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using RalviNor.Core.License.WordQuota;
+using static RalviNor.Core.License.WordQuota;
 
 namespace RalviNor.App;
 

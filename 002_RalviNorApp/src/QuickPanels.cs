@@ -146,7 +146,7 @@ static class QuickPanels {
             window.Dismiss();
             if (string.IsNullOrEmpty(text)) return;
             // Pasting is a feature; copying is what the window was always for.
-            if (!state.Entitlements.IsEnabled(FeatureId.PersonalDictionary)) {
+            if (!state.Entitlements.IsEnabled(FeatureId.LastTextAgain)) {
                 await ClipboardText.SetAsync(text);
                 state.Announce("Kopiert. Erneut einfügen gibt es mit Pro.");
                 return;
@@ -287,11 +287,11 @@ static class QuickPanels {
             var entry = new DictionaryEntry(trimmed, aliases.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Where(a => !string.Equals(a, trimmed, StringComparison.CurrentCultureIgnoreCase)).ToList());
             WordsPages.Merge(state.Settings.Dictionary, [entry]);
-            state.SettingsChanged(recognition: false);
+            state.SettingsChanged(modelMayHaveChanged: false);
             window.Dismiss();
             state.Announce("Ins Wörterbuch aufgenommen: " + trimmed);
         }
-        Button add = Ui.Button("Hinzufügen", Submit, primary: true);
+        Button add = Ui.Button("Hinzufügen", Submit, accent: true);
         // The button starts disabled and follows the same non-blank rule that `Submit` checks, so
         // clicking can never submit an empty term.
         add.IsEnabled = false;

@@ -168,10 +168,10 @@ internal sealed class ReleaseNotesWindow : Window
                 // process.
                 Close();
                 restart();
-            }, primary: true));
+            }, accent: true));
         }
         else
-            buttons.Children.Add(Ui.Button("OK", Close, primary: true));
+            buttons.Children.Add(Ui.Button("OK", Close, accent: true));
         Grid.SetRow(buttons, 2);
         root.Children.Add(buttons);
 

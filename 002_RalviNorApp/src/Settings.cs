@@ -67,7 +67,7 @@ public sealed class Settings
     public Acceleration Acceleration { get; set; }
     public bool BoostOnBattery { get; set; } = true;
     public string Language { get; set; } = "auto";
-    public CleanupModel Model { get; set; } = CleanupModel.Automatic;
+    public CleanupModel Model { get; set; } = CleanupModel.Auto;
     public bool EmailLayout { get; set; } = true;
     public bool PacksAutoUpdate { get; set; } = true;
     public HashSet<string> DisabledLists { get; set; } = [];
@@ -242,9 +242,9 @@ public sealed class Settings
 
     public static string ModelLabel(CleanupModel model) => model switch
     {
-        CleanupModel.Ki => "RalviNor Lektor, lokal, am genauesten",
-        CleanupModel.KiKompakt => "RalviNor Lektor Kompakt, lokal, schneller",
-        CleanupModel.Automatic => "Automatisch, passend zu diesem PC",
+        CleanupModel.Lektor => "RalviNor Lektor, lokal, am genauesten",
+        CleanupModel.LektorKompakt => "RalviNor Lektor Kompakt, lokal, schneller",
+        CleanupModel.Auto => "Automatisch, passend zu diesem PC",
         _ => "Aus (nur Regeln)",
     };
 

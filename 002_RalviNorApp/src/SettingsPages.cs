@@ -64,7 +64,7 @@ internal static class SettingsPages
     /// </summary>
     private static string CommandGesture(Settings s) => s.CommandKey is { } key
         ? Settings.KeyLabel(key)
-        : s.Key != DictationKey.RightControl
+        : s.Key != DictationKey.RightCtrl
             ? "linke Strg-Taste + " + Settings.KeyLabel(s.Key)
             : "Umschalt + rechte Strg-Taste";
 
@@ -91,7 +91,7 @@ internal static class SettingsPages
             }, 260)));
 
         stack.Children.Add(Ui.Header("Tasten je Modus"));
-        var customKeys = state.Entitlements.IsEnabled(FeatureId.CustomDictationKeys);
+        var customKeys = state.Entitlements.IsEnabled(FeatureId.CustomHotkeys);
         if (!customKeys)
             stack.Children.Add(Ui.Paragraph("Eigene Tasten für Freihand und Befehlsmodus gibt es mit Pro. "
                 + "Ohne Pro gelten zweimal tippen und Umschalt bzw. linke Strg mit der Diktiertaste.", null));
@@ -131,7 +131,7 @@ internal static class SettingsPages
         stack.Children.Add(Ui.Card("Befehlsmodus", "Halten, während du die Anweisung sprichst; wirkt auf den markierten Text.",
             Locked(Ui.Picker(new (DictationKey?, string)[]
                 {
-                    (null, s.Key == DictationKey.RightControl
+                    (null, s.Key == DictationKey.RightCtrl
                         ? "Umschalt + Diktiertaste"
                         : "Linke Strg + Diktiertaste"),
                 }.Concat(keys.Select(k => ((DictationKey?)k, Settings.KeyLabel(k)))), s.CommandKey, key =>
@@ -518,9 +518,9 @@ internal static class SettingsPages
 
     private static string ModelHint(CleanupModel model) => model switch
     {
-        CleanupModel.Precise => "Am zuverlässigsten bei Befehlen wie „Formulier das um“ (Eval 95,9 %). "
+        CleanupModel.Lektor => "Am zuverlässigsten bei Befehlen wie „Formulier das um“ (Eval 95,9 %). "
             + "Auf einem aktuellen Notebook 1–2 s für kurze Diktate.",
-        CleanupModel.Fast => "Etwa halb so viel Zeit und weniger Speicher als RalviNor Lektor, bei Diktaten in Tests "
+        CleanupModel.LektorKompakt => "Etwa halb so viel Zeit und weniger Speicher als RalviNor Lektor, bei Diktaten in Tests "
             + "ebenso genau (Eval 96,5 %). Bei Befehlen wie „Formulier das ausführlicher“ schwächer.",
         _ => "Nur Regeln: Füllwörter und Großschreibung, keine Korrekturen, Listen oder Stil.",
     };

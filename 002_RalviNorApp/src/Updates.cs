@@ -41,7 +41,7 @@ internal sealed class Updates
             var http = LordavanHttp.Create(LicenseManager.AppVersion,
                 LicenseManager.NetworkAudit ? line => Log.Write("network-audit " + line) : null,
                 timeout: TimeSpan.FromMinutes(2),
-                redirectTo: Feed.Host == Endpoints.Updates.Host ? null : Feed);
+                testOrigin: Feed.Host == Endpoints.Updates.Host ? null : Feed);
             var manager = new UpdateManager(
                 new SimpleWebSource(Feed, new Downloader(http), 30),
                 locator: null);

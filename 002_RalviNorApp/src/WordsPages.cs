@@ -80,7 +80,7 @@ internal static class WordsPages
 			// duplicate.
 			if (entry is not null) s.Dictionary.Remove(entry);
 			Merge(s.Dictionary, [updated]);
-			state.SettingsChanged(restart: false);
+			state.SettingsChanged(modelMayHaveChanged: false);
 			Reload();
 		}
 
@@ -104,7 +104,7 @@ internal static class WordsPages
 				s.Dictionary.Clear();
 			// Merge also collapses duplicate terms inside the imported file itself.
 			Merge(s.Dictionary, entries);
-			state.SettingsChanged(restart: false);
+			state.SettingsChanged(modelMayHaveChanged: false);
 			Reload();
 		};
 		var exportItem = new MenuFlyoutItem { Text = L.T("Exportieren …") };
@@ -123,23 +123,23 @@ internal static class WordsPages
 		if (state.Entitlements.DictionaryLimit is int cap && s.Dictionary.Count > cap)
 			panel.Children.Add(Ui.ProNotice(
 				$"{cap} von {s.Dictionary.Count} Begriffen sind aktiv. Mit Pro unbegrenzt, die übrigen bleiben gespeichert.",
-				() => window.Open("license", switcher: true), "Pro ansehen …"));
+				() => window.Open("license", select: true), "Pro ansehen …"));
 
 		panel.Children.Add(Ui.Row(search,
-			Ui.Button("Hinzufügen", () => _ = EditAsync(null), primary: true),
+			Ui.Button("Hinzufügen", () => _ = EditAsync(null), accent: true),
 			Ui.Button("Bearbeiten …", () => _ = (list.SelectedIndex >= 0 && list.SelectedIndex < shown.Count ? EditAsync(shown[list.SelectedIndex]) : Task.CompletedTask)),
 			Ui.Button("Entfernen", () =>
 			{
 				if (list.SelectedIndex < 0 || list.SelectedIndex >= shown.Count) return;
 				s.Dictionary.Remove(shown[list.SelectedIndex]);
-				state.SettingsChanged(restart: false);
+				state.SettingsChanged(modelMayHaveChanged: false);
 				Reload();
 			}),
 			new DropDownButton
 			{
 				Content = L.T("Import und Export"),
 				Flyout = new MenuFlyout { Items = { importItem, exportItem } },
-				IsEnabled = state.Entitlements.IsEnabled(FeatureId.Dictionary),
+				IsEnabled = state.Entitlements.IsEnabled(FeatureId.DictionaryImportExport),
 			}));
 		panel.Children.Add(Ui.Box(list));
 		panel.Children.Add(count);
@@ -295,7 +295,7 @@ internal static class WordsPages
 			s.Snippets.RemoveAll(x => string.Equals(x.Trigger, trigger.Text.Trim(), StringComparison.CurrentCultureIgnoreCase));
 			// Line endings are stored as '\n' whatever the text box delivered.
 			s.Snippets.Add(new Snippet(trigger.Text.Trim(), expansion.Text.ReplaceLineEndings("\n")));
-			state.SettingsChanged(restart: false);
+			state.SettingsChanged(modelMayHaveChanged: false);
 			Reload();
 		}
 
@@ -320,7 +320,7 @@ internal static class WordsPages
 				s.Snippets.RemoveAll(x => string.Equals(x.Trigger, snippet.Trigger, StringComparison.CurrentCultureIgnoreCase));
 				s.Snippets.Add(snippet);
 			}
-			state.SettingsChanged(restart: false);
+			state.SettingsChanged(modelMayHaveChanged: false);
 			Reload();
 		};
 		var exportItem = new MenuFlyoutItem { Text = L.T("Exportieren …") };
@@ -335,16 +335,16 @@ internal static class WordsPages
 			panel.Children.Add(Ui.ProNotice(s.Snippets.Count == 0
 				? "Snippets gibt es mit Pro."
 				: "Snippets gibt es mit Pro. Deine Snippets bleiben gespeichert und wirken mit Pro wieder.",
-				() => window.Open("license", switcher: true), "Pro ansehen …"));
+				() => window.Open("license", select: true), "Pro ansehen …"));
 
 		panel.Children.Add(Ui.Row(search,
-			Ui.Button("Hinzufügen", () => _ = EditAsync(null), primary: true),
+			Ui.Button("Hinzufügen", () => _ = EditAsync(null), accent: true),
 			Ui.Button("Bearbeiten …", () => _ = (list.SelectedIndex >= 0 && list.SelectedIndex < shown.Count ? EditAsync(shown[list.SelectedIndex]) : Task.CompletedTask)),
 			Ui.Button("Entfernen", () =>
 			{
 				if (list.SelectedIndex < 0 || list.SelectedIndex >= shown.Count) return;
 				s.Snippets.Remove(shown[list.SelectedIndex]);
-				state.SettingsChanged(restart: false);
+				state.SettingsChanged(modelMayHaveChanged: false);
 				Reload();
 			}),
 			new DropDownButton

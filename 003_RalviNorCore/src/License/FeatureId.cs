@@ -34,4 +34,6 @@ public enum FeatureId
     SecrecyMode,
     RemoteMode,
     NoteSummary,
+    LastTextAgain,
+    CleanupAgain,
 }
