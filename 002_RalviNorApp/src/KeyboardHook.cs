@@ -252,6 +252,59 @@ internal sealed class KeyboardHook : IDisposable
 	private const uint VK_LMENU = 0xA4, VK_RMENU = 0xA5, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
 
 	/// <summary>
+	/// Installs the hook on a thread of its own, whose message loop receives the key events and
+	/// ticks <see cref="Watch"/>; the events are raised on <paramref name="dispatcher"/>. For tests,
+	/// RALVINOR_TEST_KEYS=injected also takes keys typed by software, =only-injected takes nothing
+	/// else, and RALVINOR_TEST_DROP_HOOK=1 removes the hook after ten seconds.
+	/// </summary>
+	public KeyboardHook(DispatcherQueue dispatcher)
+	{
+		this.dispatcher = dispatcher;
+		var testKeys = Environment.GetEnvironmentVariable("RALVINOR_TEST_KEYS");
+		acceptInjected = testKeys is "injected" or "only-injected";
+		onlyInjected = testKeys == "only-injected";
+		dropHookForTest = Environment.GetEnvironmentVariable("RALVINOR_TEST_DROP_HOOK") == "1";
+		// Kept in a field, so the collector never frees the delegate Windows calls.
+		callback = OnKey;
+		startedAt = Environment.TickCount64;
+
+		using var installed = new ManualResetEventSlim();
+		var thread = new Thread(() =>
+		{
+			threadId = Native.GetCurrentThreadId();
+			Prepare();
+			hook = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, callback, Native.GetModuleHandle(null), 0);
+			if (hook == 0)
+			{
+				Note($"Tastatur-Hook nicht gesetzt: {Marshal.GetLastWin32Error()}");
+			}
+
+			installed.Set();
+			var timer = Native.SetTimer(0, 0, WatchInterval, 0);
+			// The hook's callbacks run inside GetMessage. It returns 0 for the WM_QUIT that Dispose
+			// posts, and -1 on failure.
+			while (Native.GetMessage(out var message, 0, 0, 0) > 0)
+			{
+				if (message.message == Native.WM_TIMER)
+				{
+					Watch();
+				}
+			}
+
+			Native.KillTimer(0, timer);
+			Native.UnhookWindowsHookEx(hook);
+		})
+		{
+			IsBackground = true,
+			Name = "Tastatur-Hook",
+			Priority = ThreadPriority.AboveNormal,
+		};
+		thread.Start();
+		// The first key after construction already meets the hook.
+		installed.Wait();
+	}
+
+	/// <summary>
 	/// The combination for a key-down, with the modifiers currently held.
 	/// </summary>
 	private KeyCombo Combo(uint vk)

@@ -20,6 +20,9 @@ internal static class Ui
     private static Brush CardBackground => (Brush)Application.Current.Resources["CardBackgroundFillColorDefaultBrush"];
     private static Brush CardBorder => (Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"];
 
+    /// <summary>Hängt ein Element unten an ein Panel an, etwa an die Liste einer <see cref="Page"/>.</summary>
+    public static void Add(this Panel panel, UIElement child) => panel.Children.Add(child);
+
     /// <summary>Eine scrollbare Seite mit großer Überschrift und beschreibender Einleitung.</summary>
     public static (ScrollViewer scroll, StackPanel panel) Page(string title, string? summary = null)
     {

@@ -6,7 +6,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         /// Returns an HRESULT as a plain int; ExactSpelling means the export name must match
         /// exactly, with no A or W suffix probing.
         /// </summary>
-        [System.Runtime.InteropServices.DllImportAttribute("Microsoft.WindowsAppRuntime.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
+        [global::System.Runtime.InteropServices.DllImportAttribute("Microsoft.WindowsAppRuntime.dll", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
         internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
 }
