@@ -670,10 +670,10 @@ internal static class PackagesPages
                 Ui.Toggle(state.Settings.CheckForUpdates, on => { state.Settings.CheckForUpdates = on; state.SettingsChanged(); })));
         }
 
-        body.Children.Add(Ui.Card("Spracherkennung", "Parakeet TDT v3 (NVIDIA, CC-BY-4.0) über sherpa-onnx · " + state.SpeechStatus));
+        body.Children.Add(Ui.Card("Spracherkennung", "Parakeet TDT v3 (NVIDIA, CC-BY-4.0) über sherpa-onnx · " + state.SpeechStatus, null));
         body.Children.Add(Ui.Card("KI-Überarbeitung", $"{CleanupModels.Notice(state.EffectiveModel) ?? Settings.ModelLabel(state.EffectiveModel)}. "
-            + $"Über LLamaSharp (llama.cpp) auf {state.LoadedDevice ?? "–"} · {state.ModelStatus}"));
-        body.Children.Add(Ui.Card("Sprachaktivität", "Silero VAD (MIT)"));
+            + $"Über LLamaSharp (llama.cpp) auf {state.LoadedDevice ?? "–"} · {state.ModelStatus}", null));
+        body.Children.Add(Ui.Card("Sprachaktivität", "Silero VAD (MIT)", null));
         var notices = System.IO.Path.Combine(AppContext.BaseDirectory, "ThirdPartyNotices.txt");
         body.Children.Add(Ui.Card("Lizenztexte", "Modelle und Software anderer, die RalviNor nutzt, mit ihren Lizenzen.",
             Ui.Button("Lizenztexte …", () =>
