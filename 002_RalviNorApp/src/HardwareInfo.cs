@@ -65,54 +65,46 @@ internal sealed class HardwareInfo
         {
             // Gibibytes, as Windows shows them: an 8 GB PC reports a little under 8.
             RamGb = Native.GlobalMemoryStatusEx(ref memory) ? memory.ullTotalPhys / (1024.0 * 1024 * 1024) : 0,
-            Gpus = ReadGpus(),
-            HasNpu = Devices(AcceleratorClass).Any(),
+            Gpus = Devices(DisplayClass, ReadGpu),
+            HasNpu = Devices(AcceleratorClass, key => key.Name).Count > 0,
         };
     }
 
-    /// <summary>The registered cards, without the Microsoft software adapters for remote and basic display.</summary>
-    private static List<Gpu> ReadGpus()
+    /// <summary>A registered card; null for the Microsoft software adapters for remote and basic display.</summary>
+    private static Gpu? ReadGpu(RegistryKey device)
     {
-        var gpus = new List<Gpu>();
-        foreach (var device in Devices(DisplayClass))
+        var provider = device.GetValue("ProviderName") as string ?? "";
+        if (device.GetValue("DriverDesc") is not string name || provider == "Microsoft")
+            return null;
+        var vendor = (name + " " + provider) switch
         {
-            using (device)
-            {
-                var provider = device.GetValue("ProviderName") as string ?? "";
-                if (device.GetValue("DriverDesc") is not string name || provider == "Microsoft")
-                    continue;
-                var vendor = (name + " " + provider) switch
-                {
-                    var text when text.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase) => "NVIDIA",
-                    var text when text.Contains("AMD", StringComparison.OrdinalIgnoreCase)
-                                  || text.Contains("Advanced Micro Devices", StringComparison.OrdinalIgnoreCase) => "AMD",
-                    var text when text.Contains("Intel", StringComparison.OrdinalIgnoreCase) => "Intel",
-                    _ => provider,
-                };
-                var bytes = Bytes(device.GetValue("HardwareInformation.qwMemorySize"))
-                            ?? Bytes(device.GetValue("HardwareInformation.MemorySize")) ?? 0;
-                gpus.Add(new Gpu(name, vendor, device.GetValue("DriverVersion") as string ?? "", bytes / (1024.0 * 1024 * 1024)));
-            }
-        }
-        return gpus;
+            var text when text.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase) => "NVIDIA",
+            var text when text.Contains("AMD", StringComparison.OrdinalIgnoreCase)
+                          || text.Contains("Advanced Micro Devices", StringComparison.OrdinalIgnoreCase) => "AMD",
+            var text when text.Contains("Intel", StringComparison.OrdinalIgnoreCase) => "Intel",
+            _ => provider,
+        };
+        var bytes = Bytes(device.GetValue("HardwareInformation.qwMemorySize"))
+                    ?? Bytes(device.GetValue("HardwareInformation.MemorySize")) ?? 0;
+        return new Gpu(name, vendor, device.GetValue("DriverVersion") as string ?? "", bytes / (1024.0 * 1024 * 1024));
     }
 
-    /// <summary>The device keys of a class: the numbered ones, not Properties or Configuration.</summary>
-    private static IEnumerable<RegistryKey> Devices(string deviceClass)
+    /// <summary>What <paramref name="read"/> finds in each device key of a class: the numbered keys, not Properties or Configuration.</summary>
+    private static List<T> Devices<T>(string deviceClass, Func<RegistryKey, T?> read) where T : class
     {
+        var found = new List<T>();
         using var root = Registry.LocalMachine.OpenSubKey(deviceClass);
-        if (root is null) yield break;
-        string[] names;
-        try { names = root.GetSubKeyNames(); }
-        catch (Exception) { yield break; }
-        foreach (var name in names.Where(n => n.All(char.IsAsciiDigit)))
+        foreach (var name in root?.GetSubKeyNames().Where(n => n.All(char.IsAsciiDigit)) ?? [])
         {
-            RegistryKey? key = null;
             // Some device keys are closed to normal users; they are skipped.
-            try { key = root.OpenSubKey(name); }
+            try
+            {
+                using var key = root!.OpenSubKey(name);
+                if (key is not null && read(key) is { } item) found.Add(item);
+            }
             catch (System.Security.SecurityException) { }
-            if (key is not null) yield return key;
         }
+        return found;
     }
 
     /// <summary>The memory size as drivers write it: a number or its bytes.</summary>
