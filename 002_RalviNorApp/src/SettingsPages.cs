@@ -460,6 +460,117 @@ internal static class SettingsPages
         return scroll;
     }
 
+    /// <summary>Die Sprachen, die Diktat und Ausgabe zur Wahl stellen.</summary>
+    private static readonly (string Code, string Label)[] Languages =
+    [
+        ("de", "Deutsch"), ("en", "Englisch"), ("fr", "Französisch"), ("es", "Spanisch"),
+        ("it", "Italienisch"), ("nl", "Niederländisch"),
+    ];
+
+    public static UIElement Ai(AppState state)
+    {
+        var s = state.Settings;
+        var (scroll, stack) = Ui.Page("KI",
+            "Die KI-Überarbeitung läuft auf diesem PC: Sie setzt Satzzeichen, korrigiert Verhörer und schreibt im Stil "
+            + "des Bereichs, in den du diktierst. Nichts davon verlässt den Rechner.");
+
+        var model = new StackPanel { Spacing = 8 };
+        model.Children.Add(Ui.Line("Modell", ModelHint(state.EffectiveModel),
+            Ui.Picker(new[] { CleanupModel.Auto, CleanupModel.Lektor, CleanupModel.LektorKompakt, CleanupModel.Off }
+                .Select(m => (m, Settings.ModelLabel(m))), s.Model, value =>
+            {
+                s.Model = value;
+                state.SettingsChanged(true);
+            }, 300)));
+        // The status comes from the state and is rebuilt with the page when it changes; a failed
+        // download or load can be retried from here.
+        bool failed = state.ModelStatus.StartsWith("Download fehlgeschlagen") || state.ModelStatus.StartsWith("konnte")
+            || state.ModelStatus.StartsWith("Modell fehlt");
+        model.Children.Add(Ui.Line("Status: " + L.T(state.ModelStatus),
+            state.LoadedDevice is { } device ? "Läuft auf: " + device : null,
+            failed ? Ui.Button("Erneut versuchen", () => state.RetryModelsAsync(), false) : null));
+        stack.Children.Add(Ui.Box(model));
+
+        stack.Children.Add(AccelerationCard(state));
+
+        stack.Children.Add(Ui.Card("Im Akkubetrieb auf beste Leistung schalten",
+            "Während Aufnahme und Überarbeitung stellt RalviNor den Energiemodus kurz auf „Beste Leistung“ und danach zurück. "
+            + "Nicht im Energiesparmodus.",
+            Ui.Toggle(s.BoostOnBattery, on => { s.BoostOnBattery = on; state.SettingsChanged(); })));
+
+        stack.Children.Add(Ui.Card("Diktiersprache",
+            "Automatisch erkennt die Sprache jedes Diktats. Eine feste Sprache hilft, wenn kurze Diktate falsch erkannt werden.",
+            Ui.Picker(new[] { ("auto", "Automatisch") }.Concat(Languages), s.Language, value =>
+            {
+                s.Language = value;
+                state.SettingsChanged();
+            }, 220)));
+
+        // The layout only acts in categories that have one, as Options applies it.
+        var email = Ui.Toggle(s.EmailLayout, on => { s.EmailLayout = on; state.SettingsChanged(); });
+        stack.Children.Add(Ui.Card("E-Mails gliedern",
+            "In E-Mail-Programmen Anrede, Absätze und Grußformel auf eigene Zeilen setzen.",
+            state.Catalog.VisibleCategoryKeys(state.PackagesOn).Any(state.Catalog.HasLayout) ? email : Disable(email)));
+
+        stack.Children.Add(Ui.Header("Stil je Bereich"));
+        bool customStyle = state.Entitlements.IsEnabled(FeatureId.CustomEditStyle);
+        bool translate = state.Entitlements.IsEnabled(FeatureId.TranslateOutput);
+        if (!customStyle || !translate)
+            stack.Children.Add(Ui.Paragraph("Eigener Stil und Ausgabesprache je Bereich gibt es mit Pro.", null));
+
+        var catalog = state.Catalog;
+        foreach (var category in catalog.VisibleCategoryKeys(state.PackagesOn))
+        {
+            var options = s.CategoryOptions.GetValueOrDefault(category) ?? new CategoryOptions();
+            void Change(CategoryOptions changed)
+            {
+                // An entry with nothing set is removed, so the category follows its defaults again.
+                if (changed == new CategoryOptions()) s.CategoryOptions.Remove(category);
+                else s.CategoryOptions[category] = changed;
+                options = changed;
+                state.SettingsChanged();
+            }
+
+            var levels = Enum.GetValues<StyleLevel>()
+                .Select(level => (level, catalog.LevelLabel(level, category, L.Language))).ToList();
+            var style = Ui.Segmented(levels, s.LevelFor(catalog, category), level =>
+            {
+                s.StyleLevels[category] = level.Key();
+                state.SettingsChanged();
+            });
+
+            var output = Ui.Picker(new (string?, string)[] { (null, "Wie gesprochen") }
+                .Concat(Languages.Select(l => ((string?)l.Code, l.Label))), options.OutputLanguage,
+                value => Change(options with { OutputLanguage = value }), 200);
+            output.IsEnabled = translate;
+
+            var custom = new TextBox
+            {
+                Text = options.CustomStyle ?? "", PlaceholderText = L.T("z. B. „Kurze Sätze, duzen“"),
+                MaxLength = PromptBuilder.CustomStyleLimit, Width = 300, IsEnabled = customStyle,
+            };
+            // Saved when the field is left, not on every key.
+            custom.LostFocus += (_, _) =>
+            {
+                var text = PromptBuilder.NormalizedCustomStyle(custom.Text);
+                if (text != options.CustomStyle) Change(options with { CustomStyle = text });
+            };
+
+            var format = Ui.Picker(new (OutputFormat?, string)[]
+                {
+                    (null, "Wie der Bereich"), (OutputFormat.Rich, "Formatiert"), (OutputFormat.Plain, "Nur Text"),
+                    (OutputFormat.PlainUppercase, "Nur Text, Großbuchstaben"),
+                }, options.OutputFormat, value => Change(options with { OutputFormat = value }), 200);
+
+            stack.Children.Add(Ui.Block(catalog.DisplayLabel(category, L.Language),
+                style,
+                Ui.Line("Ausgabesprache", "Übersetzt das Diktat in diese Sprache.", output),
+                Ui.Line("Eigener Stil", "Eine kurze Anweisung an die KI, zusätzlich zum Stil.", custom),
+                Ui.Line("Ausgabeformat", "Formatiert fügt Fett, Listen und Überschriften ein, wo das Fenster sie annimmt.", format)));
+        }
+        return scroll;
+    }
+
     private static UIElement AccelerationCard(AppState state)
     {
         var s = state.Settings;
