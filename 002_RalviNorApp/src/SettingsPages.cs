@@ -513,8 +513,8 @@ internal static class SettingsPages
             state.Catalog.VisibleCategoryKeys(state.PackagesOn).Any(state.Catalog.HasLayout) ? email : Disable(email)));
 
         stack.Children.Add(Ui.Header("Stil je Bereich"));
-        bool customStyle = state.Entitlements.IsEnabled(FeatureId.CustomEditStyle);
-        bool translate = state.Entitlements.IsEnabled(FeatureId.TranslateOutput);
+        bool customStyle = state.Entitlements.IsEnabled(FeatureId.CustomStyleInstructions);
+        bool translate = state.Entitlements.IsEnabled(FeatureId.OutputLanguage);
         if (!customStyle || !translate)
             stack.Children.Add(Ui.Paragraph("Eigener Stil und Ausgabesprache je Bereich gibt es mit Pro.", null));
 
