@@ -14,6 +14,9 @@ internal static class XamlGeneratedProgram
 {
     public static void XamlGeneratedMain()
     {
+        // The Windows App SDK runtime that ships with the app is made ready before the first WinUI call.
+        System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(
+            Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.NativeMethods.WindowsAppRuntime_EnsureIsLoaded());
         WinRT.ComWrappersSupport.InitializeComWrappers();
         Application.Start(_ =>
         {
