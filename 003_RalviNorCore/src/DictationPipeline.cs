@@ -743,7 +743,7 @@ public sealed class DictationPipeline {
         foreach (var line in text.Split('\n')) {
             var words = Words(line);
             if (words.Length > 0) {
-                lines.Add(words);
+                if (lines.Count > 0 && lines[^1].Length > 0) lines[^1] += " " + words; else lines.Add(words);
             } else if (lines.Count > 0 && lines[^1].Length > 0) {
                 lines.Add("");
             }

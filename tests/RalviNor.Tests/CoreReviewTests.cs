@@ -1,0 +1,27 @@
+using RalviNor.Core;
+using Xunit;
+
+namespace RalviNor.Tests;
+
+/// <summary>Faults found by running the Core jobs on input written here, one test per mend.</summary>
+public sealed class CoreReviewTests
+{
+    /// <summary>A cleanup model that gives one fixed reply.</summary>
+    private sealed class Reply(string text) : ICleanupEngine
+    {
+        public string DisplayName => "reply";
+
+        public Task<string> CompleteAsync(string system, string userPrefix, string user, int maxTokens, CancellationToken cancellationToken = default)
+            => Task.FromResult(text);
+    }
+
+    [Fact]
+    public async Task CommandThatOnlyReflowsTheSelectionLeavesItUnchanged()
+    {
+        var pipeline = new DictationPipeline(new Reply("Hallo Frau Meyer, ich komme morgen um zehn."), new PromptBuilder("", ""));
+
+        var result = await pipeline.CommandAsync("korrigier das", "Hallo Frau Meyer,\nich komme morgen um zehn.", 0, new PipelineOptions());
+
+        Assert.True(result.CommandUnchanged);
+    }
+}
