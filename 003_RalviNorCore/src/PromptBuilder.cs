@@ -120,7 +120,7 @@ public sealed class PromptBuilder(string cleanupTemplate, string commandTemplate
         if (outputWords > inputWords * 2 + 8) return null;
         // The lower bound applies only from 8 input words, since short dictations can legitimately
         // shrink to a word or two.
-        if (inputWords >= 8 && outputWords < inputWords / 4) return null;
+        if (inputWords >= 8 && outputWords < inputWords / 4.0) return null;
         return sanitized;
     }
 }

@@ -24,4 +24,16 @@ public sealed class CoreReviewTests
 
         Assert.True(result.CommandUnchanged);
     }
+
+    [Fact]
+    public async Task ReplyOfUnderAQuarterOfTheWordsIsRejected()
+    {
+        // Ten words allow no fewer than three back.
+        var pipeline = new DictationPipeline(new Reply("Treffen morgen."), new PromptBuilder("", ""));
+
+        var result = await pipeline.CleanupAsync("wir treffen uns morgen um zehn uhr im büro oben", 0, new PipelineOptions());
+
+        Assert.False(result.UsedLlm);
+        Assert.Equal("wir treffen uns morgen um zehn uhr im büro oben", result.FinalText);
+    }
 }
