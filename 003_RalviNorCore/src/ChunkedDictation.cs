@@ -308,7 +308,7 @@ public sealed class ChunkedDictation
             // 8 s and the window is 6 to 8 s; with a 3.5 s rest the window is 1 to 1.5 s.
             if (begin < 0 || middle > limit || middle < Math.Max(1.0, limit - StableMargin)) continue;
             // Strictly wider gaps win, so among equal widths the earliest is kept.
-            if (end - begin < bestStart) continue;
+            if (best is null ? end - begin < bestStart : end - begin <= bestStart) continue;
             bestStart = end - begin;
             best = middle;
         }

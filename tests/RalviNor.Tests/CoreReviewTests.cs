@@ -36,4 +36,13 @@ public sealed class CoreReviewTests
         Assert.False(result.UsedLlm);
         Assert.Equal("wir treffen uns morgen um zehn uhr im büro oben", result.FinalText);
     }
+
+    [Fact]
+    public void StableBoundaryKeepsTheEarliestOfEqualGaps()
+    {
+        // A 10 s rest looks for gaps between 6 and 8 s; both gaps here are 1 s wide.
+        TimedWord[] words = [new("eins", 5.5, 6), new("zwei", 6.5, 7), new("drei", 7.5, 8)];
+
+        Assert.Equal(6.25, ChunkedDictation.StableBoundary(words, 10));
+    }
 }
