@@ -102,12 +102,13 @@ internal sealed class MainWindow : Window
 
         // Events may arrive on other threads, so the rebuild is queued onto the window's UI
         // thread.
-        state.StatusChanged += () => DispatcherQueue.TryEnqueue(() =>
+        Action statusChanged = () => DispatcherQueue.TryEnqueue(() =>
         {
             // Only pages that show the status are rebuilt, so other pages keep their unsaved
             // input.
             if (current is "overview" or "ai" or "about") Open(current, select: false);
         });
+        state.StatusChanged += statusChanged;
         // The projects changed outside the Coding page.
         Action projectsChanged = () => DispatcherQueue.TryEnqueue(() =>
         {
@@ -121,7 +122,7 @@ internal sealed class MainWindow : Window
         });
         state.PackFiles.Changed += packFilesChanged;
         // A closed window must not keep receiving.
-        Closed += (_, _) => { state.PackFiles.Changed -= packFilesChanged; state.Projects.Changed -= projectsChanged; state.Settings.Save(); };
+        Closed += (_, _) => { state.StatusChanged -= statusChanged; state.PackFiles.Changed -= packFilesChanged; state.Projects.Changed -= projectsChanged; state.Settings.Save(); };
     }
 
     public void Open(string tag, bool select = true)
