@@ -165,7 +165,7 @@ internal sealed class App : Application, IXamlMetadataProvider
         tray = new TrayIconWithContextMenu("RalviNor")
         {
             Icon = trayIcon.Handle,
-            ToolTip = state.StatusLine,
+            ToolTip = L.T(state.StatusLine),
             ContextMenu = new PopupMenu
             {
                 Items =
@@ -187,7 +187,7 @@ internal sealed class App : Application, IXamlMetadataProvider
         state.StatusChanged += () =>
         {
             if (tray is null) return;
-            tray.UpdateToolTip(state.StatusLine);
+            tray.UpdateToolTip(L.T(state.StatusLine));
             restart.Enabled = state.Updates?.State == Updates.Phase.Ready;
         };
         tray.MessageWindow.MouseEventReceived += (_, e) =>
