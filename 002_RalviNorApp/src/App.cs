@@ -82,6 +82,8 @@ internal sealed class App : Application, IXamlMetadataProvider
         var state = this.state = new AppState(dispatcher, pill);
 
         license = new LicenseManager(Environment.GetCommandLineArgs().Skip(1).ToArray());
+        // The installed word lists are read first: setting the licence fetches only lists that are missing.
+        state.PackFiles.Load();
         state.License = license;
         license.Start();
 
