@@ -82,6 +82,8 @@ internal sealed class App : Application, IXamlMetadataProvider
         var state = this.state = new AppState(dispatcher, pill);
 
         license = new LicenseManager(Environment.GetCommandLineArgs().Skip(1).ToArray());
+        // The installed word lists are read first: setting the licence fetches only lists that are missing.
+        state.PackFiles.Load();
         state.License = license;
         license.Start();
 
@@ -165,7 +167,7 @@ internal sealed class App : Application, IXamlMetadataProvider
         tray = new TrayIconWithContextMenu("RalviNor")
         {
             Icon = trayIcon.Handle,
-            ToolTip = state.StatusLine,
+            ToolTip = L.T(state.StatusLine),
             ContextMenu = new PopupMenu
             {
                 Items =
@@ -187,7 +189,7 @@ internal sealed class App : Application, IXamlMetadataProvider
         state.StatusChanged += () =>
         {
             if (tray is null) return;
-            tray.UpdateToolTip(state.StatusLine);
+            tray.UpdateToolTip(L.T(state.StatusLine));
             restart.Enabled = state.Updates?.State == Updates.Phase.Ready;
         };
         tray.MessageWindow.MouseEventReceived += (_, e) =>
