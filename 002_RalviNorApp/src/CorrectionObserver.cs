@@ -91,9 +91,9 @@ internal sealed class CorrectionObserver
         {
             var automation = (IUIAutomation)new CUIAutomation();
             if (automation.GetFocusedElement(out var field) != 0 || field is null
-                || Property(field, UIA_ProcessIdPropertyId) is not int owner || owner != processId
-                || Property(field, UIA_IsPasswordPropertyId) is true
-                || Property(field, UIA_ValueValuePropertyId) is not string value
+                || FocusedField.Property(field, UIA_ProcessIdPropertyId) is not int owner || owner != processId
+                || FocusedField.Property(field, UIA_IsPasswordPropertyId) is true
+                || FocusedField.Property(field, UIA_ValueValuePropertyId) is not string value
                 || CorrectionDiff.Locate(session.Inserted, value) is not (var start, var length))
                 return false;
 
@@ -132,7 +132,7 @@ internal sealed class CorrectionObserver
             if (session.Automation!.GetFocusedElement(out var focused) != 0 || focused is null
                 || session.Automation.CompareElements(focused, session.Field!, out var same) != 0 || same == 0)
                 return (false, null);
-            return (true, Property(session.Field!, UIA_ValueValuePropertyId) is string value
+            return (true, FocusedField.Property(session.Field!, UIA_ValueValuePropertyId) is string value
                 ? CorrectionDiff.Region(value, session.Before, session.After)
                 : null);
         }
@@ -160,9 +160,6 @@ internal sealed class CorrectionObserver
         Log.Write($"Korrekturbeobachtung beendet ({reason})");
         Found?.Invoke(finding, session.HistoryId, session.AppName);
     }
-
-    private static object? Property(IUIAutomationElement element, int id)
-        => element.GetCurrentPropertyValue(id, out var value) == 0 ? value : null;
 
     // UI Automation's client interfaces, declared up to the last member called; the members before
     // it keep their places in the interface's table.

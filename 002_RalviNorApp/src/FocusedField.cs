@@ -102,7 +102,7 @@ internal static class FocusedField
     /// <param name="element">The element to read from.</param>
     /// <param name="id">The UIA property id.</param>
     /// <returns>The property value, or <see langword="null"/>.</returns>
-    private static object? Property(CorrectionObserver.IUIAutomationElement element, int id)
+    internal static object? Property(CorrectionObserver.IUIAutomationElement element, int id)
     {
         int result = element.GetCurrentPropertyValue(id, out var value);
         // Any nonzero HRESULT becomes null, so the callers' "is int" and "as bool?" tests fail on
