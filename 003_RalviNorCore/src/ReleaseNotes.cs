@@ -106,7 +106,7 @@ public static partial class ReleaseNotes
     /// Orders two versions as SemVer does: numbers first, then a pre-release before its release,
     /// pre-release parts numerically where both are numbers.
     /// </summary>
-    public static int Compare(string a, string b)
+    private static int Compare(string a, string b)
     {
         var (numbersA, numbersB) = (AppVersion.Parse(a) ?? default, AppVersion.Parse(b) ?? default);
         var byNumbers = (numbersA.Major, numbersA.Minor, numbersA.Patch).CompareTo((numbersB.Major, numbersB.Minor, numbersB.Patch));
