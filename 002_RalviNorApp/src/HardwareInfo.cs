@@ -29,8 +29,8 @@ internal sealed class HardwareInfo
     /// <summary>Compute accelerators, the device class NPU drivers register under.</summary>
     private const string AcceleratorClass = @"SYSTEM\CurrentControlSet\Control\Class\{f01a9d53-3ff6-48d2-9f97-c8a7004be10c}";
 
-    public double RamGb { get; private init; }
-    public bool HasNpu { get; private init; }
+    private double RamGb { get; init; }
+    private bool HasNpu { get; init; }
     public IReadOnlyList<Gpu> Gpus { get; private init; } = [];
 
     /// <summary>The discrete card with the most memory, if there is one.</summary>
