@@ -8,6 +8,7 @@ using RalviNor.Core.Net;
 using RalviNor.Cleanup;
 using RalviNor.Core.Hardware;
 using RalviNor.Speech;
+using Velopack;
 
 namespace RalviNor.App;
 
@@ -2036,5 +2037,21 @@ internal sealed class AppState : IDisposable
         recorder.Dispose();
         speech?.Dispose();
         engine?.Dispose();
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        // Velopack-Start­hook zuerst: Installation, Update, Deinstallation!
+        VelopackApp.Build()
+            .SetArgs(args)
+            .SetAutoApplyOnStartup(false)
+            .OnBeforeUninstallFastCallback(_ => Updates.OnUninstall())
+            .Run();
+
+        XamlGeneratedProgram.XamlGeneratedMain();
     }
 }
