@@ -63,11 +63,16 @@ public sealed class LlamaModel : IDisposable
     }
 
     /// <summary>Loads the GGUF file at <paramref name="modelPath"/>; throws when it cannot be loaded.</summary>
-    /// <param name="gpuLayers">Layers offloaded to the GPU; 0 runs on the processor.</param>
+    /// <param name="gpuLayers">Layers offloaded to the GPU; 0 runs on the processor. More than 0 throws
+    /// <see cref="NotSupportedException"/> when the backend cannot offload.</param>
     /// <param name="kvCacheInVram">Whether the KV cache lives on the GPU; null leaves llama.cpp's default.</param>
     /// <param name="backend">Names the device the model runs on; prefix states of other backends are not reused.</param>
     public LlamaModel(string modelPath, int gpuLayers, int threads, uint contextSize, string prefixCacheDir, bool? kvCacheInVram, string backend)
     {
+        // Without GPU offload llama.cpp would quietly run on the processor; refusing lets the
+        // caller fall back and report the processor itself.
+        if (gpuLayers > 0 && !NativeApi.llama_supports_gpu_offload())
+            throw new NotSupportedException("The loaded llama.cpp backend offers no GPU offload.");
         var parameters = new ModelParams(modelPath)
         {
             ContextSize = contextSize,

@@ -196,6 +196,13 @@ internal sealed class App : Application, IXamlMetadataProvider
         {
             if (e.MouseEvent == MouseEvent.IconLeftMouseUp) dispatcher.TryEnqueue(OpenMain);
         };
+        // Explorer's restart removes every notification-area icon and announces itself: the icon is put back.
+        tray.MessageWindow.TaskbarCreated += (_, _) => dispatcher.TryEnqueue(() =>
+        {
+            if (tray is null) return;
+            tray.TryRemove();
+            tray.Create();
+        });
         tray.Create();
     }
 

@@ -41,8 +41,8 @@ internal static class AppPaths
              dir?.Parent is not null; dir = dir.Parent)
         {
             // The root is never tested, so dir.Parent below is always non-null.
-            if (File.Exists(Path.Combine(dir.FullName, "global.json"))
-                && Directory.Exists(Path.Combine(dir.FullName, "RalviNor.Core")))
+            if (File.Exists(Path.Combine(dir.FullName, "RalviNor.slnx"))
+                && Directory.Exists(Path.Combine(dir.FullName, "003_RalviNorCore")))
             {
                 IsDevelopmentBuild = true;
                 return Path.Combine(dir.Parent.FullName, "ralvinor-data");

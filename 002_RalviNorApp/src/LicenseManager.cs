@@ -115,9 +115,10 @@ sealed class LicenseManager
         Recompute();
 
         // Simulation starts only after the real record is loaded and evaluated; from here on
-        // Simulate replaces both in memory, and Save and Recompute stop writing.
+        // Simulate replaces both in memory, and Save and Recompute stop writing. Only against the
+        // test server, which only a beta build can choose.
         var state = Array.IndexOf(commandLine, "--license-state");
-        if (state >= 0 && state + 1 < commandLine.Length)
+        if (Which == Server.Test && state >= 0 && state + 1 < commandLine.Length)
         {
             var wordsAt = Array.IndexOf(commandLine, "--license-words");
             Simulate(commandLine[state + 1],

@@ -86,6 +86,7 @@ internal sealed class PackStore
             // The index is verified before it is written, so a response that fails verification
             // never replaces the stored index.
             var index = SignedPackFile.Index(text, this.keys);
+            Directory.CreateDirectory(this.directory);
             await File.WriteAllTextAsync(Path.Combine(this.directory, "index.vfp"), text);
             this.Index = index;
             foreach (var item in index.Packs.Where(p => packages.Contains(p.Package)))

@@ -97,9 +97,10 @@ internal sealed class PillWindow : Window {
 
     public void ShowProcessing(string text) => Show(PillMode.Processing, text, null, null);
 
-    /// Changes the text of a running recording; flash blinks it (the countdown to the length limit).
+    /// Changes the text of a running recording or of the processing pill (command mode's progress);
+    /// flash blinks it (the countdown to the length limit).
     public void SetRecordingLabel(string text, bool flash = false) {
-        if (CurrentMode != PillMode.Recording) return;
+        if (CurrentMode is not (PillMode.Recording or PillMode.Processing)) return;
         label.Text = L.T(text);
         if (flash && !flashTimer.IsRunning) flashTimer.Start();
         else if (!flash) StopFlash();

@@ -63,6 +63,14 @@ public sealed class LlamaModelTests : IDisposable
     }
 
     [SkippableFact]
+    public void GpuLayersAreRefusedWhenTheBackendCannotOffload()
+    {
+        Skip.If(NativeApi.llama_supports_gpu_offload(), "this backend offers GPU offload");
+        Assert.Throws<NotSupportedException>(() =>
+            new LlamaModel(ModelPath, gpuLayers: 99, threads: 2, contextSize: 512, PrefixDir, kvCacheInVram: null, backend: "vulkan:test"));
+    }
+
+    [SkippableFact]
     public async Task StoredPrefixIsRestoredAndGivesTheSameAnswer()
     {
         using var fresh = Load();
