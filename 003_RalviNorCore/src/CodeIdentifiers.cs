@@ -23,8 +23,9 @@ public static class CodeIdentifiers
         {
             // Trim punctuation that sticks to words, but keep internal "."/"/" structure.
             var word = Str.Trim(raw, ch => ",;:!?()\"'„“”".Contains(ch));
-            // Drop one trailing period when it is the word's only dot.
-            if (word.EndsWith('.') && !word[..^1].Contains('.')) word = word[..^1];
+            // Drop one trailing period when it is the word's only dot, or when it ends a dotted name
+            // whose last part has two or more characters ("schema.json."; "z.B." keeps its dot).
+            if (word.EndsWith('.') && (!word[..^1].Contains('.') || Regex.IsMatch(word, @"\.[A-Za-z0-9_]{2,}\.\z"))) word = word[..^1];
             if (word.Length < 3) continue;
 
             // A capital after the first letter plus any lowercase counts, so "iPhone" matches but

@@ -29,6 +29,8 @@ public sealed class CorrectionSuggestions
 
     readonly string file;
     readonly Lock gate = new();
+    // Saves run one at a time, so a later snapshot is never written over by an earlier one.
+    readonly Lock saveGate = new();
     List<CorrectionSuggestion> items = [];
     HashSet<string> dismissed = [];
 
@@ -55,12 +57,15 @@ public sealed class CorrectionSuggestions
             var existing = items.FindIndex(s => Key(s.Term, s.Misheard) == key);
             if (existing >= 0)
             {
-                // A repeat raises the count and the date, but keeps the first AppName.
-                items[existing] = items[existing] with
+                // A repeat raises the count and the date, but keeps the first AppName; it moves to
+                // the front like a new row, so the row dropped past fifty is the least recent.
+                var repeated = items[existing] with
                 {
                     Count = items[existing].Count + 1,
                     Date = DateTime.Now
                 };
+                items.RemoveAt(existing);
+                items.Insert(0, repeated);
             }
             else
             {
@@ -111,22 +116,25 @@ public sealed class CorrectionSuggestions
     void Save()
     {
         FileFormat snapshot;
-        // The snapshot is taken under the lock, but the disk write runs outside it. Dismissed keys
-        // are sorted so the file's content does not depend on hash order.
-        lock (gate) snapshot = new(
-            [.. items],
-            [.. dismissed.Order(StringComparer.Ordinal)]);
-
-        try
+        lock (saveGate)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            var tmp = file + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(snapshot, json));
-            // Writing to a temp file and then moving it over the old one means a crash mid-write
-            // leaves the old file intact.
-            File.Move(tmp, file, overwrite: true);
+            // The snapshot is taken under the lock, but the disk write runs outside it. Dismissed keys
+            // are sorted so the file's content does not depend on hash order.
+            lock (gate) snapshot = new(
+                [.. items],
+                [.. dismissed.Order(StringComparer.Ordinal)]);
+
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                var tmp = file + ".tmp";
+                File.WriteAllText(tmp, JsonSerializer.Serialize(snapshot, json));
+                // Writing to a temp file and then moving it over the old one means a crash mid-write
+                // leaves the old file intact.
+                File.Move(tmp, file, overwrite: true);
+            }
+            catch (IOException) { }   // Unreported: the queue is advice, not output.
         }
-        catch (IOException) { }   // Unreported: the queue is advice, not output.
 
         // Raised even when the write failed.
         Changed?.Invoke();

@@ -147,7 +147,7 @@ namespace RalviNor.Core;
                 (var spoken, var written) = frequencies[i];
                 // "b i d" becomes a pattern accepting "b.i.d." as well as "b i d"; the trailing
                 // dot is optional too.
-                var pattern = string.Join(@"\.?\s+", spoken.Split(' '));
+                var pattern = string.Join(@"(?:\.\s*|\s+)", spoken.Split(' '));
                 result = Rx.Replace($@"(?<![\p{{L}}]){pattern}\.?(?![\p{{L}}])", result, _ => written,
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }

@@ -249,10 +249,11 @@ public static class RepoScanner
             // pipe and stall git partway through listing a large tree.
             process.ErrorDataReceived += (_, _) => { };
             process.BeginErrorReadLine();
-            // Stdout is read to the end before the wait, because git blocks once the pipe fills
-            // and would otherwise never exit.
-            var output = process.StandardOutput.ReadToEnd();
+            // Stdout is read while waiting, because git blocks once the pipe fills and would
+            // otherwise never exit; the wait still ends after 30 seconds.
+            var reading = process.StandardOutput.ReadToEndAsync();
             if (!process.WaitForExit(30_000)) { process.Kill(); return null; }
+            var output = reading.Result;
             // A failed exit means git did not produce a reliable listing, and the
             // caller falls back to walking the tree rather than trusting partial output.
             if (process.ExitCode != 0) return null;

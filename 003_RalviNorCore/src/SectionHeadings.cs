@@ -62,7 +62,7 @@ public static partial class SectionHeadings
                     // Non-string array entries (numbers, nulls) are dropped; non-array properties
                     // are skipped entirely.
                     table[property.Name] = property.Value.EnumerateArray()
-                        .Select(e => e.GetString()).OfType<string>().ToArray();
+                        .Select(e => e.ValueKind == System.Text.Json.JsonValueKind.String ? e.GetString() : null).OfType<string>().ToArray();
                 }
             }
         }

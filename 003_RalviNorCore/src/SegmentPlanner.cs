@@ -153,9 +153,12 @@ public static class SegmentPlanner
         // "Ich meine,", "sorry," and "nein, du" are beats of their own —
         // comma and bare words allowed, nothing else.
         var start = string.Join(" ", Words(text).Take(4));
+        // "oder besser" opens with a lead-in, so the words before the lead-ins are skipped count too.
+        var spoken = string.Join(" ", Regex.Split(text.ToLowerInvariant(), @"[^\p{L}]+").Where(w => w.Length > 0).Take(4));
         // A correction counts only as a whole word or phrase at the start, so "nein" does not
         // match "neinsager".
-        return correctionStarts.Any(c => start == c || start.StartsWith(c + " ", StringComparison.Ordinal));
+        return correctionStarts.Any(c => start == c || start.StartsWith(c + " ", StringComparison.Ordinal)
+            || spoken == c || spoken.StartsWith(c + " ", StringComparison.Ordinal));
     }
 
     /// Does a finished sentence end on a correction?

@@ -57,8 +57,9 @@ public static class ShellFormatting
         {
             // The double flag form is checked before the single one; a flag word at the very end
             // stays as spoken.
-            if ((At("minus minus") || At("dash dash") || At("bindestrich bindestrich")) && index + 2 < words.Count)
+            if (At("minus minus") || At("dash dash") || At("bindestrich bindestrich"))
             {
+                if (index + 2 == words.Count) { tokens.AddRange(words.Skip(index)); break; }
                 tokens.Add("--" + words[index + 2].ToLowerInvariant());
                 index += 3;
                 glued = false;

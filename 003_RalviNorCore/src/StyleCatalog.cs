@@ -62,8 +62,8 @@ public sealed class StyleCatalog
             // the JSON fills BundleIds.
             var file = JsonSerializer.Deserialize<CatalogFile>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web));
             // A literal "null" document deserializes to null rather than throwing, hence the
-            // separate check.
-            return file is null ? Empty : new StyleCatalog(file.Categories, file.RemoteClients);
+            // separate check; so does a missing categories property.
+            return file is null ? Empty : new StyleCatalog(file.Categories ?? [], file.RemoteClients);
         }
         catch (JsonException)
         {

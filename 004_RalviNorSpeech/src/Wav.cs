@@ -45,7 +45,7 @@ public static class Wav
                 long remaining = br.BaseStream.Length - br.BaseStream.Position;
                 // The declared size is capped by the bytes actually left, so truncated or streamed
                 // files with a zero or oversized size still read; an odd trailing byte is dropped.
-                var samples = new float[(int)(Math.Min(size, remaining) / 2)];
+                var samples = new float[(int)((size == 0 ? remaining : Math.Min(size, remaining)) / 2)];
                 // Dividing by 32768 maps the 16-bit range onto -1 to just under 1.
                 for (int i = 0; i < samples.Length; i++) samples[i] = br.ReadInt16() / 32768f;
                 return hz == SampleRate ? samples : Resample(samples, hz);

@@ -47,7 +47,7 @@ public class CoreFormattingTests
     public void SectionNamesComeFromTheDialectKeyThenTheLanguageKey()
     {
         var table = SectionHeadings.Parse("""
-            {"medical": ["Befund", "Anamnese"], "medical.en-GB": ["Findings"], "medical.en": ["findings", "History"],
+            {"medical": ["Befund", 2, "Anamnese"], "medical.en-GB": ["Findings"], "medical.en": ["findings", "History"],
              "notAfter": ["nach"], "notAfter.en": ["after"]}
             """);
 

@@ -48,6 +48,8 @@ public sealed class SharedFilesTests
         Assert.StartsWith(catalog.Instruction("email", StyleLevel.Formal) + " ", catalog.Instruction("email", StyleLevel.Formal, layout: true));
         Assert.Equal("medical", catalog.Resolve("com.microsoft.rdc.macos", "other", new Dictionary<string, string>(), new HashSet<string> { "medical" }));
         Assert.Equal("Arztbrief", catalog.LevelLabel(StyleLevel.Formal, "medical", "de"));
+        // A catalog without categories finds none.
+        Assert.Equal("other", StyleCatalog.Parse("{\"remoteClients\": []}").CategoryFor("com.microsoft.Outlook"));
     }
 
     [Fact]

@@ -46,7 +46,7 @@ public class SpeechTests
         Assert.Equal(segments[1].End.Value - segments[0].Start.Value, Recognizer.SpeechRange(samples).Length);
     }
 
-    private static string WrittenWav(int rate, short format, short channels, short[] samples, bool extraChunk = false)
+    private static string WrittenWav(int rate, short format, short channels, short[] samples, bool extraChunk = false, bool streamed = false)
     {
         var path = Path.Combine(Path.GetTempPath(), $"wav-{Guid.NewGuid():N}.wav");
         using var writer = new BinaryWriter(File.Create(path));
@@ -69,7 +69,7 @@ public class SpeechTests
             writer.Write(new byte[4]);
         }
         writer.Write("data"u8);
-        writer.Write(samples.Length * 2);
+        writer.Write(streamed ? 0 : samples.Length * 2); // a streamed file leaves the data size 0 too
         foreach (var sample in samples) writer.Write(sample);
         return path;
     }
@@ -79,6 +79,9 @@ public class SpeechTests
     {
         var path = WrittenWav(16000, 1, 1, [0, 16384, -32768, 32767], extraChunk: true);
         Assert.Equal([0f, 0.5f, -1f, 32767 / 32768f], Wav.Read(path));
+        File.Delete(path);
+        path = WrittenWav(16000, 1, 1, [16384, -16384], streamed: true);
+        Assert.Equal([0.5f, -0.5f], Wav.Read(path));
         File.Delete(path);
 
         // 0.5 s of a 440 Hz tone at 48 kHz comes back as 0.5 s at 16 kHz, still at 440 Hz.

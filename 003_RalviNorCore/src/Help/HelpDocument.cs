@@ -123,9 +123,9 @@ public sealed record Inline(IReadOnlyList<Run> Runs)
     private static int Italic(string text, int start)
     {
         var starter = text[start];
-        // An opener followed by whitespace or the end of the line cannot start italics, so "2 * 3"
-        // stays literal.
-        if (start + 1 >= text.Length || char.IsWhiteSpace(text[start + 1]))
+        // An opener followed by whitespace, the end of the line or a second starter cannot start
+        // italics, so "2 * 3" and a lone "**" stay literal.
+        if (start + 1 >= text.Length || char.IsWhiteSpace(text[start + 1]) || text[start + 1] == starter)
         {
             return -1;
         }

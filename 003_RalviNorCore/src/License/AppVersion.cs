@@ -46,7 +46,9 @@ public readonly record struct AppVersion(int Major, int Minor, int Patch = 0)
     {
         var separator = version.IndexOf('-');
         var fourthPart = version.LastIndexOf('.');
-        return separator > 0 && fourthPart > separator
+        // The build number is the part after a second dot behind the separator, so the beta
+        // counter of "1.0.0-beta.12" stays as it is.
+        return separator > 0 && fourthPart > version.IndexOf('.', separator)
                && int.TryParse(version[(fourthPart + 1)..], NumberStyles.None,
                                CultureInfo.InvariantCulture, out var build)
             ? $"{version[..fourthPart]} (Build {build})"

@@ -12,7 +12,10 @@ public sealed class NoteStore
     private readonly string path;
     private readonly Action<string> log;
     private readonly Lock gate = new();
+    // Saves run one at a time, so a later snapshot is never written over by an earlier one.
+    private readonly Lock saveGate = new();
     private List<Note> notes = [];
+    private bool unreadable;
 
     public NoteStore(string path, Action<string> log = null) { this.path = path; this.log = log; }
 
@@ -39,6 +42,8 @@ public sealed class NoteStore
         catch (Exception e) when (e is JsonException or FormatException or IOException)
         {
             log?.Invoke("notes.json nicht lesbar: " + e.Message);
+            // Kept: the next save moves it aside instead of writing over the notes it holds.
+            unreadable = true;
         }
         // Newest first, the same order Add and Update keep by inserting at index 0.
         lock (gate) notes = [.. notes.OrderByDescending(n => n.Modified)];
@@ -113,18 +118,23 @@ public sealed class NoteStore
     private void Save()
     {
         List<Note> snapshot;
-        // Snapshot under the lock, write outside it, so disk I/O never blocks readers.
-        lock (gate) snapshot = [.. notes];
-        try
+        lock (saveGate)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            // Writing to a temp file and moving it over keeps the old file whole if writing fails
-            // midway.
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(snapshot, json));
-            File.Move(path + ".tmp", path, overwrite: true);
-            Writes++;
+            // Snapshot under the lock, write outside it, so disk I/O never blocks readers.
+            lock (gate) snapshot = [.. notes];
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                if (unreadable && File.Exists(path)) File.Move(path, path + ".unreadable", overwrite: true);
+                unreadable = false;
+                // Writing to a temp file and moving it over keeps the old file whole if writing fails
+                // midway.
+                File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(snapshot, json));
+                File.Move(path + ".tmp", path, overwrite: true);
+                Writes++;
+            }
+            catch (IOException e) { log?.Invoke("Notizen nicht gespeichert: " + e.Message); }
         }
-        catch (IOException e) { log?.Invoke("Notizen nicht gespeichert: " + e.Message); }
         // Raised even after a failed write, as the summary of Changed promises.
         Changed?.Invoke();
     }
