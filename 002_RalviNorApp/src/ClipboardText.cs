@@ -21,6 +21,7 @@ internal static class ClipboardText
     private static async Task<bool> OpenAsync()
     {
         // 25 tries 20 ms apart: about half a second before giving up.
+        var error = 0;
         for (var attempt = 0; attempt < 25; attempt++)
         {
             if (Native.OpenClipboard(Owner))
@@ -28,10 +29,12 @@ internal static class ClipboardText
                 return true;
             }
 
+            // Read at once: HolderName's own native calls would replace it.
+            error = Marshal.GetLastWin32Error();
             await Task.Delay(20);
         }
 
-        Log.Write($"Zwischenablage belegt (von {HolderName()}), Fehler {Marshal.GetLastWin32Error()}");
+        Log.Write($"Zwischenablage belegt (von {HolderName()}), Fehler {error}");
 
         return false;
     }
@@ -302,6 +305,12 @@ internal static class ClipboardText
 
         if (!Native.SendCopy())
         {
+            // Nothing was copied, but a pending restore taken above still goes back.
+            if (previous != null)
+            {
+                await WriteAsync(new InsertionText(previous, null, null), keepPrivate: true);
+            }
+
             return null;
         }
 

@@ -26,6 +26,6 @@ internal static class Log
         // The folder is created on every write so a deleted log folder comes back; I/O errors are
         // swallowed because logging must never break the app.
         try { Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!); File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}  {message}{Environment.NewLine}"); }
-        catch (IOException) { }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }
 }

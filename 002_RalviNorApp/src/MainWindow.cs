@@ -143,7 +143,7 @@ internal sealed class MainWindow : Window
                 "history" => HistoryPage.Build(state, this),
                 "notes" => NotesPage.Build(state, this),
                 "general" => SettingsPages.General(state, this),
-                "keyboard" => SettingsPages.Keyboard(state),
+                "keyboard" => SettingsPages.Keyboard(state, this),
                 "insert" => SettingsPages.Insert(state),
                 "audio" => SettingsPages.Audio(state, this),
                 "ai" => SettingsPages.Ai(state),

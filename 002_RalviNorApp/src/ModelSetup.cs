@@ -128,6 +128,12 @@ internal sealed class ModelSetup
             Set(new Item(spec, Status.Failed, items[spec.Id].Done, items[spec.Id].Total, message));
             return false;
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled download no longer runs, so its row goes back to waiting.
+            Set(new Item(spec, Status.Waiting, items[spec.Id].Done, items[spec.Id].Total, null));
+            throw;
+        }
     }
 
     /// <summary>

@@ -727,13 +727,14 @@ internal sealed class AppState : IDisposable
                 if (gpu is not null)
                 {
                     // Der Versuch wird vorher vermerkt: hängt er, sperrt der nächste Start die Karte.
+                    LlamaModel? model = null;
                     try
                     {
                         // The marker file is written before the GPU is touched. If the process
                         // hangs or crashes during the attempt, the file stays behind and
                         // CheckGpuCrash blocks this card at the next start.
                         File.WriteAllText(GpuPendingFile, Hardware.Fingerprint);
-                        var model = new LlamaModel(resolved, gpuLayers: 99, threads, ContextSize,
+                        model = new LlamaModel(resolved, gpuLayers: 99, threads, ContextSize,
                             AppPaths.PrefixCache, kvCacheInVram: null, backend: $"vulkan:{gpu.Name}@{gpu.Driver}");
                         // Eine echte Antwort belegt, dass die Karte rechnet.
                         model.Complete("Repeat the input.", "", "ok", maxTokens: 4, default);
@@ -744,7 +745,9 @@ internal sealed class AppState : IDisposable
                     {
                         // On any failure the marker is removed, because the attempt returned, and
                         // the load falls back to the CPU below; gpu is cleared so LoadedDevice
-                        // reports the processor.
+                        // reports the processor. A GPU model that loaded but failed its answer is
+                        // released first.
+                        model?.Dispose();
                         try { File.Delete(GpuPendingFile); } catch (IOException) { }
                         Log.Write($"Grafikkarte nicht nutzbar ({failure.GetType().Name}: {failure.Message}), KI auf dem Prozessor");
                         gpu = null;
@@ -752,8 +755,9 @@ internal sealed class AppState : IDisposable
                 }
                 var cpu = new LlamaModel(resolved, gpuLayers: 0, threads, ContextSize, AppPaths.PrefixCache, kvCacheInVram: null, backend: "cpu");
                 // The CPU model also runs one short completion, so a broken model fails here
-                // inside the try rather than on the first dictation.
-                cpu.Complete("Repeat the input.", "", "ok", maxTokens: 4, default);
+                // inside the try rather than on the first dictation, and is released there.
+                try { cpu.Complete("Repeat the input.", "", "ok", maxTokens: 4, default); }
+                catch { cpu.Dispose(); throw; }
                 return cpu;
             };
             var llm = await Task.Run(open);
@@ -1981,10 +1985,11 @@ internal sealed class AppState : IDisposable
     public async Task SimulateAsync(string wavFile, bool command = false)
     {
         while (State == Phase.Loading) await Task.Delay(200);
-        // Waits until the model is loaded, or its status says it is missing or failed; with tier
-        // None no wait.
-        while (EffectiveModel != CleanupModel.Off && engine is null
-               && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte"))
+        // Waits until the model is loaded, or its status says it is missing or failed, or speech
+        // recognition failed to load; with tier None no wait.
+        while (EffectiveModel != CleanupModel.Off && engine is null && State != Phase.Failed
+               && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte")
+               && !ModelStatus.StartsWith("Download fehlgeschlagen"))
             await Task.Delay(200);
 
         Log.Write("Simulation (" + (command ? "Befehl" : "Diktat") + ") mit " + wavFile);
@@ -1998,8 +2003,9 @@ internal sealed class AppState : IDisposable
     public async Task SimulateRealtimeAsync(string wavFile)
     {
         while (State == Phase.Loading) await Task.Delay(200);
-        while (EffectiveModel != CleanupModel.Off && engine is null
-               && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte"))
+        while (EffectiveModel != CleanupModel.Off && engine is null && State != Phase.Failed
+               && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte")
+               && !ModelStatus.StartsWith("Download fehlgeschlagen"))
             await Task.Delay(200);
 
         float[] samples = Wav.Read(wavFile);

@@ -68,7 +68,7 @@ internal static class SettingsPages
             ? "linke Strg-Taste + " + Settings.KeyLabel(s.Key)
             : "Umschalt + rechte Strg-Taste";
 
-    public static UIElement Keyboard(AppState state)
+    public static UIElement Keyboard(AppState state, MainWindow window)
     {
         var s = state.Settings;
         var (scroll, stack) = Ui.Page("Tastatur");
@@ -88,6 +88,8 @@ internal static class SettingsPages
                 // default gesture with the dictation key.
                 if (s.CommandKey == key) s.CommandKey = null;
                 state.SettingsChanged();
+                // The mode pickers below show the cleared keys and the default gestures of the new key.
+                window.Refresh();
             }, 260)));
 
         stack.Children.Add(Ui.Header("Tasten je Modus"));

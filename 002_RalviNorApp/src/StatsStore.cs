@@ -19,6 +19,7 @@ public sealed class StatsStore
 
     private static string FilePath => Path.Combine(AppPaths.Data, "stats.json");
     private readonly Lock gate = new();
+    private readonly Lock saveGate = new();
     /// <summary>
     /// Entries stay in insertion order; Load doesn't sort them.
     /// </summary>
@@ -71,16 +72,20 @@ public sealed class StatsStore
     private void Save()
     {
         List<Entry> snapshot;
-        lock (gate) snapshot = [.. entries];
-        try
+        // Saves run one at a time, so a later snapshot is never written over by an earlier one.
+        lock (saveGate)
         {
-            Directory.CreateDirectory(AppPaths.Data);
-            // The file is overwritten in place, so a failed write can leave stats.json incomplete.
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(snapshot, json));
-        }
-        catch (IOException ex)
-        {
-            Log.Write("Statistik nicht gespeichert: " + ex.Message);
+            lock (gate) snapshot = [.. entries];
+            try
+            {
+                Directory.CreateDirectory(AppPaths.Data);
+                // The file is overwritten in place, so a failed write can leave stats.json incomplete.
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(snapshot, json));
+            }
+            catch (IOException ex)
+            {
+                Log.Write("Statistik nicht gespeichert: " + ex.Message);
+            }
         }
         Changed?.Invoke();
     }

@@ -403,16 +403,25 @@ internal static class WordsPages
 		// The content is built only after a file is picked, so a cancelled dialog costs nothing.
 		// Only the exact ".csv" type gets CSV, and every other type gets JSON. The UTF-8 byte
 		// order mark lets Excel detect the encoding of umlauts.
-		await File.WriteAllTextAsync(file.Path, file.FileType == ".csv" ? csv() : json(), new System.Text.UTF8Encoding(true));
+		try
+		{
+			await File.WriteAllTextAsync(file.Path, file.FileType == ".csv" ? csv() : json(), new System.Text.UTF8Encoding(true));
+		}
+		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+		{
+			// A locked or read-only file is reported like a failed import; callers do not await.
+			await Ui.Confirm(window.Content.XamlRoot, "Export nicht möglich", exception.Message, "OK");
+		}
 	}
 
 	// Ein Zeilenleser für CSV, TSV und TXT; sie unterscheiden sich nur am Trennzeichen.
 	private static List<string[]> Rows(string text, string type)
 	{
 		var all = text.ReplaceLineEndings("\n");
-		// Tabulator bei .tsv oder wenn er vorkommt, sonst Semikolon, wenn es vorkommt. Eine .txt ohne
-		// beides hat eine Spalte je Zeile, das übrige CSV trennt mit Komma.
-		var delimiter = type == ".tsv" || all.Contains('\t') ? '\t'
+		// Tabulator bei .tsv oder wenn er in der ersten Zeile vorkommt (ein Tab in einem exportierten
+		// Text zählt nicht), sonst Semikolon, wenn es vorkommt. Eine .txt ohne beides hat eine Spalte
+		// je Zeile, das übrige CSV trennt mit Komma.
+		var delimiter = type == ".tsv" || all.Split('\n', 2)[0].Contains('\t') ? '\t'
 			: all.Contains(';') ? ';'
 			: type == ".txt" ? '\0' : ',';
 
