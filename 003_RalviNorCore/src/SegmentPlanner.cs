@@ -153,7 +153,7 @@ public static class SegmentPlanner
         // "Ich meine,", "sorry," and "nein, du" are beats of their own —
         // comma and bare words allowed, nothing else.
         var start = string.Join(" ", Words(text).Take(4));
-        // "oder besser" opens with a lead-in, so the words before the lead-ins are skipped count too.
+        // "oder besser" opens with a lead-in, so the words as spoken, lead-ins kept, are tried too.
         var spoken = string.Join(" ", Regex.Split(text.ToLowerInvariant(), @"[^\p{L}]+").Where(w => w.Length > 0).Take(4));
         // A correction counts only as a whole word or phrase at the start, so "nein" does not
         // match "neinsager".
