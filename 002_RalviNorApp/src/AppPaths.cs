@@ -42,7 +42,7 @@ internal static class AppPaths
         {
             // The root is never tested, so dir.Parent below is always non-null.
             if (File.Exists(Path.Combine(dir.FullName, "RalviNor.slnx"))
-                && Directory.Exists(Path.Combine(dir.FullName, "003_RalviNorCore")))
+                && Directory.Exists(Path.Combine(dir.FullName, "RalviNor.Core")))
             {
                 IsDevelopmentBuild = true;
                 return Path.Combine(dir.Parent.FullName, "ralvinor-data");
