@@ -10,7 +10,7 @@ namespace RalviNor.Cleanup;
 /// </summary>
 public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
 {
-    private LlamaModel? model;
+    private readonly LlamaModel model;
     private readonly SemaphoreSlim gate;
     private int waiting;
 
@@ -21,13 +21,13 @@ public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
     }
 
     /// <inheritdoc />
-    public string DisplayName => model!.DisplayName;
+    public string DisplayName => model.DisplayName;
 
     /// <summary>The underlying model.</summary>
-    public LlamaModel Model => model!;
+    public LlamaModel Model => model;
 
     /// <summary>Tokens the model has generated so far.</summary>
-    public int GeneratedSoFar => model!.GeneratedSoFar;
+    public int GeneratedSoFar => model.GeneratedSoFar;
 
     /// <summary>Number of <see cref="CompleteAsync"/> calls that acquired the gate.</summary>
     public int Calls { get; set; }
@@ -46,7 +46,7 @@ public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
             // Only the caller holding the gate touches this counter, so the plain increment is
             // serialised.
             Calls++;
-            return await Task.Run(() => model!.Complete(system, userPrefix, user, maxTokens, cancellationToken), cancellationToken).ConfigureAwait(false);
+            return await Task.Run(() => model.Complete(system, userPrefix, user, maxTokens, cancellationToken), cancellationToken).ConfigureAwait(false);
         }
         finally { gate.Release(); }
     }
@@ -64,7 +64,7 @@ public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
             {
                 // The callback is polled during read-ahead, so work in progress stops as soon as a
                 // real request queues or the token is cancelled.
-                model!.ReadAhead(system, userPrefix, user, () => Volatile.Read(ref waiting) > 0 || cancellationToken.IsCancellationRequested);
+                model.ReadAhead(system, userPrefix, user, () => Volatile.Read(ref waiting) > 0 || cancellationToken.IsCancellationRequested);
             }, cancellationToken).ConfigureAwait(false);
         }
         finally { gate.Release(); }
@@ -99,8 +99,8 @@ public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
                 {
                     // A cached prefix counts as present and leaves the retry loop without any
                     // model work.
-                    if (model!.HasPrefix(prompt.System, prompt.UserPrefix)) { present++; break; }
-                    cachedTokens = await Task.Run(() => model!.Prefix(prompt.System, prompt.UserPrefix, () => Volatile.Read(ref waiting) > 0 || cancellationToken.IsCancellationRequested), cancellationToken).ConfigureAwait(false);
+                    if (model.HasPrefix(prompt.System, prompt.UserPrefix)) { present++; break; }
+                    cachedTokens = await Task.Run(() => model.Prefix(prompt.System, prompt.UserPrefix, () => Volatile.Read(ref waiting) > 0 || cancellationToken.IsCancellationRequested), cancellationToken).ConfigureAwait(false);
                 }
                 finally { gate.Release(); }
                 // A negative count means the prefix pass stopped early, either for a waiting
@@ -125,7 +125,7 @@ public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
         try
         {
             // No backoff callback: this is itself a real request.
-            await Task.Run(() => model!.Prefix(prompt.System, prompt.UserPrefix, null), cancellationToken).ConfigureAwait(false);
+            await Task.Run(() => model.Prefix(prompt.System, prompt.UserPrefix, null), cancellationToken).ConfigureAwait(false);
         }
         finally { gate.Release(); }
     }
@@ -136,7 +136,7 @@ public sealed class LlamaCleanupEngine : ICleanupEngine, IDisposable
         // Taking the gate first lets any running call finish before the model is disposed. It is
         // never released, since the semaphore is disposed straight after.
         gate.Wait();
-        model!.Dispose();
+        model.Dispose();
         gate.Dispose();
     }
 }
