@@ -28,7 +28,7 @@ public sealed class ParakeetRecognizer : IWordRecognizer, IDisposable
     public ParakeetRecognizer(string parakeetDir, string vadModel, int threads)
     {
         var cfg = new OfflineRecognizerConfig();
-        cfg.FeatConfig.SampleRate = 16000;
+        cfg.FeatConfig.SampleRate = Wav.SampleRate;
         cfg.FeatConfig.FeatureDim = 80;
         cfg.ModelConfig.Transducer.Encoder = Path.Combine(parakeetDir, "encoder.int8.onnx");
         cfg.ModelConfig.Transducer.Decoder = Path.Combine(parakeetDir, "decoder.int8.onnx");
@@ -48,7 +48,7 @@ public sealed class ParakeetRecognizer : IWordRecognizer, IDisposable
         vadConfig.SileroVad.MinSpeechDuration = SpeechPadding;
         vadConfig.SileroVad.MinSilenceDuration = 0.3f;
         vadConfig.SileroVad.WindowSize = 512;
-        vadConfig.SampleRate = 16000;
+        vadConfig.SampleRate = Wav.SampleRate;
         vadConfig.NumThreads = 1;
     }
 
@@ -162,7 +162,7 @@ public sealed class ParakeetRecognizer : IWordRecognizer, IDisposable
     {
         // With the default 300 ms, a 0.5 s take (8000 samples) becomes 16000 samples: 8000 + 4800
         // is below the one-second floor.
-        var padded = new float[Math.Max(samples.Length + 16000 * TrailingSilenceMs / 1000, 16000)];
+        var padded = new float[Math.Max(samples.Length + Wav.SampleRate * TrailingSilenceMs / 1000, Wav.SampleRate)];
         Array.Copy(samples, padded, samples.Length);
         return padded;
     }
@@ -202,7 +202,7 @@ public sealed class ParakeetRecognizer : IWordRecognizer, IDisposable
             {
                 // A marker-only token yields an empty piece; empty text is never emitted as a
                 // word.
-                if (!string.IsNullOrEmpty(text)) words.Add(new TimedWord(text!, start, end));
+                if (!string.IsNullOrEmpty(text)) words.Add(new TimedWord(text, start, end));
                 text = piece;
                 start = times[i];
             }
@@ -210,7 +210,7 @@ public sealed class ParakeetRecognizer : IWordRecognizer, IDisposable
             // The word's end follows its latest token, so a multi-token word spans all of them.
             end = tokenEnd;
         }
-        if (!string.IsNullOrEmpty(text)) words.Add(new TimedWord(text!, start, end));
+        if (!string.IsNullOrEmpty(text)) words.Add(new TimedWord(text, start, end));
         return words;
     }
 
