@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using System.Diagnostics;
 using RalviNor.Core.Net;
-using PathFile = System.IO.Path;
 using Windows.UI;
 using WinRT.Interop;
 
@@ -50,7 +49,7 @@ internal sealed class FeedbackWindow : Window
         this.state = state;
         Title = L.T("Feedback senden");
         SystemBackdrop = new MicaBackdrop();
-        AppWindow.SetIcon(PathFile.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
         AppWindow.Resize(new Windows.Graphics.SizeInt32((int)(560 * Scale()), (int)(660 * Scale())));
         BuildForm();
     }
@@ -225,7 +224,7 @@ internal sealed class FeedbackWindow : Window
             // The report is written to the temp folder and Explorer selects it, so the user can
             // drag it into the mail. Only the path goes into the body, because mailto cannot carry
             // attachments.
-            string reportPath = PathFile.Combine(PathFile.GetTempPath(), "RalviNor-Diagnosebericht.txt");
+            string reportPath = Path.Combine(Path.GetTempPath(), "RalviNor-Diagnosebericht.txt");
             try
             {
                 File.WriteAllText(reportPath, Report());
@@ -270,18 +269,16 @@ internal sealed class FeedbackWindow : Window
             Log.Write($"Feedback gesendet ({Feedback.KindName(kind)}, Diagnosebericht: {(diagnostics == null ? "nein" : "ja")})");
             ShowSent(email.Text.Trim().Length > 0);
         }
-        catch (Feedback.SendFailure failure)
+        catch (Feedback.SendFailure error)
         {
-            Log.Write($"Feedback nicht gesendet: {failure.Reason}");
-            failureText.Text = failure.Reason switch
+            Log.Write($"Feedback nicht gesendet: {error.Reason}");
+            failureText.Text = error.Reason switch
             {
                 Feedback.Failure.Offline => "Der Server ist nicht erreichbar. Prüfe die Internetverbindung oder sende das Feedback per E-Mail.",
                 Feedback.Failure.RateLimited => "Zu viele Nachrichten in kurzer Zeit. Bitte später erneut versuchen oder per E-Mail senden.",
                 _ => "Der Server hat das Feedback nicht angenommen. Bitte sende es per E-Mail."
             };
-            // This.failure is the panel. The bare name here is the caught exception, which shadows
-            // the field.
-            this.failure.Visibility = Visibility.Visible;
+            failure.Visibility = Visibility.Visible;
             send.Content = L.T("Senden");
             cancel.IsEnabled = true;
             // This recomputes Send's enabled state from the current text and e-mail, rather than
