@@ -18,21 +18,21 @@ internal sealed class HelpWindow : Window
 
     public static HelpLibrary Load(AppState state)
     {
-        var a = L.English;
+        var english = L.English;
         var values = new Dictionary<string, string>
         {
             ["taste"] = L.T(Settings.KeyLabel(state.Settings.Key)),
-            ["einfügen"] = a ? "Ctrl+V" : "Strg+V",
-            ["befehlstaste"] = state.Settings.Key == DictationKey.RightCtrl ? (a ? "Shift" : "Umschalt") : (a ? "left Ctrl" : "linke Strg-Taste"),
-            ["alles"] = a ? "Ctrl+A" : "Strg+A",
-            ["symbol"] = a ? "icon in the notification area" : "Symbol im Infobereich der Taskleiste",
+            ["einfügen"] = english ? "Ctrl+V" : "Strg+V",
+            ["befehlstaste"] = state.Settings.Key == DictationKey.RightCtrl ? (english ? "Shift" : "Umschalt") : (english ? "left Ctrl" : "linke Strg-Taste"),
+            ["alles"] = english ? "Ctrl+A" : "Strg+A",
+            ["symbol"] = english ? "icon in the notification area" : "Symbol im Infobereich der Taskleiste",
         };
         // The cache key joins the language with every substituted value, so a changed trigger key
         // or language builds a new library; an unchanged key reuses the previous one. Values are
         // read in dictionary insertion order, so the order above must stay fixed for keys to
         // match.
         var key = L.Language + "|" + string.Join("|", values.Values);
-        if (loaded is { } l && l.Item1 == key) return l.Item2;
+        if (loaded is { } cached && cached.Key == key) return cached.Library;
         var library = new HelpLibrary(state.Shared.HelpDirectory, L.Language, "windows", values);
         loaded = (key, library);
         return library;
@@ -42,7 +42,7 @@ internal sealed class HelpWindow : Window
     /// Holds only the most recent key and library; switching back and forth between two languages
     /// rebuilds each time.
     /// </summary>
-    static (string, HelpLibrary)? loaded;
+    static (string Key, HelpLibrary Library)? loaded;
 
     public static bool Available(AppState state)
     {
@@ -357,9 +357,9 @@ internal sealed class HelpWindow : Window
             }
             paragraph.Inlines.Add(item);
         }
-        var text_block = new RichTextBlock { TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true, FontSize = size };
-        text_block.Blocks.Add(paragraph);
-        return text_block;
+        var richText = new RichTextBlock { TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true, FontSize = size };
+        richText.Blocks.Add(paragraph);
+        return richText;
     }
 
     // Symbol oder Nummer links oben, der Text daneben: so bleiben mehrzeilige und nummerierte Einträge in ihrer Spalte.
