@@ -65,7 +65,7 @@ static class QuickPanels {
     public static void ToggleHistory(AppState state) {
         // A second history request closes the history panel. Any other open panel, including quick
         // add, is replaced by `Show`.
-        if (open is QuickWindow qw && qw.Kind == "history") { Close(); return; }
+        if (open?.Kind == "history") { Close(); return; }
         var target = ForegroundApp.Current();   // read before the window exists to change it
         var window = new QuickWindow("history", 580, 440);
         window.SetContent(HistoryContent(state, window, target));
@@ -92,7 +92,7 @@ static class QuickPanels {
         Native.SetForegroundWindow(WindowNative.GetWindowHandle(window));
     }
 
-    public static void Close() => (open as QuickWindow)?.Dismiss();
+    public static void Close() => open?.Dismiss();
 
     static UIElement HistoryContent(AppState state, QuickWindow window, ForegroundApp target) {
         TextBox search = new() { PlaceholderText = L.T("Diktate durchsuchen"), FontSize = 18, BorderThickness = new(0),
@@ -213,11 +213,11 @@ static class QuickPanels {
         root.RowDefinitions.Add(new());
         root.RowDefinitions.Add(new() { Height = GridLength.Auto });
         root.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        var divider = Divider(); var divider2 = Divider();
-        Grid.SetRow(divider, 1); Grid.SetRow(middle, 2);
-        Grid.SetRow(divider2, 3); Grid.SetRow(footer, 4);
-        root.Children.Add(top); root.Children.Add(divider); root.Children.Add(middle);
-        root.Children.Add(divider2); root.Children.Add(footer);
+        var upperDivider = Divider(); var lowerDivider = Divider();
+        Grid.SetRow(upperDivider, 1); Grid.SetRow(middle, 2);
+        Grid.SetRow(lowerDivider, 3); Grid.SetRow(footer, 4);
+        root.Children.Add(top); root.Children.Add(upperDivider); root.Children.Add(middle);
+        root.Children.Add(lowerDivider); root.Children.Add(footer);
 
         // The list is filled once before the window opens, so the first frame already shows recent
         // entries or the empty message.
