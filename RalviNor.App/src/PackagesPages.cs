@@ -76,8 +76,8 @@ internal static class PackagesPages
             body.Children.Add(Ui.Paragraph("In Remote-Sitzungen gehört die Zwischenablage der entfernten Sitzung; "
                 + "deshalb wird dort standardmäßig getippt. Ist genau eines der beiden Pakete an, zählen Remote-Fenster als Praxis- bzw. Kanzleisoftware."));
             // One list feeds both pickers, Remote Desktop and Citrix.
-            var methods = (IEnumerable<(InsertMethod, string)>)new[] { (InsertMethod.Type, "Tippen"), (InsertMethod.Clipboard, "Zwischenablage") };
-            body.Children.Add(Ui.Card($"Remote Desktop / Windows App", null, Ui.Picker(
+            var methods = new[] { (InsertMethod.Type, "Tippen"), (InsertMethod.Clipboard, "Zwischenablage") };
+            body.Children.Add(Ui.Card("Remote Desktop / Windows App", null, Ui.Picker(
                 methods, s.RemoteDesktopMethod, m => { s.RemoteDesktopMethod = m; state.SettingsChanged(); }, 180)));
             body.Children.Add(Ui.Card("Citrix Workspace", null, Ui.Picker(
                 methods, s.CitrixMethod, m => { s.CitrixMethod = m; state.SettingsChanged(); }, 180)));
@@ -188,13 +188,13 @@ internal static class PackagesPages
         // Lists are grouped by area, so the German and English lists of one area share a single
         // check box. Switching it off disables the whole area, which is the key stored in
         // DisabledLists.
-        foreach (var almostGroups in state.AllPacks.Where(p => p.Package == package)
+        foreach (var areaGroup in state.AllPacks.Where(p => p.Package == package)
             .GroupBy(p => PackCatalog.Area(p.Id)))
         {
-            var area = almostGroups.Key;
+            var area = areaGroup.Key;
             // Languages missing from languageOrder get index -1 and sort before the known ones.
             // The first item supplies the caption, so the order decides whose name is shown.
-            var items = almostGroups.OrderBy(p => Array.IndexOf(languageOrder, p.Language)).ToList();
+            var items = areaGroup.OrderBy(p => Array.IndexOf(languageOrder, p.Language)).ToList();
             // The first list's name without its English suffix, then the languages and the
             // number of terms.
             var caption = Regex.Replace(items[0].DisplayName(L.Language), "\\s*\\((?:Englisch|English)[^)]*\\)$", "");
@@ -286,7 +286,7 @@ internal static class PackagesPages
             var toggle = Ui.Toggle(value, changed);
             toggle.IsEnabled = entitlements.IsEnabled(feature);
             return toggle;
-        };
+        }
         // As with the other packages, the stored value only shows as on while the package is
         // licensed.
         var useToggle = Ui.Toggle(s.CodingOn && licensed, on =>
@@ -567,13 +567,13 @@ internal static class PackagesPages
         picker.FileTypeChoices.Add("RalviNor-Sicherung", [".ralvinor-backup"]);
         // Unpackaged WinUI, so the save dialog is attached like the open one.
         InitializeWithWindow.Initialize(picker, window.Handle);
-        var folder = await picker.PickSaveFileAsync();
+        var file = await picker.PickSaveFileAsync();
         // Cancelling the picker returns null, and then nothing is written.
-        if (folder is null) return;
+        if (file is null) return;
 
         var backup = BackupFile.Make(state, includeHistory);
-        await System.IO.File.WriteAllTextAsync(folder.Path, backup.ToJson());
-        Log.Write($"Sicherung exportiert nach {folder.Path}");
+        await System.IO.File.WriteAllTextAsync(file.Path, backup.ToJson());
+        Log.Write($"Sicherung exportiert nach {file.Path}");
     }
 
     /// Reads a backup, shows what it holds, and restores what is switched on.
