@@ -24,7 +24,7 @@ internal static class HistoryPage
         // window, which builds this page again with the full layout.
         if (!state.Settings.KeepHistory)
         {
-            var (sv, panel) = Ui.Page("Verlauf");
+            var (scroll, panel) = Ui.Page("Verlauf");
             panel.Children.Add(Ui.Paragraph("Der Verlauf ist ausgeschaltet."));
             panel.Children.Add(Ui.Button("Verlauf einschalten", () =>
             {
@@ -32,7 +32,7 @@ internal static class HistoryPage
                 state.SettingsChanged();
                 window.Refresh();
             }, accent: true));
-            return sv;
+            return scroll;
         }
 
         var grid = new Grid { Padding = new Thickness(24, 20, 24, 20), ColumnSpacing = 16, RowSpacing = 10 };

@@ -163,7 +163,7 @@ internal sealed class MainWindow : Window
             // the page was supposed to be, and keep the error in the log.
             Log.Write($"Seite {tag}: {exc}");
             // Only the first element of the tuple from Ui.Page is used as the page.
-            page = Ui.Page("Fehler", exc.Message).Item1;
+            page = Ui.Page("Fehler", exc.Message).scroll;
         }
         navigation.Content = page;
     }
