@@ -76,15 +76,13 @@ internal static class PackageIntro
         // Checked in this order, so only the medical and legal packages use up their one-time
         // flag; any other package returns without touching settings.
         if (!welcomed.Contains(package) || !state.Settings.Once("packIntro." + package)) return;
-        // Declared before the panel so the field exists while the content is built.
-        var dialog = default(ContentDialog)!;
         var panel = new StackPanel { Spacing = 14, MaxWidth = 560 };
         panel.Children.Add(new TextBlock { Text = L.T(Text(package)), TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(Ui.Paragraph(HelpWindow.Available(state)
             ? "Die Übung dauert etwa drei Minuten: Sie sprechen fünf Beispielsätze und sehen, was RalviNor daraus schreibt. Alles finden Sie später wieder unter Hilfe oder auf der Seite Pakete."
             : "Die Links finden Sie später wieder oben auf der Seite Pakete."));
         // The same buttons the page has; a package without an exercise or a cheat sheet shows only what exists.
-        dialog = new ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = root,
             Title = L.T(package == "medical" ? "Willkommen beim Paket Medizin" : "Willkommen beim Paket Recht & Steuern"),
