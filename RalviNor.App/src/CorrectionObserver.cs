@@ -6,7 +6,7 @@ namespace RalviNor.App;
 
 /// <summary>
 /// Watches the field a dictation was just pasted into and, once the user is done with it, reports
-/// how they corrected the inserted words (PaketB §3.4). Only that one field is read, over UI
+/// how they corrected the inserted words. Only that one field is read, over UI
 /// Automation, never a password field, and only while it keeps the focus.
 /// </summary>
 internal sealed class CorrectionObserver

@@ -29,7 +29,7 @@ internal sealed class AppState : IDisposable
     // MARK: Zustand
 
     static readonly TimeSpan MinimumRecording = TimeSpan.FromMilliseconds(250);
-    /// <summary>Fernzugriffs-Programme, deren Fenster selbst ein Textfeld wäre (PaketB §3.1.3).</summary>
+    /// <summary>Fernzugriffs-Programme, deren Fenster selbst ein Textfeld wäre.</summary>
     static readonly string[] remoteDesktopProcesses = ["mstsc", "msrdc", "msrdcw"];
 
     /// <summary>Prüfpfad: die Pille nach der Verarbeitung absichtlich hängen lassen.</summary>
@@ -66,12 +66,12 @@ internal sealed class AppState : IDisposable
     bool awaitingSecondTap;
     bool announced = true;
     bool paused;
-    /// <summary>Ob gerade ein Diktat in die aktuelle Notiz laeuft (Diktiertaste im Notizbuch, B-66).</summary>
+    /// <summary>Ob gerade ein Diktat in die aktuelle Notiz laeuft (Diktiertaste im Notizbuch).</summary>
     public bool DictatingIntoNote { get; private set; }
     /// <summary>Laesst das Notizbuch auf die Klappen-Diktiertaste reagieren.</summary>
     public System.Action<string>? NoteTextHandler { get; set; }
     ChunkedDictation? chunked;
-    ForegroundApp? startTarget;                                      // das Fenster beim Druecken (Redigier-Falle, PaketB §3.1.6)
+    ForegroundApp? startTarget;                                      // das Fenster beim Druecken (Redigier-Falle)
 
     // MARK: Pipeline
 
@@ -197,7 +197,7 @@ internal sealed class AppState : IDisposable
         get => state;
         private set
         {
-            // Stromsparplan: nur während Aufnahme und Verarbeitung hochfahren. PaketB §0.9: keine Dauerlast.
+            // Stromsparplan: nur während Aufnahme und Verarbeitung hochfahren, keine Dauerlast.
             if (value is Phase.Recording or Phase.Processing) PowerBoost.Begin(Settings);
             else if (state is Phase.Recording or Phase.Processing) PowerBoost.End();
             state = value;
@@ -205,7 +205,7 @@ internal sealed class AppState : IDisposable
     }
     Phase state = Phase.Loading;
 
-    /// <summary>Lizenzverwaltung (PaketB §4). null bei Entwicklungslauf ohne Installation.</summary>
+    /// <summary>Lizenzverwaltung. null bei Entwicklungslauf ohne Installation.</summary>
     public LicenseManager? License
     {
         get => license;
@@ -217,7 +217,7 @@ internal sealed class AppState : IDisposable
             if (value is null) return;
             licensed = value.Status.Entitlements;
             ApplySettings();
-            // Andere Quellen der Lizenz (PaketB §4.6): der Ablauf während des Arbeitstages, der
+            // Andere Quellen der Lizenz: der Ablauf während des Arbeitstages, der
             // Zähler-Takt, Trennung und Austausch des Geräteplatzes.
             value.Changed += () => dispatcher.TryEnqueue(() =>
             {
@@ -249,7 +249,7 @@ internal sealed class AppState : IDisposable
         _ => false,
     } && PackageLicense.IsLicensed(package, Entitlements);
 
-    /// <summary>Ob ein Paket seine Korrekturregeln anwenden darf (PaketB §2.4.6 und §3.3.2).</summary>
+    /// <summary>Ob ein Paket seine Korrekturregeln anwenden darf.</summary>
     public bool RulesOn(string package)
         => PackageOn(package) && PackageLicense.HasRules(package, Entitlements) && package switch
         {
@@ -264,14 +264,14 @@ internal sealed class AppState : IDisposable
     /// </summary>
     public bool SecrecyApplies => Entitlements.IsEnabled(FeatureId.SecrecyMode) && (PackageOn("medical") || PackageOn("legal"));
 
-    /// <summary>Ob der Fernbetrieb gilt: Lizenz und ein vertraulicher Bereich (PaketB §4.1).</summary>
+    /// <summary>Ob der Fernbetrieb gilt: Lizenz und ein vertraulicher Bereich.</summary>
     public bool RemoteModeApplies => Entitlements.IsEnabled(FeatureId.RemoteMode) && (PackageOn("medical") || PackageOn("legal"));
 
-    /// <summary>Die auswertbaren Woerterbuch-Zeilen: bis zur Obergrenze, der Rest bleibt gespeichert (PaketB §4.2).</summary>
+    /// <summary>Die auswertbaren Woerterbuch-Zeilen: bis zur Obergrenze, der Rest bleibt gespeichert.</summary>
     public IReadOnlyList<DictionaryEntry> ActiveDictionary =>
         Entitlements.DictionaryLimit is int limit ? Settings.Dictionary.Take(limit).ToList() : Settings.Dictionary;
 
-    /// <summary>Die Kürzelliste nach der Lizenz: ohne den Bereich verstummen die Kürzel (PaketB §2.4.5).</summary>
+    /// <summary>Die Kürzelliste nach der Lizenz: ohne den Bereich verstummen die Kürzel.</summary>
     IReadOnlyList<Snippet> ActiveSnippets =>
         Entitlements.IsEnabled(FeatureId.Snippets) ? Settings.Snippets : Array.Empty<Snippet>();
 
@@ -291,7 +291,7 @@ internal sealed class AppState : IDisposable
     /// <summary>Heutiges Datum im Tageszählformat, wie Verlauf und Statistik es nutzen.</summary>
     static string Today => DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    /// <summary>Automatische Updates (PaketB §8.9).</summary>
+    /// <summary>Automatische Updates.</summary>
     public Updates? Updates
     {
         get => updates;
@@ -321,7 +321,7 @@ internal sealed class AppState : IDisposable
         if (Settings.UpdatePromptDay != Today && Updates.NewNotes is not null) { updatePrompt.Stop(); updatePrompt.Start(); }
     }
 
-    /// <summary>Die Originalaufnahme des letzten Diktats, für eine andere Einstellung (PaketB §3.5.4).</summary>
+    /// <summary>Die Originalaufnahme des letzten Diktats, für eine andere Einstellung.</summary>
     public float[]? LastRecording { get; private set; }
     public ForegroundApp? LastTarget { get; private set; }
 
@@ -331,26 +331,26 @@ internal sealed class AppState : IDisposable
     /// <summary>Ein abgeschlossenes Diktat, die Grundlage der Einführung und des Ratgebers.</summary>
     public event Action<Core.Help.DictationEvent>? Dictated;
 
-    /// <summary>Der Arbeitsbereich (PaketB §0.11), für die Fenster die ihn lesen oder ablegen.</summary>
+    /// <summary>Der Arbeitsbereich, für die Fenster die ihn lesen oder ablegen.</summary>
     public Core.SharedFiles Shared => shared;
     readonly Core.SharedFiles shared = Core.SharedFiles.Locate(null);
     public HistoryStore History { get; } = new();
     public StatsStore Stats { get; } = new();
-    /// <summary>Die lokale Notizablage (PaketB §0.11).</summary>
+    /// <summary>Die lokale Notizablage.</summary>
     public Core.Notes.NoteStore Notes { get; } = new(AppPaths.Notes, msg => Log.Write(msg));
 
-    /// <summary>Gemerkte Korrekturen aus dem Verlauf (PaketB §3.4), Vorschläge zur Aufnahme ins Wörterbuch.</summary>
+    /// <summary>Gemerkte Korrekturen aus dem Verlauf, Vorschläge zur Aufnahme ins Wörterbuch.</summary>
     public Core.CorrectionSuggestions Suggestions { get; } = new(Path.Combine(AppPaths.Data, "suggestions.json"));
 
-    /// <summary>Die Projekte des Coding-Bereichs (PaketB §3.3.1).</summary>
+    /// <summary>Die Projekte des Coding-Bereichs.</summary>
     public Core.ProjectStore Projects { get; } = new(AppPaths.Projects) { Log = msg => Log.Write(msg) };
 
     public Core.StyleCatalog Catalog { get; private set; } = Core.StyleCatalog.Empty;
 
-    /// <summary>Mitgelieferte Fachwortschätze mit Ersetzungen und Kürzeln (PaketB §2.4), pro Bereich nutzbar.</summary>
+    /// <summary>Mitgelieferte Fachwortschätze mit Ersetzungen und Kürzeln, pro Bereich nutzbar.</summary>
     public IReadOnlyDictionary<string, PackLexicon> PackLexicons { get; private set; } = new Dictionary<string, PackLexicon>();
 
-    /// <summary>Wortschatzlisten (PaketB §3.2.3), vom Backend geladen.</summary>
+    /// <summary>Wortschatzlisten, vom Backend geladen.</summary>
     public PackStore PackFiles { get; } = new(AppPaths.Packs);
 
     IReadOnlyList<Core.WordPack> allPacks = Array.Empty<Core.WordPack>();
@@ -368,7 +368,7 @@ internal sealed class AppState : IDisposable
     public string SpeechStatus { get; private set; } = "lädt …";
     public string ModelStatus { get; private set; } = "lädt …";
 
-    /// <summary>Die Modelle auf der Platte, Herkunft und Aktualisierung (PaketB §3.2).</summary>
+    /// <summary>Die Modelle auf der Platte, Herkunft und Aktualisierung.</summary>
     public ModelSetup Models { get; } = new();
     public HardwareInfo Hardware { get; } = HardwareInfo.Read();
 
@@ -460,7 +460,7 @@ internal sealed class AppState : IDisposable
         string parakeet = Path.Combine(models, ModelCatalog.Parakeet.Folder);
         string vad = Path.Combine(models, ModelCatalog.SileroVad.Files[0]);
 
-        // Erstlauf: die Modelle laden (PaketB §0.3, §3.2.3).
+        // Erstlauf: die Modelle laden.
         foreach (var spec in new[] { ModelCatalog.Parakeet, ModelCatalog.SileroVad })
             if (!Models.IsPresent(spec))
             {
@@ -510,7 +510,7 @@ internal sealed class AppState : IDisposable
             log: msg => Log.Write("pipeline: " + msg));
 
         Changed();
-        // Eine nicht unterstützte Ausstattung gehört zur Begrüßung (PaketB §3.2.5), einmalig.
+        // Eine nicht unterstützte Ausstattung gehört zur Begrüßung, einmalig.
         if (Support.Level == Core.Hardware.SystemSupport.Level.NotSupported
             && license is not null && Settings.Once("notSupported"))
             pill.ShowMessage($"{L.T("Dieser PC wird nicht unterstützt")}: {L.T(Support.Reasons[0])} "
@@ -523,20 +523,19 @@ internal sealed class AppState : IDisposable
         await LoadModelAsync();
     }
 
-    // MARK: Leistung (PaketB §3.2.4)
+    // MARK: Leistung
 
     /// <summary>Was der Rechner mitbringt, Grundlage der automatischen Wahl.</summary>
     public TierChoice Tier => PerformanceTier.Choose(Hardware.Summary, GpuVerified);
 
     /// <summary>
-    /// Ob der Rechner unterstützt wird (PaketB §3.2.5). Nicht unterstützt heißt nicht gesperrt.
+    /// Ob der Rechner unterstützt wird. Nicht unterstützt heißt nicht gesperrt.
     /// </summary>
     public SystemSupport.Assessment Support => SystemSupport.Assess(Tier, Environment.OSVersion.Version.Build,
         System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64);
 
     /// <summary>
-    /// Die wirklich genutzte Modellstufe: die Wahl in den Einstellungen, oder die automatische
-    /// (PaketB §3.1.1, §3.2.4).
+    /// Die wirklich genutzte Modellstufe: die Wahl in den Einstellungen, oder die automatische.
     /// </summary>
     public CleanupModel EffectiveModel => Settings.Model == CleanupModel.Auto
         ? CleanupModels.FromTier(Tier.Model)
@@ -562,8 +561,8 @@ internal sealed class AppState : IDisposable
     static string GpuBlockedFile => Path.Combine(AppPaths.Data, "gpu-blocked");
 
     /// <summary>
-    /// Ob diese Grafikkarte gesperrt ist: ein Hänger, mit stillem Rückfall auf den Prozessor
-    /// (PaketB §3.2.4 Nummer 11). Die Sperre hängt am Gerät.
+    /// Ob diese Grafikkarte gesperrt ist: ein Hänger, mit stillem Rückfall auf den Prozessor.
+    /// Die Sperre hängt am Gerät.
     /// </summary>
     public bool GpuBlocked => File.Exists(GpuBlockedFile) && File.ReadAllText(GpuBlockedFile).Trim() == Hardware.Fingerprint;
 
@@ -789,7 +788,7 @@ internal sealed class AppState : IDisposable
         }
     }
 
-    /// <summary>Lädt das Modell der gewählten Stufe nach und wechselt danach darauf (PaketB §3.2).</summary>
+    /// <summary>Lädt das Modell der gewählten Stufe nach und wechselt danach darauf.</summary>
     async Task DownloadSuccessorAsync(CleanupModel model, ModelSpec spec)
     {
         bool ok = await Models.EnsureAsync(spec);
@@ -807,7 +806,7 @@ internal sealed class AppState : IDisposable
     }
 
     /// <summary>
-    /// Löscht die nicht mehr genutzten Modelle und ihre Präfix-Zustände (PaketB §3.2).
+    /// Löscht die nicht mehr genutzten Modelle und ihre Präfix-Zustände.
     /// </summary>
     async Task RemoveRetiredAsync(DateTime loadStarted)
     {
@@ -843,7 +842,7 @@ internal sealed class AppState : IDisposable
         foreach (var language in new string?[] { "de", "en", null })
             foreach (string category in categories)
                 prompts.Add(PrefixFor(category, language, Options(category, null)));
-        // Dazu der Präfix für verhörtes Englisch in deutschen Diktaten (PaketB §2.4.7).
+        // Dazu der Präfix für verhörtes Englisch in deutschen Diktaten.
         if (Settings.Language != "en")
             foreach (string category in categories)
             {
@@ -885,12 +884,12 @@ internal sealed class AppState : IDisposable
         }
     }
 
-    /// <summary>Der Präfix eines Bereichs und einer Sprache, so wie er vorgewärmt wird (PaketB §2.4.7).</summary>
+    /// <summary>Der Präfix eines Bereichs und einer Sprache, so wie er vorgewärmt wird.</summary>
     PromptMessages PrefixFor(string category, string? language, PipelineOptions options) => PrefixFor(
         language, options.Resolved(language));
 
     /// <summary>Der Präfix nach der aufgelösten Sprache. Mit <paramref name="misheard"/> der Präfix für
-    /// verhörtes Englisch (PaketB §2.4.7.1).</summary>
+    /// verhörtes Englisch.</summary>
     PromptMessages PrefixFor(string? language, PipelineOptions options, bool misheard = false) =>
         Pipeline!.Prompts.CleanupMessages(new CleanupRequest
         {
@@ -924,7 +923,7 @@ internal sealed class AppState : IDisposable
             ? Core.WordPack.LoadDirectory(shared.PacksDirectory)
             : PackFiles.Packs;
 
-    /// <summary>Lädt die aktuellen Wortschatzlisten vom Backend (PaketB §3.2.3).</summary>
+    /// <summary>Lädt die aktuellen Wortschatzlisten vom Backend.</summary>
     public async Task UpdatePacksAsync(bool force = false)
     {
         var on = PackagesOn.Where(p => PackageLicense.HasWordLists(p, Entitlements)).ToHashSet();
@@ -964,7 +963,7 @@ internal sealed class AppState : IDisposable
 
     /// <summary>
     /// Setzt die Fachwortschätze der aktiven Pakete zusammen, ausgenommen die abgeschalteten
-    /// Teilbereiche (PaketB §2.4.4).
+    /// Teilbereiche.
     /// </summary>
     public void RebuildPacks()
     {
@@ -1025,11 +1024,11 @@ internal sealed class AppState : IDisposable
         // Process names are compared lower-case, so the mapping matches regardless of case.
         if (Settings.AppCategories.GetValueOrDefault(process) is { } chosen)
         {
-            // Eine Zuordnung in ein Paket, das nicht aktiv ist, entfällt (PaketB §4.2.2).
+            // Eine Zuordnung in ein Paket, das nicht aktiv ist, entfällt.
             if (Catalog.Categories.GetValueOrDefault(chosen)?.Package is not { } package || PackagesOn.Contains(package))
                 return chosen;
         }
-        // Im Fernbetrieb gilt der eine aktive vertrauliche Bereich (PaketB §2.3.4).
+        // Im Fernbetrieb gilt der eine aktive vertrauliche Bereich.
         if (Catalog.IsRemoteClient(app.BundleId) && RemoteModeApplies
             && PackageOn("medical") != PackageOn("legal"))
             return PackageOn("medical") ? "medical" : "legal";
@@ -1044,7 +1043,7 @@ internal sealed class AppState : IDisposable
 
         bool email = Settings.EmailLayout && Catalog.HasLayout(category);
 
-        // Coding-Bereich (PaketB §2.3.6): Projektwortschatz, englische Prompts und Bezeichner gelten nur hier.
+        // Coding-Bereich: Projektwortschatz, englische Prompts und Bezeichner gelten nur hier.
         bool coding = PackageOn("coding");
         var codingTool = app is null ? (StyleCatalog.CodingTool?)null : Catalog.CodingToolFor(app.BundleId);
         bool englishPrompts = coding && access.IsEnabled(FeatureId.PromptTranslation)
@@ -1102,7 +1101,7 @@ internal sealed class AppState : IDisposable
         };
     }
 
-    /// <summary>Das Projekt des Fensters, mit dem letzten Treffer zwischengespeichert (PaketB §3.3.1).</summary>
+    /// <summary>Das Projekt des Fensters, mit dem letzten Treffer zwischengespeichert.</summary>
     string? ProjectIdFor(ForegroundApp app)
     {
         if (!PackageOn("coding") || (!Entitlements.IsEnabled(FeatureId.RepoVocabulary) && !Entitlements.IsEnabled(FeatureId.ProjectProfiles))) return null;
@@ -1190,16 +1189,16 @@ internal sealed class AppState : IDisposable
         // Statt des zweiten Tipps kam eine andere Geste: die angetippte Aufnahme verwerfen.
         if (State == Phase.Recording && awaitingSecondTap) DropTap();
         if (State != Phase.Ready) { Log.Write($"Taste ignoriert ({State})"); Keys?.Reset(); return; }
-        // Der Befehlsmodus gehört zum Pro-Umfang (PaketB §4.2).
+        // Der Befehlsmodus gehört zum Pro-Umfang.
         if (started == KeyboardHook.Gesture.Command && !Entitlements.IsEnabled(FeatureId.CommandMode))
         {
             pill.ShowMessage("Den Befehlsmodus gibt es mit Pro.", PillWindow.Tone.Warning); Keys?.Reset(); return;
         }
-        // Das Wochenkontingent (PaketB §4.5); ohne Verwaltung gibt es keine Sperre.
+        // Das Wochenkontingent; ohne Verwaltung gibt es keine Sperre.
         if (license is not null && !license.Quota.CanStart(Entitlements.WeeklyWords, DateTimeOffset.Now))
         { pill.ShowMessage("Wochenlimit erreicht. Mit Pro unbegrenzt.", PillWindow.Tone.Warning); Keys?.Reset(); return; }
 
-        // Die Korrekturbeobachtung des vorigen Diktats endet mit dem nächsten (PaketB §3.4).
+        // Die Korrekturbeobachtung des vorigen Diktats endet mit dem nächsten.
         corrections.Finish("nächstes Diktat");
 
         gesture = started;
@@ -1335,7 +1334,7 @@ internal sealed class AppState : IDisposable
         // processed in chunks while the speaker continues.
         if (recordingClock.Elapsed < ChunkingStart)
         {
-            // Vor den Abschnitten wird schon vorgelesen (PaketB §0.11.3).
+            // Vor den Abschnitten wird schon vorgelesen.
             ReadAhead(SamplesSoFar(), startTarget ?? ForegroundApp.Current());
             return;
         }
@@ -1440,7 +1439,7 @@ internal sealed class AppState : IDisposable
         Changed();
     }
 
-    /// <summary>Die Aufnahme bis zur Diktierlaengsgrenze (PaketB §4.2.3); davor warnt das Pill.</summary>
+    /// <summary>Die Aufnahme bis zur Diktierlaengsgrenze; davor warnt das Pill.</summary>
     void CheckLimit()
     {
         // The timer stops itself once the recording has ended by any other path.
@@ -1475,7 +1474,7 @@ internal sealed class AppState : IDisposable
         chunkTimer.Stop();
         awaitingSecondTap = false;
         secondTapTimer.Stop();
-        // Fertige Abschnitte werden übernommen, der Rest wird erkannt (PaketB §0.11.3).
+        // Fertige Abschnitte werden übernommen, der Rest wird erkannt.
         var chunks = gesture == KeyboardHook.Gesture.Command ? null : chunked;
         chunked = null;
         var released = System.Diagnostics.Stopwatch.StartNew();
@@ -1539,7 +1538,7 @@ internal sealed class AppState : IDisposable
         double seconds = samples.Length / 16000.0;
         try
         {
-            // Fertige Abschnitte mitnehmen, die Erkennung vervollständigen, dann zusammenführen (PaketB §0.11.3).
+            // Fertige Abschnitte mitnehmen, die Erkennung vervollständigen, dann zusammenführen.
             if (chunks is { SectionCount: > 0 })
             {
                 string sectionCategory = CategoryFor(startTarget ?? target);
@@ -1632,7 +1631,7 @@ internal sealed class AppState : IDisposable
             if (intoNote) DictatingIntoNote = false;
             State = Phase.Ready;
             Changed();
-            // Prüfpfad: eine hängende Pille nachstellen (PaketB §0.11.5).
+            // Prüfpfad: eine hängende Pille nachstellen.
             if (TestStuckPill) pill.ShowProcessing("Schreibe …");
             // Eine wartende Update-Meldung erst nach dem Diktat zeigen.
             Task.Delay(2500).ContinueWith(_ => dispatcher.TryEnqueue(NotifyUpdate));
@@ -1666,7 +1665,7 @@ internal sealed class AppState : IDisposable
         return $" · Speicher {process.WorkingSet64 / 1_000_000_000.0:F1} GB (Spitze {process.PeakWorkingSet64 / 1_000_000_000.0:F1} GB, privat {process.PrivateMemorySize64 / 1_000_000_000.0:F1} GB)";
     }
 
-    /// <summary>Die Wartezeit ab dem Loslassen der Taste (PaketB §0.11.3).</summary>
+    /// <summary>Die Wartezeit ab dem Loslassen der Taste.</summary>
     string SinceRelease(System.Diagnostics.Stopwatch? released)
         => released is null ? "" : $" (ab Loslassen {released.ElapsedMilliseconds} ms, davon Aufnahme beenden {stopMs} ms)";
 
@@ -1690,19 +1689,19 @@ internal sealed class AppState : IDisposable
         };
         lastText = item.FinalText;
         History.Add(item, Settings);
-        // Befehle zählen nicht in der Statistik (PaketB §3.5.2).
+        // Befehle zählen nicht in der Statistik.
         if (kind != KeyboardHook.Gesture.Command)
             Stats.Add(new StatsStore.Entry(item.Date, item.WordCount, seconds, item.AppName,
                 item.SnippetUsed, item.AiChangedWords, item.DictionaryHits, item.TranscribeMs, item.CleanupMs, 0), Settings);
         return item;
     }
 
-    // MARK: Korrekturbeobachtung (PaketB §3.4)
+    // MARK: Korrekturbeobachtung
 
     DateTime watchedDate;   // Eintragsdatum des gerade beobachteten Diktats (für die Statistik)
 
     /// <summary>
-    /// Beobachtet die Nachkorrekturen des Nutzers am eingefügten Text (PaketB §3.4).
+    /// Beobachtet die Nachkorrekturen des Nutzers am eingefügten Text.
     /// </summary>
     void WatchCorrections(string text, ForegroundApp target, string category, HistoryItem item)
     {
@@ -1728,7 +1727,7 @@ internal sealed class AppState : IDisposable
             Suggestions.Add(pair.New, pair.Old, appName, Settings.Dictionary);
     }
 
-    /// <summary>Nimmt einen Vorschlag ins Wörterbuch auf (PaketB §3.4).</summary>
+    /// <summary>Nimmt einen Vorschlag ins Wörterbuch auf.</summary>
     public void AcceptSuggestion(Core.CorrectionSuggestion suggestion)
     {
         WordsPages.Merge(Settings.Dictionary, [Suggestions.Accept(suggestion)]);
@@ -1737,7 +1736,7 @@ internal sealed class AppState : IDisposable
     }
 
     /// <summary>
-    /// Der Befehlsmodus: die Sprechanweisung auf den markierten Text anwenden und ihn ersetzen (PaketB §3.4).
+    /// Der Befehlsmodus: die Sprechanweisung auf den markierten Text anwenden und ihn ersetzen.
     /// </summary>
     async Task RunCommandAsync(string instruction, int transcribeMs, PipelineOptions options, ForegroundApp target,
         DictationPipeline pipeline, double seconds, System.Diagnostics.Stopwatch total, Task<string?>? selectionCopy = null)
@@ -1783,11 +1782,11 @@ internal sealed class AppState : IDisposable
 
     // MARK: Einfügen
 
-    /// <summary>Die Ausgabeart: je Bereich einstellbar, sonst nach dem Katalog (PaketA §4.2.1).</summary>
+    /// <summary>Die Ausgabeart: je Bereich einstellbar, sonst nach dem Katalog.</summary>
     public OutputFormat OutputFormatFor(string category)
         => Settings.CategoryOptions.GetValueOrDefault(category)?.OutputFormat ?? Catalog.OutputFormat(category);
 
-    /// <summary>Was in diesem Fenster eingefügt wird (PaketB §0.11.3).</summary>
+    /// <summary>Was in diesem Fenster eingefügt wird.</summary>
     InsertionText InsertionFor(Core.DictationResult result, ForegroundApp target, string category)
     {
         bool remote = Catalog.IsRemoteClient(target.BundleId);
@@ -1799,7 +1798,7 @@ internal sealed class AppState : IDisposable
             : text.WithSpaceAfterSentence();
     }
 
-    /// <summary>Fügt den Text in das Zielfenster ein (PaketB §3.1.5).</summary>
+    /// <summary>Fügt den Text in das Zielfenster ein.</summary>
     public async Task<bool> InsertAsync(string text, ForegroundApp target)
         => await InsertAsync(new Core.InsertionText(text, null, null), target);
 
@@ -1878,7 +1877,7 @@ internal sealed class AppState : IDisposable
     void AfterInsert(Core.DictationResult result, Core.InsertionText text, bool inserted, bool limitReached,
         Func<string?> tip, TimeSpan took, ForegroundApp target)
     {
-        // Das Diktat gegen das Wochenkontingent zählen, danach genau eine Meldung (PaketB §5.5).
+        // Das Diktat gegen das Wochenkontingent zählen, danach genau eine Meldung.
         int blocked = license is not null && result.FinalText.Length > 0
             ? (int)license.Quota.Record(WordQuota.CountedWords(result.FinalText), Entitlements.WeeklyWords, DateTimeOffset.Now) : 0;
         if (blocked is not 0) Changed();
@@ -1890,7 +1889,7 @@ internal sealed class AppState : IDisposable
             pill.ShowMessage("Übersetzung nicht möglich, der Text wurde wie gesprochen eingefügt.", PillWindow.Tone.Warning);
         else if (limitReached)
             pill.ShowMessage(UpgradeHints.LengthLimitReached(Entitlements.IsEnabled(FeatureId.LongDictation)), PillWindow.Tone.Warning);
-        // Ein einmaliger Hinweis zur Testphase (PaketB §5.2), nur nach erfolgreichem Einfügen.
+        // Ein einmaliger Hinweis zur Testphase, nur nach erfolgreichem Einfügen.
         else if (inserted && license is not null &&
                  UpgradeHints.TrialNotice(license.Status, DateTimeOffset.Now, Settings.Once) is { } notice)
             pill.ShowMessage(notice, PillWindow.Tone.Normal, TimeSpan.FromSeconds(4));
@@ -1902,7 +1901,7 @@ internal sealed class AppState : IDisposable
             NothingToInsert(target);
     }
 
-    /// <summary>Der einmalige Hinweis zu einem Paket (PaketB §2.4.9).</summary>
+    /// <summary>Der einmalige Hinweis zu einem Paket.</summary>
     string? PackageTip(Core.DictationResult result, string category, ForegroundApp target) =>
         Core.PackageTips.For(result, category, RulesOn("medical"), RulesOn("legal"),
             Catalog.IsRemoteClient(target.BundleId),
@@ -1916,7 +1915,7 @@ internal sealed class AppState : IDisposable
     public void Announce(string text) => pill.ShowMessage(text);
 
     /// <summary>
-    /// Ob "Erneut bereinigen" aus dem Verlauf möglich ist (PaketB §3.4.3): mit geladenem Modell und
+    /// Ob "Erneut bereinigen" aus dem Verlauf möglich ist: mit geladenem Modell und
     /// ohne laufendes Diktat.
     /// </summary>
     public bool CanCleanUpAgain => engine is not null && Pipeline is not null && State == Phase.Ready;
@@ -1949,7 +1948,7 @@ internal sealed class AppState : IDisposable
         finally { State = Phase.Ready; Changed(); }
     }
 
-    /// <summary>Der letzte Text im Verlauf (so wie er eingefügt wurde), für "Letztes einfügen" (PaketB §3.1.5.17).</summary>
+    /// <summary>Der letzte Text im Verlauf (so wie er eingefügt wurde), für "Letztes einfügen".</summary>
     public string? LastDictation => History.LastText(Settings, lastText);
 
     /// <summary>Fügt den letzten Text erneut in das Zielfenster ein.</summary>
@@ -1979,7 +1978,7 @@ internal sealed class AppState : IDisposable
         await ReprocessAsync(audio, ForegroundApp.Current());
     }
 
-    // MARK: Prüfmodus (PaketB §3.5)
+    // MARK: Prüfmodus
 
     /// <summary>Verarbeitet eine Tondatei wie ein Diktat oder einen Befehl.</summary>
     public async Task SimulateAsync(string wavFile, bool command = false)
