@@ -360,14 +360,14 @@ internal sealed class KeyboardHook : IDisposable
 
 		// The hook runs on its own thread, so never touch XAML objects here.
 		KeyCombo? combo = null;
-		var lockSwallowed = false;
+		var escapeRepeated = false;
 		using (gate.EnterScope())
 		{
 			if (vk == VK_ESCAPE)
 			{
 				// escapeHeld is updated on every Escape message. A down while it is already set
 				// can only be the OS repeating the key.
-				lockSwallowed = down && escapeHeld; // OS auto-repeat must not count as another press
+				escapeRepeated = down && escapeHeld; // OS auto-repeat must not count as another press
 				escapeHeld = down;
 			}
 
@@ -442,7 +442,7 @@ internal sealed class KeyboardHook : IDisposable
 			}
 
 			// An auto-repeated Escape goes the way its first press went.
-			if (lockSwallowed)
+			if (escapeRepeated)
 			{
 				// swallowUpOf still names Escape only if the first press was taken, so repeats
 				// follow that press.
@@ -874,14 +874,14 @@ internal sealed class KeyboardHook : IDisposable
 				ignoreUntilUpOf = DictationKey;
 			}
 
-			if (state == State.OwnHandsFreeDown && HandsFreeKey is uint own1)
+			if (state == State.OwnHandsFreeDown && HandsFreeKey is uint handsFreeKey)
 			{
-				ignoreUntilUpOf = own1;
+				ignoreUntilUpOf = handsFreeKey;
 			}
 
-			if (state == State.CommandHolding && CommandKey is uint own2)
+			if (state == State.CommandHolding && CommandKey is uint commandKey)
 			{
-				ignoreUntilUpOf = own2;
+				ignoreUntilUpOf = commandKey;
 			}
 
 			// Reset does not raise Finished or Cancelled. Ending a running session is left to the
