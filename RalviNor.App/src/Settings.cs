@@ -197,7 +197,7 @@ public sealed class Settings
     {
         // A stored key that no longer maps to a level falls back to the catalog default instead of
         // failing, as does a null category.
-        if (category is not null && StyleLevels.TryGetValue(category, out var key) && StyleLevels_FromKey(key) is { } level) return level;
+        if (category is not null && StyleLevels.TryGetValue(category, out var key) && LevelFromKey(key) is { } level) return level;
         return catalog.DefaultLevel(category);
     }
 
@@ -205,7 +205,7 @@ public sealed class Settings
     /// Wrapper needed because the instance property StyleLevels hides the Core type of the same
     /// name inside this class.
     /// </summary>
-    private static StyleLevel? StyleLevels_FromKey(string key) => RalviNor.Core.StyleLevels.FromKey(key);
+    private static StyleLevel? LevelFromKey(string key) => RalviNor.Core.StyleLevels.FromKey(key);
 
     public static string KeyLabel(DictationKey key) => key switch
     {
