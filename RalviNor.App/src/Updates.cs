@@ -73,8 +73,8 @@ internal sealed class Updates
         if (manager is null) return;
         _ = Task.Run(async () =>
         {
-            // A network audit checks after 5 seconds instead of 3 minutes, and on line 78 it also
-            // ignores AutoCheck.
+            // A network audit checks after 5 seconds instead of 3 minutes, and it also ignores
+            // AutoCheck.
             await Task.Delay(LicenseManager.NetworkAudit ? TimeSpan.FromSeconds(5) : FirstCheck);
             while (true)
             {
