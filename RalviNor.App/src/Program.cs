@@ -1110,9 +1110,9 @@ internal sealed class AppState : IDisposable
         if (lastProject is { } hit && hit.Window == app.Window && hit.Title == app.Title
             && (hit.Id is null || Projects.Project(hit.Id) is not null))
             return hit.Id;
-        string? locked = ProjectLocator.Locate(app.Title, Projects.Projects.Select(p => p.Path),
+        string? root = ProjectLocator.Locate(app.Title, Projects.Projects.Select(p => p.Path),
             EditorWorkspaces.Recent());
-        var project = locked is null ? null : Projects.Register(locked);
+        var project = root is null ? null : Projects.Register(root);
         // A log line is written only when the project changes.
         if (project?.Id != lastProject?.Id)
             Log.Write(project is null ? "Kein Projekt im Fenstertitel" : $"Projekt: {project.Name} ({project.Terms} Begriffe)");
@@ -1653,8 +1653,8 @@ internal sealed class AppState : IDisposable
         var metrics = engine?.Model.Last;
         if (metrics is null) return "";
         // Average time per forward step; zero steps give zero instead of a division by zero.
-        long rendezvous = metrics.ForwardPasses > 0 ? metrics.GenerateMs / metrics.ForwardPasses : 0;
-        return $" [Präfix {metrics.RestoreMs} ms · Einlesen {metrics.PromptTokens - metrics.CachedTokens} Tokens {metrics.PromptMs} ms · Erzeugen {metrics.GeneratedTokens} Tokens {metrics.GenerateMs} ms in {metrics.ForwardPasses} Schritten à {rendezvous} ms, Entwurf {metrics.AcceptedTokens}/{metrics.DraftedTokens}{(metrics.Copied > 0 ? $", {metrics.Copied} aus der Vorab-Überarbeitung" : "")}{(metrics.Speculated ? ", vorab fertig" : "")}]";
+        long msPerStep = metrics.ForwardPasses > 0 ? metrics.GenerateMs / metrics.ForwardPasses : 0;
+        return $" [Präfix {metrics.RestoreMs} ms · Einlesen {metrics.PromptTokens - metrics.CachedTokens} Tokens {metrics.PromptMs} ms · Erzeugen {metrics.GeneratedTokens} Tokens {metrics.GenerateMs} ms in {metrics.ForwardPasses} Schritten à {msPerStep} ms, Entwurf {metrics.AcceptedTokens}/{metrics.DraftedTokens}{(metrics.Copied > 0 ? $", {metrics.Copied} aus der Vorab-Überarbeitung" : "")}{(metrics.Speculated ? ", vorab fertig" : "")}]";
     }
 
     /// <summary>Der Speicherbedarf des Prozesses für das Protokoll.</summary>
