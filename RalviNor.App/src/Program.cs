@@ -1045,7 +1045,7 @@ internal sealed class AppState : IDisposable
 
         // Coding-Bereich: Projektwortschatz, englische Prompts und Bezeichner gelten nur hier.
         bool coding = PackageOn("coding");
-        var codingTool = app is null ? (StyleCatalog.CodingTool?)null : Catalog.CodingToolFor(app.BundleId);
+        var codingTool = app is null ? null : Catalog.CodingToolFor(app.BundleId);
         bool englishPrompts = coding && access.IsEnabled(FeatureId.PromptTranslation)
             && codingTool switch
             {
