@@ -1350,7 +1350,7 @@ internal sealed class AppState : IDisposable
         if (TestAudio is not { } simulated) return recorder.RecordedSamples();
         // The test audio is revealed at 16000 samples per second of elapsed time; after 2.5 s that
         // is 40000 samples, capped at the file length.
-        int available = (int)(recordingClock.Elapsed.TotalSeconds * 16000);
+        int available = (int)(recordingClock.Elapsed.TotalSeconds * Wav.SampleRate);
         return simulated[..Math.Min(simulated.Length, available)];
     }
 
@@ -1361,7 +1361,7 @@ internal sealed class AppState : IDisposable
     {
         // One read-ahead at a time, and only with at least one second of audio, 16000 samples, and
         // a loaded model, pipeline and recogniser.
-        if (readingAhead || samples.Length < ReadAheadStart.TotalSeconds * 16000
+        if (readingAhead || samples.Length < ReadAheadStart.TotalSeconds * Wav.SampleRate
             || engine is not { } model || Pipeline is not { } pipeline || speech is not { } recognizer) return;
         var options = Options(CategoryFor(target), target);
         string? hint = Settings.Language == "auto" ? null : Settings.Language;
@@ -1535,7 +1535,7 @@ internal sealed class AppState : IDisposable
 
         var total = System.Diagnostics.Stopwatch.StartNew();
         // Audio length at 16000 samples per second: 48000 samples give 3.0 s.
-        double seconds = samples.Length / 16000.0;
+        double seconds = samples.Length / (double)Wav.SampleRate;
         try
         {
             // Fertige Abschnitte mitnehmen, die Erkennung vervollständigen, dann zusammenführen.
@@ -2010,25 +2010,25 @@ internal sealed class AppState : IDisposable
         float[] samples = Wav.Read(wavFile);
         var target = TestTarget ?? ForegroundApp.Current();
         startTarget = target;
-        Log.Write($"Simulation in Echtzeit ({samples.Length / 16000.0:F1} s) mit {wavFile}");
+        Log.Write($"Simulation in Echtzeit ({samples.Length / (double)Wav.SampleRate:F1} s) mit {wavFile}");
         var clock = System.Diagnostics.Stopwatch.StartNew();
         ChunkedDictation? chunks = null;
         // Feeds one second at a time at the real pace: read-ahead before 8 s, chunks from then on,
         // like the live recording.
-        for (int second = 1; second * 16000 < samples.Length; second++)
+        for (int second = 1; second * Wav.SampleRate < samples.Length; second++)
         {
             var wait = TimeSpan.FromSeconds(second) - clock.Elapsed;
             if (wait > TimeSpan.Zero) await Task.Delay(wait);
             if (second < ChunkingStart.TotalSeconds)
-                ReadAhead(samples[..(second * 16000)], target);
+                ReadAhead(samples[..(second * Wav.SampleRate)], target);
             else
             {
                 chunks ??= StartChunks(target);
-                chunks.AdvanceAsync(samples[..(second * 16000)]);
+                chunks.AdvanceAsync(samples[..(second * Wav.SampleRate)]);
             }
         }
         // Waits out the rest of the file so processing starts when speaking would have ended.
-        var rest = TimeSpan.FromSeconds(samples.Length / 16000.0) - clock.Elapsed;
+        var rest = TimeSpan.FromSeconds(samples.Length / (double)Wav.SampleRate) - clock.Elapsed;
         if (rest > TimeSpan.Zero) await Task.Delay(rest);
         LastRecording = samples;
         await ProcessAsync(samples, target, KeyboardHook.Gesture.Dictation, limitReached: false, chunks);
