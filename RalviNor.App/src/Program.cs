@@ -670,7 +670,7 @@ internal sealed class AppState : IDisposable
         string? env = Environment.GetEnvironmentVariable("RALVINOR_LLM") is { Length: > 0 } custom ? custom : null;
         string resolved = env ?? Path.Combine(AppPaths.Models, file);
 
-        (ModelSpec Spec, string Target)? fallback = null;
+        (ModelSpec Spec, string Backend)? fallback = null;
         // A predecessor model fills in only when no override path is set, the chosen file is
         // missing and the older model is on disk; otherwise the normal download path below
         // applies.
@@ -684,7 +684,7 @@ internal sealed class AppState : IDisposable
         {
             resolved = Path.Combine(AppPaths.Models, taken.Spec.Files[0]);
             successor = (target, spec);
-            Log.Write($"{spec.Label} fehlt, bis zum Ende des Downloads {CleanupModels.HistoryName(taken.Target)}");
+            Log.Write($"{spec.Label} fehlt, bis zum Ende des Downloads {CleanupModels.HistoryName(taken.Backend)}");
             _ = DownloadSuccessorAsync(target, spec);
         }
         else if (!File.Exists(resolved) && ModelSetup.SpecFor(target) is { } modelSpec)
@@ -769,8 +769,8 @@ internal sealed class AppState : IDisposable
             LoadedDevice = gpu is null ? "Prozessor" : $"Grafikkarte ({gpu.Name})";
             // With a predecessor in use, history and statistics show the predecessor's name rather
             // than the chosen tier.
-            runningBackend = fallback?.Target ?? target.ToString();
-            ModelStatus = fallback is null ? "bereit" : "bereit, vorerst mit " + CleanupModels.HistoryName(fallback.Value.Target);
+            runningBackend = fallback?.Backend ?? target.ToString();
+            ModelStatus = fallback is null ? "bereit" : "bereit, vorerst mit " + CleanupModels.HistoryName(fallback.Value.Backend);
             Log.Write($"{llm.DisplayName} geladen in {clock.ElapsedMilliseconds} ms, {threads} Threads, " +
                       $"Kontext {ContextSize}, auf: {LoadedDevice}{(llm.IsHybrid ? ", Hybridmodell (Präfix ganz zurückladen, ohne Vorlesen und Lookup)" : "")}" +
                       $"{(llm.ThinkingOff ? ", ohne Denken (leerer Think-Block)" : "")}" +
