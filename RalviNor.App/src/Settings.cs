@@ -90,7 +90,7 @@ public sealed class Settings
     public InsertMethod CitrixMethod { get; set; }
     /// Uses the terminal method in terminals, unchanged elsewhere. Recognized through the accessibility information Windows exposes, since the window class varies.
     public bool TerminalMode { get; set; } = true;
-    /// Days kept in history.jsonl. Zero deletes entries the day they are written.
+    /// Days kept in history.json. Zero deletes entries the day they are written.
     public int HistoryRetentionDays { get; set; } = 365;
     public bool CollectStats { get; set; } = true;
     public int TypingSpeedWpm { get; set; } = 40;
