@@ -2050,7 +2050,7 @@ internal static class Program
     [STAThread]
     static void Main(string[] args)
     {
-        // Velopack-Start­hook zuerst: Installation, Update, Deinstallation!
+        // Velopack-Starthook zuerst: Installation, Update, Deinstallation!
         VelopackApp.Build()
             .SetArgs(args)
             .SetAutoApplyOnStartup(false)
