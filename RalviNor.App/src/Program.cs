@@ -553,7 +553,7 @@ internal sealed class AppState : IDisposable
     public string? LoadedDevice { get; private set; }
 
     /// <summary>Ob das Laufzeitpaket anders geladen ist als es der Einstellung entspricht.</summary>
-    public bool AccelerationNeedsRestart => nativeIsVulkan is { } compiled && compiled != UseGpu;
+    public bool AccelerationNeedsRestart => nativeIsVulkan is { } vulkan && vulkan != UseGpu;
 
     /// <summary>Markiert einen laufenden Grafikkartenversuch; bleibt er nach einem Absturz liegen, wird die Karte gesperrt.</summary>
     static string GpuPendingFile => Path.Combine(AppPaths.Data, "gpu-pending");
