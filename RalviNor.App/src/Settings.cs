@@ -90,7 +90,7 @@ public sealed class Settings
     public InsertMethod CitrixMethod { get; set; }
     /// Uses the terminal method in terminals, unchanged elsewhere. Recognized through the accessibility information Windows exposes, since the window class varies.
     public bool TerminalMode { get; set; } = true;
-    /// Days kept in history.jsonl. Zero deletes entries the day they are written.
+    /// Days kept in history.json. Zero deletes entries the day they are written.
     public int HistoryRetentionDays { get; set; } = 365;
     public bool CollectStats { get; set; } = true;
     public int TypingSpeedWpm { get; set; } = 40;
@@ -197,7 +197,7 @@ public sealed class Settings
     {
         // A stored key that no longer maps to a level falls back to the catalog default instead of
         // failing, as does a null category.
-        if (category is not null && StyleLevels.TryGetValue(category, out var key) && StyleLevels_FromKey(key) is { } level) return level;
+        if (category is not null && StyleLevels.TryGetValue(category, out var key) && LevelFromKey(key) is { } level) return level;
         return catalog.DefaultLevel(category);
     }
 
@@ -205,7 +205,7 @@ public sealed class Settings
     /// Wrapper needed because the instance property StyleLevels hides the Core type of the same
     /// name inside this class.
     /// </summary>
-    private static StyleLevel? StyleLevels_FromKey(string key) => RalviNor.Core.StyleLevels.FromKey(key);
+    private static StyleLevel? LevelFromKey(string key) => RalviNor.Core.StyleLevels.FromKey(key);
 
     public static string KeyLabel(DictationKey key) => key switch
     {
