@@ -225,7 +225,7 @@ public sealed class PackLexicon {
     /// reading, one for an erased spelling within two edits of a long term or
     /// one edit of an indexed term — and each term keeps its best score.
     /// </summary>
-    public IReadOnlyList<string> Candidates(string text, int limit = 50) {
+    public IReadOnlyList<string> Candidates(string text, int limit = CandidateLimit) {
         if (IsEmpty) return [];
         var words = Words(text);
         var scores = new Dictionary<string, int>();
