@@ -124,8 +124,7 @@ public sealed class ModelDownloader
             return folder;
         }
 
-        var listed = await RetryAsync(() => ListingAsync(spec, cancellationToken), cancellationToken);
-        var entries = listed;
+        var entries = await RetryAsync(() => ListingAsync(spec, cancellationToken), cancellationToken);
         var selected = spec.Files.Select(f =>
             entries.FirstOrDefault(e => e.Path == f) ?? throw new DownloadFailure($"{spec.Repo}: {f} fehlt auf dem Spiegel")).ToList();
         // A mirror lagging the upstream would otherwise load a tampered or stale file.
