@@ -75,7 +75,7 @@ public sealed class Note
     }
 
     /// <summary>
-    /// Die Liste zeigt statt des rohen Anfangs die Verdichtung (0.6.1s 3(h)) — Titel und Archiv bleiben beim Rohtext,
+    /// Die Liste zeigt statt des rohen Anfangs die Verdichtung — Titel und Archiv bleiben beim Rohtext,
     /// sie ordnen, was in der Notiz steht. Ohne Verdichtung unverändert.
     /// </summary>
     [JsonIgnore]
