@@ -78,8 +78,8 @@ public static class ShellFormatting
             {
                 // Tilde, ".." and a leading slash start a new token instead of joining the
                 // previous word, e.g. "cd tilde slash src" -> "cd ~/src".
-                var symbolGlued = symbol is "~" or ".." || (symbol == "/" && tokens.Count <= 1);
-                if (symbol != "|" && !symbolGlued && !glued && tokens.Count > 0)
+                var startsToken = symbol is "~" or ".." || (symbol == "/" && tokens.Count <= 1);
+                if (symbol != "|" && !startsToken && !glued && tokens.Count > 0)
                     Glue(symbol); // "schema punkt json" -> "schema.json"
                 else if (glued && tokens.Count > 0)
                     Glue(symbol);
