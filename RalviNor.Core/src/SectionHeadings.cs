@@ -125,17 +125,17 @@ public static partial class SectionHeadings
             // Groups 1–2 are the start-of-sentence forms, 3–4 the mid-sentence forms; exactly one
             // of them captured the spoken name.
             var heading = Enumerable.Range(1, 4).Select(i => match.Groups[i]).First(g => g.Success);
-            var explicitSide = match.Groups[3].Success || match.Groups[4].Success;
+            var midSentence = match.Groups[3].Success || match.Groups[4].Success;
             // Only mid-sentence cuts are vetoed by stop words; a command at a sentence start
             // always cuts. hasStop guarantees notAfter is non-null whenever groups 3 or 4 exist.
-            if (explicitSide && notAfter!.Contains(WordBefore(text, match.Index)))
+            if (midSentence && notAfter!.Contains(WordBefore(text, match.Index)))
             {
                 continue;
             }
             var body = Trimmed(text[cursor..match.Index]);
             // A mid-sentence cut leaves the preceding sentence without a full stop, so one is
             // added; "Puls 80 Befund Doppelpunkt" gives the body "Puls 80.".
-            if (explicitSide && body.Length > 0 && char.IsLetterOrDigit(body[^1]))
+            if (midSentence && body.Length > 0 && char.IsLetterOrDigit(body[^1]))
             {
                 body += '.';
             }
