@@ -95,7 +95,7 @@ public static class SpecialtyFormatting
 		Dictionary<string, int> Counted(string text) =>
 			Details(text, language)
 				.GroupBy(m => m.Detail)
-				.ToDictionary(n => n.Key, p => p.Count());
+				.ToDictionary(group => group.Key, group => group.Count());
 		// Subtraction floors at zero. A run can account for more items than its text holds once
 		// earlier matches have been removed.
 		void Remove(Dictionary<string, int> counts, Dictionary<string, int> total)
@@ -112,7 +112,7 @@ public static class SpecialtyFormatting
 		var owned = new HashSet<int>();
 		foreach (var run in SpokenDigits.Runs(source))
 		{
-			var correspondence = SpokenDigits.Figures(run.Digits, output, owned);
+			var correspondence = SpokenDigits.Figure(run.Digits, output, owned);
 			if (correspondence is (var start, var end, var positions))
 			{
 				owned.UnionWith(positions);
@@ -621,12 +621,12 @@ public static class SpecialtyFormatting
 			{
 				// The year must come out as exactly two digits. "zwanzig Strich neunzehnhundert"
 				// is left alone rather than written as a case number with a four-digit year.
-				if (GermanNumbers.Value(groups[1]) is not { } era || GermanNumbers.Value(groups[3]) is not { } serial ||
+				if (GermanNumbers.Value(groups[1]) is not { } department || GermanNumbers.Value(groups[3]) is not { } serial ||
 				    GermanNumbers.Value(groups[4]) is not { } year || year.Length != 2)
 				{
 					return null;
 				}
-				return $"Az. {era} {Register(groups[2].Replace(" ", ""))} {serial}/{year}";
+				return $"Az. {department} {Register(groups[2].Replace(" ", ""))} {serial}/{year}";
 			},
 			RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
 		);
@@ -709,11 +709,11 @@ public static class SpecialtyFormatting
 		var joined = spoken.Replace(" ", "");
 		// Written-out names must match exactly in case. Abbreviations and mishearings below are
 		// compared with spaces removed and case ignored, so "s t g b" finds "StGB".
-		foreach (var (Spoken, Abbreviation) in laws)
+		foreach (var (name, abbreviation) in laws)
 		{
-			if (Spoken == spoken)
+			if (name == spoken)
 			{
-				return " " + Abbreviation;
+				return " " + abbreviation;
 			}
 		}
 		foreach (var abbreviation in lawAbbreviations)

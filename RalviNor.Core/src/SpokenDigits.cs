@@ -59,7 +59,7 @@ public static class SpokenDigits
     /// spaces, hyphens, slashes or points may group its digits ("0171 23", "42-17"). Its
     /// positions are every index from start to end.
     /// </summary>
-    public static (int Start, int End, IReadOnlyList<int> Positions)? Figures(string digits, string output, IReadOnlySet<int> owned)
+    public static (int Start, int End, IReadOnlyList<int> Positions)? Figure(string digits, string output, IReadOnlySet<int> owned)
     {
         for (var start = 0; start < output.Length; start++)
         {
