@@ -20,11 +20,11 @@ namespace RalviNor.Core;
 /// confirmed against the recording.
 /// </summary>
 public sealed class PackLexicon {
+    public const int CandidateLimit = 50;
     /// <summary>
     /// Spans are looked up for each word count from one to this bound inclusive, so a three-word
     /// brand such as "visual studio code" can be matched on its joined erased key.
     /// </summary>
-    public const int CandidateLimit = 50;
     public const int MaxWords = 3;
     public const int LongForm = 10;
 
