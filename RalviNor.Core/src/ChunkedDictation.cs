@@ -154,13 +154,13 @@ public sealed class ChunkedDictation
                 // Cancel or FinishAsync may have closed the recording during recognition; deciding
                 // a section now would add to groups after the final result is read.
                 if (closed) return;
-                var open_len = samples.Length - start;
+                var restLength = samples.Length - start;
                 // Remember the words over whatever the check left open: FinishAsync may reuse
                 // them instead of consulting the recognizer again.
                 openWords = words;
                 openStart = start;
-                openLength = open_len;
-                if (SegmentPlanner.CutPoint(words, open_len) is { } cut)
+                openLength = restLength;
+                if (SegmentPlanner.CutPoint(words, restLength) is { } cut)
                 {
                     var raw = SegmentPlanner.Text(words, 0, cut);
                     consumed = start + cut;
@@ -175,9 +175,9 @@ public sealed class ChunkedDictation
                     words = words.Select(w => w with { Start = w.Start - shift, End = w.End - shift }).ToList();
                     openWords = words;
                     openStart = consumed;
-                    openLength = open_len - cut;
+                    openLength = restLength - cut;
                 }
-                else if (open_len >= 5 * CheckInterval)
+                else if (restLength >= 5 * CheckInterval)
                     checksWithoutCut++;
                 // What is left open - even after the last cut.
                 open = SegmentPlanner.Text(openWords, 0, int.MaxValue);
@@ -297,7 +297,7 @@ public sealed class ChunkedDictation
     {
         var limit = length - StableMargin;
         double? best = null;
-        double bestStart = 0.3;
+        double bestWidth = 0.3;
         for (var i = 1; i < words.Count; i++)
         {
             var begin = words[i - 1].Middle;
@@ -308,8 +308,8 @@ public sealed class ChunkedDictation
             // 8 s and the window is 6 to 8 s; with a 3.5 s rest the window is 1 to 1.5 s.
             if (begin < 0 || middle > limit || middle < Math.Max(1.0, limit - StableMargin)) continue;
             // Strictly wider gaps win, so among equal widths the earliest is kept.
-            if (best is null ? end - begin < bestStart : end - begin <= bestStart) continue;
-            bestStart = end - begin;
+            if (best is null ? end - begin < bestWidth : end - begin <= bestWidth) continue;
+            bestWidth = end - begin;
             best = middle;
         }
         return best;
