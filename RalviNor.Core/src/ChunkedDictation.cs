@@ -168,7 +168,7 @@ public sealed class ChunkedDictation
                     // check waits for a full interval behind the cut.
                     lastTried = 0;
                     if (raw.Length > 0) Add(raw);
-                    var shift = cut / 16000d;
+                    var shift = cut / (double)SegmentPlanner.SampleRate;
                     // Cut point is in samples, times in seconds at 16 kHz; shifting by cut / 16000
                     // puts the new open rest at 0, e.g. a cut at 40 000 samples moves every word
                     // 2.5 s earlier.
@@ -268,7 +268,7 @@ public sealed class ChunkedDictation
         }
         // Reuse only if the boundary lies far enough back that the words before it are stable.
         double seconds;
-        if (known is not null && StableBoundary(known, knownLength / 16000d)
+        if (known is not null && StableBoundary(known, knownLength / (double)SegmentPlanner.SampleRate)
             is { } fromKnown)
             seconds = fromKnown;
         else
@@ -278,7 +278,7 @@ public sealed class ChunkedDictation
         }
         // Seconds back to samples at 16 kHz, e.g. a boundary at 1.8 s gives a cut of 28 800
         // samples.
-        var cut = (int)(seconds * 16000d);
+        var cut = (int)(seconds * SegmentPlanner.SampleRate);
         var timed = await OpenWords(samples, start + cut);
         if (timed is null) return null;
         reusedSeconds = seconds;
@@ -343,7 +343,7 @@ public sealed class ChunkedDictation
         else
             words = await recognizer.TranscribeWordsAsync(samples[fromSample..]);
         if (words is null) return null;
-        var shift = (start - fromSample) / 16000d;
+        var shift = (start - fromSample) / (double)SegmentPlanner.SampleRate;
         return words.Select(w => w with { Start = w.Start - shift, End = w.End - shift }).ToList();
     }
 
@@ -464,7 +464,7 @@ public sealed class ChunkedDictation
         // Sections are awaited in order, so results match the order in which they were spoken.
         foreach (var group in all) results.Add(await group.Result);
 
-        log?.Invoke($"chunked dictation: {results.Count} sections, {checks} checks ({checksWithoutCut} without cut), rest {(samples.Length - covered) / 16000d:F1} s" +
+        log?.Invoke($"chunked dictation: {results.Count} sections, {checks} checks ({checksWithoutCut} without cut), rest {(samples.Length - covered) / (double)SegmentPlanner.SampleRate:F1} s" +
             $" ({reusedSeconds:F1} s of it from the last check), wait after the last section {tail.ElapsedMilliseconds} ms");
         // Whether the voice filter has muted audio in a check, and the highest level it heard.
         using (gate.EnterScope())
