@@ -84,8 +84,7 @@ public sealed class DictationPipeline {
             }
         }
 
-        var prepared = Prepare(raw, options, languageHint);
-        var (corrected, snippetFired, dictionaryHits, inputLanguage, translates, wantsLlm, shellText, terms, english) = prepared;
+        var (corrected, snippetFired, dictionaryHits, inputLanguage, translates, wantsLlm, shellText, terms, english) = Prepare(raw, options, languageHint);
 
         if (shellText != null) {
             return new DictationResult {
@@ -274,7 +273,7 @@ public sealed class DictationPipeline {
                     // German is forced here even when the detector said English, because the
                     // English words are slips or kept passages inside German speech.
                     inputLanguage = "de";
-                    // Translation is re-derived against "de". The value at line 225 compared the
+                    // Translation is re-derived against "de". The value above compared the
                     // target with the detector's language, which may have been "en".
                     translates = options.OutputLanguage is { } output && output != "de";
                     if (!translates) {
@@ -307,10 +306,10 @@ public sealed class DictationPipeline {
             rest = new Regex(string.Join(@"[^\p{L}\p{N}]+", words)).Replace(rest, " ", 1);
         }
 
-        var (germanHits, germanWasWhin, englishHits) = FunctionWordLanguageDetector.Hits(rest);
+        var (germanHits, accent, englishHits) = FunctionWordLanguageDetector.Hits(rest);
         // A German hit is required. The German flag from Hits adds one point, which settles a
         // 1-to-2 split towards German.
-        return germanHits > 0 && germanHits + (germanWasWhin ? 1 : 0) >= englishHits;
+        return germanHits > 0 && germanHits + (accent ? 1 : 0) >= englishHits;
     }
 
     private static IReadOnlyList<string>? Terms(string corrected, PipelineOptions options) =>
@@ -332,7 +331,7 @@ public sealed class DictationPipeline {
         options = options.Resolved(detected);
 
         // The detected language is the hint only when the caller gave none, which is the reverse
-        // of the precedence at line 63.
+        // of the precedence in CleanupAsync.
         var prepared = Prepare(raw, options, languageHint ?? detected);
         if (!prepared.WantsLlm) {
             return null;
@@ -456,7 +455,7 @@ public sealed class DictationPipeline {
         // along with each contrast word the cleanup dropped.
         var slack = Math.Max(0, ContrastCount(source) - ContrastCount(output));
         foreach (var negation in CorrectionNegations(source)) {
-            // Across languages the counts are folded to German keys at lines 442-443, so the
+            // Across languages the counts are folded to German keys in KeptWordCounts, so the
             // negation is looked up under the same key.
             var word = acrossLanguages ? germanKeptWord.GetValueOrDefault(negation, negation) : negation;
             // Worked case: "nein, nicht Montag, sondern Dienstag" cleaned to "Dienstag" loses one
