@@ -50,31 +50,31 @@ namespace RalviNor.Core;
         /// The day needs a month right before or right after it.</summary>
         public static string Dates(string text, EnglishVariant variant)
         {
-            var alternative = "(" + string.Join("|", Months) + ")";
+            var monthPattern = "(" + string.Join("|", Months) + ")";
             // US puts the month first ("May 21"); every other variant puts the day first ("21
             // May").
-            string Sentence(int number, string name) => variant == EnglishVariant.Us ? $"{name} {number}" : $"{number} {name}";
+            string DayAndMonth(int day, string name) => variant == EnglishVariant.Us ? $"{name} {day}" : $"{day} {name}";
 
             // Day first: "twenty first of May", "twenty-first of May".
             var result = Rx.Replace(
-                $@"(?<![\p{{L}}])(?:[Tt]he\s+)?((?:twenty|thirty)[\s-](?:first|second|third|fourth|fifth|sixth|seventh|eighth|ninth)|\d{{1,2}}(?:st|nd|rd|th)|[a-z]+)\s+(?:of\s+)?{alternative}(?![\p{{L}}])",
+                $@"(?<![\p{{L}}])(?:[Tt]he\s+)?((?:twenty|thirty)[\s-](?:first|second|third|fourth|fifth|sixth|seventh|eighth|ninth)|\d{{1,2}}(?:st|nd|rd|th)|[a-z]+)\s+(?:of\s+)?{monthPattern}(?![\p{{L}}])",
                 text, groups =>
                 {
                     // A null from the replacer leaves the match as dictated, so a word before a
                     // month that is no ordinal ("in May") stays untouched.
-                    if (EnglishNumbers.Ordinal(groups[1]) is not { } number) return null;
-                    return Sentence(number, groups[2]);
+                    if (EnglishNumbers.Ordinal(groups[1]) is not { } day) return null;
+                    return DayAndMonth(day, groups[2]);
                 }, RegexOptions.CultureInvariant);
 
             // Month first: "May twenty-first", "May the first".
             result = Rx.Replace(
-                $@"(?<![\p{{L}}]){alternative}\s+(?:the\s+)?((?:twenty|thirty)[\s-](?:first|second|third|fourth|fifth|sixth|seventh|eighth|ninth)|\d{{1,2}}(?:st|nd|rd|th)|[a-z]+)(?![\p{{L}}])",
+                $@"(?<![\p{{L}}]){monthPattern}\s+(?:the\s+)?((?:twenty|thirty)[\s-](?:first|second|third|fourth|fifth|sixth|seventh|eighth|ninth)|\d{{1,2}}(?:st|nd|rd|th)|[a-z]+)(?![\p{{L}}])",
                 result, groups =>
                 {
                     // Here the month is group 1 and the day group 2, the reverse of the day-first
                     // pattern.
-                    if (EnglishNumbers.Ordinal(groups[2]) is not { } number) return null;
-                    return Sentence(number, groups[1]);
+                    if (EnglishNumbers.Ordinal(groups[2]) is not { } day) return null;
+                    return DayAndMonth(day, groups[1]);
                 }, RegexOptions.CultureInvariant);
 
             return result;
@@ -232,8 +232,8 @@ namespace RalviNor.Core;
                         {
                             return null;
                         }
-                        if (EnglishNumbers.Value(groups[3]) is not { } number2
-                            || !int.TryParse(number2, System.Globalization.NumberStyles.None,
+                        if (EnglishNumbers.Value(groups[3]) is not { } caseNumber
+                            || !int.TryParse(caseNumber, System.Globalization.NumberStyles.None,
                                 System.Globalization.CultureInfo.InvariantCulture, out _))
                         {
                             return null;
@@ -243,7 +243,7 @@ namespace RalviNor.Core;
                         var court = groups[2].Replace(" ", "").ToUpperInvariant();
                         if (court.StartsWith("EWCACIV", StringComparison.Ordinal)) court = "EWCA Civ";
                         else if (court.StartsWith("EWCACRIM", StringComparison.Ordinal)) court = "EWCA Crim";
-                        return $"[{year}] {court} {number2}";
+                        return $"[{year}] {court} {caseNumber}";
                     }, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
                 result = Rx.Replace(
