@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace RalviNor.Core;
 
 /// <summary>
-/// Koreksi pengguna atas kata yang salah dengar dicatat di sini sebagai usulan.
-/// Usulan diajukan untuk disetujui, bukan langsung diterapkan ke kamus.
+/// The user's corrections of misheard words are recorded here as suggestions.
+/// Suggestions are put up for approval, not applied to the dictionary directly.
 /// </summary>
 public sealed class CorrectionSuggestions
 {
