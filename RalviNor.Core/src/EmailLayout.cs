@@ -489,15 +489,14 @@ public static partial class EmailLayout
         var lower = body.ToLowerInvariant();
         foreach (var closing in closings)
         {
-            var search = lower;
             // Search backwards from the end; a closing counts only at a
             // sentence start, at a word end and followed by at most a name.
-            var cursor = search.Length;
+            var cursor = lower.Length;
             // Each closing phrase is searched from the end backwards, so the last qualifying
             // occurrence in the text is the one taken. Because the closings are ordered longest
             // first and the first phrase that qualifies returns, a longer phrase wins even when a
             // shorter one stands later.
-            while (cursor > 0 && search.LastIndexOf(closing.Phrase, cursor - 1, cursor, StringComparison.Ordinal) is var found && found >= 0)
+            while (cursor > 0 && lower.LastIndexOf(closing.Phrase, cursor - 1, cursor, StringComparison.Ordinal) is var found && found >= 0)
             {
                 if (found + closing.Phrase.Length > cursor) { cursor = found + closing.Phrase.Length - 1; continue; }
                 // Moving the cursor to the hit means the next search only looks at earlier
