@@ -10,8 +10,3 @@ public enum CleanupModel
     Off,
     Auto,
 }
-
-public interface ILanguageDetector
-{
-    string DominantLanguage(string text);
-}

@@ -1,0 +1,6 @@
+namespace RalviNor.Core;
+
+public interface ILanguageDetector
+{
+    string DominantLanguage(string text);
+}
