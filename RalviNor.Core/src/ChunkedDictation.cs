@@ -10,7 +10,7 @@ namespace RalviNor.Core;
 /// <list type="bullet">
 /// <item><see cref="SegmentPlanner.Continues"/> - if the next words continue the sentence, the
 /// earlier section is taken out again and the sentence is cleaned as one (<see cref="Add"/>)</item>
-/// <item><see cref="IDictationCleaner.ReadAheadAsync"/> - the prompt for the open rest is warmed
+/// <item><see cref="ICleanupEngine.ReadAheadAsync"/> - the prompt for the open rest is warmed
 /// while the recording runs; a warming that has been superseded is dropped</item>
 /// </list></para>
 /// </summary>
