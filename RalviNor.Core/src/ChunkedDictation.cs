@@ -10,7 +10,7 @@ namespace RalviNor.Core;
 /// <list type="bullet">
 /// <item><see cref="SegmentPlanner.Continues"/> - if the next words continue the sentence, the
 /// earlier section is taken out again and the sentence is cleaned as one (<see cref="Add"/>)</item>
-/// <item><see cref="IDictationCleaner.ReadAheadAsync"/> - the prompt for the open rest is warmed
+/// <item><see cref="ICleanupEngine.ReadAheadAsync"/> - the prompt for the open rest is warmed
 /// while the recording runs; a warming that has been superseded is dropped</item>
 /// </list></para>
 /// </summary>
@@ -154,13 +154,13 @@ public sealed class ChunkedDictation
                 // Cancel or FinishAsync may have closed the recording during recognition; deciding
                 // a section now would add to groups after the final result is read.
                 if (closed) return;
-                var open_len = samples.Length - start;
+                var restLength = samples.Length - start;
                 // Remember the words over whatever the check left open: FinishAsync may reuse
                 // them instead of consulting the recognizer again.
                 openWords = words;
                 openStart = start;
-                openLength = open_len;
-                if (SegmentPlanner.CutPoint(words, open_len) is { } cut)
+                openLength = restLength;
+                if (SegmentPlanner.CutPoint(words, restLength) is { } cut)
                 {
                     var raw = SegmentPlanner.Text(words, 0, cut);
                     consumed = start + cut;
@@ -168,16 +168,16 @@ public sealed class ChunkedDictation
                     // check waits for a full interval behind the cut.
                     lastTried = 0;
                     if (raw.Length > 0) Add(raw);
-                    var shift = cut / 16000d;
+                    var shift = cut / (double)SegmentPlanner.SampleRate;
                     // Cut point is in samples, times in seconds at 16 kHz; shifting by cut / 16000
                     // puts the new open rest at 0, e.g. a cut at 40 000 samples moves every word
                     // 2.5 s earlier.
                     words = words.Select(w => w with { Start = w.Start - shift, End = w.End - shift }).ToList();
                     openWords = words;
                     openStart = consumed;
-                    openLength = open_len - cut;
+                    openLength = restLength - cut;
                 }
-                else if (open_len >= 5 * CheckInterval)
+                else if (restLength >= 5 * CheckInterval)
                     checksWithoutCut++;
                 // What is left open - even after the last cut.
                 open = SegmentPlanner.Text(openWords, 0, int.MaxValue);
@@ -268,7 +268,7 @@ public sealed class ChunkedDictation
         }
         // Reuse only if the boundary lies far enough back that the words before it are stable.
         double seconds;
-        if (known is not null && StableBoundary(known, knownLength / 16000d)
+        if (known is not null && StableBoundary(known, knownLength / (double)SegmentPlanner.SampleRate)
             is { } fromKnown)
             seconds = fromKnown;
         else
@@ -278,7 +278,7 @@ public sealed class ChunkedDictation
         }
         // Seconds back to samples at 16 kHz, e.g. a boundary at 1.8 s gives a cut of 28 800
         // samples.
-        var cut = (int)(seconds * 16000d);
+        var cut = (int)(seconds * SegmentPlanner.SampleRate);
         var timed = await OpenWords(samples, start + cut);
         if (timed is null) return null;
         reusedSeconds = seconds;
@@ -297,7 +297,7 @@ public sealed class ChunkedDictation
     {
         var limit = length - StableMargin;
         double? best = null;
-        double bestStart = 0.3;
+        double bestWidth = 0.3;
         for (var i = 1; i < words.Count; i++)
         {
             var begin = words[i - 1].Middle;
@@ -308,8 +308,8 @@ public sealed class ChunkedDictation
             // 8 s and the window is 6 to 8 s; with a 3.5 s rest the window is 1 to 1.5 s.
             if (begin < 0 || middle > limit || middle < Math.Max(1.0, limit - StableMargin)) continue;
             // Strictly wider gaps win, so among equal widths the earliest is kept.
-            if (best is null ? end - begin < bestStart : end - begin <= bestStart) continue;
-            bestStart = end - begin;
+            if (best is null ? end - begin < bestWidth : end - begin <= bestWidth) continue;
+            bestWidth = end - begin;
             best = middle;
         }
         return best;
@@ -343,7 +343,7 @@ public sealed class ChunkedDictation
         else
             words = await recognizer.TranscribeWordsAsync(samples[fromSample..]);
         if (words is null) return null;
-        var shift = (start - fromSample) / 16000d;
+        var shift = (start - fromSample) / (double)SegmentPlanner.SampleRate;
         return words.Select(w => w with { Start = w.Start - shift, End = w.End - shift }).ToList();
     }
 
@@ -464,7 +464,7 @@ public sealed class ChunkedDictation
         // Sections are awaited in order, so results match the order in which they were spoken.
         foreach (var group in all) results.Add(await group.Result);
 
-        log?.Invoke($"chunked dictation: {results.Count} sections, {checks} checks ({checksWithoutCut} without cut), rest {(samples.Length - covered) / 16000d:F1} s" +
+        log?.Invoke($"chunked dictation: {results.Count} sections, {checks} checks ({checksWithoutCut} without cut), rest {(samples.Length - covered) / (double)SegmentPlanner.SampleRate:F1} s" +
             $" ({reusedSeconds:F1} s of it from the last check), wait after the last section {tail.ElapsedMilliseconds} ms");
         // Whether the voice filter has muted audio in a check, and the highest level it heard.
         using (gate.EnterScope())
