@@ -4,12 +4,12 @@ using System.Text;
 namespace RalviNor.Core.License;
 
 /// <summary>
-/// Stabilní hash zařízení pro licenční payload.
+/// A stable device hash for the licence payload.
 /// </summary>
 public static class LicenseDevice
 {
     /// <summary>
-    /// Hash zařízení nesený v licenčním payloadu: hex SHA256 řetězce
+    /// The device hash carried in the licence payload: the hex SHA-256 of the string
     /// <c>ralvinor-device-v1:&lt;machine id&gt;</c>.
     /// </summary>
     public static string Hash(string machineId) =>

@@ -5,9 +5,9 @@ using System.Text.RegularExpressions;
 namespace RalviNor.Core.License;
 
 /// <summary>
-/// Zákaznický licenční klíč <c>LORDAVAN-&lt;BALIK&gt;-XXXXX-XXXXX-XXXXX-K</c>.
-/// Balíky: <c>PRO</c> a <c>TEAM</c>. Poslední znak je kontrolní součet těla
-/// (mod 37); není integritou payloadu — tu dává až podepsaný token (Ed25519).
+/// The customer's licence key <c>LORDAVAN-&lt;BALIK&gt;-XXXXX-XXXXX-XXXXX-K</c>.
+/// Packages: <c>PRO</c> and <c>TEAM</c>. The last character is a checksum of the body
+/// (mod 37); it is not the payload's integrity — only the signed token (Ed25519) gives that.
 /// </summary>
 public static partial class LicenseKey
 {
@@ -22,13 +22,13 @@ public static partial class LicenseKey
     private static partial Regex KeyPattern();
 
     /// <summary>
-    /// Kanonická podoba klíče (šest skupin, uppercase, <c>O→0</c> atd.),
-    /// nebo <c>null</c> při jakékoli chybě vstupu — formát, <c>U</c> v těle
-    /// i kontrolní znak.
+    /// The key's canonical form (six groups, uppercase, <c>O→0</c> etc.),
+    /// or <c>null</c> on any input error — the format, a <c>U</c> in the body
+    /// or the check character.
     /// </summary>
     public static string? Canonical(string input)
     {
-        // Mezery a pomlčky pryč; zbytek jde do regexu.
+        // Spaces and dashes go; the rest goes to the regex.
         var compact = new string(input.ToUpperInvariant()
             .Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
         Match match = KeyPattern().Match(compact);
@@ -60,8 +60,8 @@ public static partial class LicenseKey
     }
 
     /// <summary>
-    /// Maskovaná podoba <c>LORDAVAN-PRO-•••••-•••••-XXXXX-K</c> pro logy a
-    /// support. Klíč ve tvaru jiném než šest skupin vrací jen <c>"•••"</c>.
+    /// The masked form <c>LORDAVAN-PRO-•••••-•••••-XXXXX-K</c> for logs and
+    /// support. A key in any shape other than six groups gives only <c>"•••"</c>.
     /// </summary>
     public static string Masked(string key)
     {

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace RalviNor.Core.License;
 
 /// <summary>
-/// Licenční payload podepsaný licenčním serverem (Ed25519).
-/// JSON klíče jsou krátké (<c>typ</c>, <c>lid</c>, ...).
+/// The licence payload signed by the licence server (Ed25519).
+/// The JSON keys are short (<c>typ</c>, <c>lid</c>, ...).
 /// </summary>
 public sealed record LicensePayload
 {
@@ -13,35 +13,35 @@ public sealed record LicensePayload
     [JsonPropertyName("typ")]
     public required string Typ { get; init; }
 
-    /// <summary>Licenční ID.</summary>
+    /// <summary>The licence ID.</summary>
     [JsonPropertyName("lid")]
     public required string Lid { get; init; }
 
-    /// <summary>Hash zařízení (<see cref="LicenseDevice.Hash"/>).</summary>
+    /// <summary>The device hash (<see cref="LicenseDevice.Hash"/>).</summary>
     [JsonPropertyName("dev")]
     public required string Dev { get; init; }
 
-    /// <summary>E-mail zákazníka.</summary>
+    /// <summary>The customer's e-mail.</summary>
     [JsonPropertyName("ed")]
     public required string Ed { get; init; }
 
-    /// <summary>Balíky licence (např. <c>"core" → "pro"|"team"</c>).</summary>
+    /// <summary>The licence's packages (e.g. <c>"core" → "pro"|"team"</c>).</summary>
     [JsonPropertyName("pkg")]
     public required Dictionary<string, string> Pkg { get; init; }
 
-    /// <summary>Maximální verze platná pro aktualizace (major).</summary>
+    /// <summary>The highest version the updates are valid for (major).</summary>
     [JsonPropertyName("maj")]
     public required int Maj { get; init; }
 
-    /// <summary>ISO datum, do kterého jsou součástí licence aktualizace.</summary>
+    /// <summary>The ISO date up to which updates are part of the licence.</summary>
     [JsonPropertyName("upd")]
     public required string Upd { get; init; }
 
-    /// <summary>Firma zákazníka (nepovinné).</summary>
+    /// <summary>The customer's company (optional).</summary>
     [JsonPropertyName("cmp")]
     public string? Cmp { get; init; }
 
-    /// <summary>Zákazník má aktivní předplatné.</summary>
+    /// <summary>The customer has an active subscription.</summary>
     [JsonPropertyName("sub")]
     public required bool Sub { get; init; }
 
@@ -52,15 +52,15 @@ public sealed record LicensePayload
     [JsonPropertyName("iat")]
     public required long Iat { get; init; }
 
-    /// <summary>Unix čas další kontroly (<see cref="NextCheck"/>).</summary>
+    /// <summary>Unix time of the next check (<see cref="NextCheck"/>).</summary>
     [JsonPropertyName("nxt")]
     public required long Nxt { get; init; }
 
-    /// <summary>Unix čas expirace celého tokenu.</summary>
+    /// <summary>Unix time at which the whole token expires.</summary>
     [JsonPropertyName("exp")]
     public required long Exp { get; init; }
 
-    /// <summary>Druh licence (včetně trialu); <c>null</c> u neznámé hodnoty.</summary>
+    /// <summary>The kind of licence (trial included); <c>null</c> for an unknown value.</summary>
     public LicenseKind? Kind => Typ switch
     {
         "full" => LicenseKind.Full,
@@ -69,11 +69,11 @@ public sealed record LicensePayload
         _ => null,
     };
 
-    /// <summary><see cref="Nxt"/> jako <see cref="System.DateTimeOffset"/>.</summary>
+    /// <summary><see cref="Nxt"/> as a <see cref="System.DateTimeOffset"/>.</summary>
     public System.DateTimeOffset NextCheck =>
         System.DateTimeOffset.FromUnixTimeSeconds(Nxt);
 
-    /// <summary><see cref="Exp"/> jako <see cref="System.DateTimeOffset"/>.</summary>
+    /// <summary><see cref="Exp"/> as a <see cref="System.DateTimeOffset"/>.</summary>
     public System.DateTimeOffset Expires =>
         System.DateTimeOffset.FromUnixTimeSeconds(Exp);
 }

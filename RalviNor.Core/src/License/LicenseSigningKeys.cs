@@ -5,20 +5,20 @@ using Org.BouncyCastle.Crypto.Parameters;
 namespace RalviNor.Core.License;
 
 /// <summary>
-/// Vestavěné veřejné podpisové klíče licenčního serveru:
-/// produkční (<see cref="Live"/>) a testovací (<see cref="Test"/>).
-/// Hodnoty jsou Ed25519 veřejné klíče v base64. Veřejný klíč není tajný.
+/// The licence server's built-in public signing keys:
+/// production (<see cref="Live"/>) and test (<see cref="Test"/>).
+/// The values are Ed25519 public keys in base64. A public key is not a secret.
 /// </summary>
 public static class LicenseSigningKeys
 {
-    /// <summary>Produkční klíče — <c>k1</c>.</summary>
+    /// <summary>Production keys — <c>k1</c>.</summary>
     public static readonly IReadOnlyDictionary<string, string> Live =
         new Dictionary<string, string>
         {
             ["k1"] = "dBG+I/7LhnJbqV6HHeeN2HkNCTWLys/LLekCZ9w2tiM=",
         };
 
-    /// <summary>Testovací klíče — <c>t1</c>.</summary>
+    /// <summary>Test keys — <c>t1</c>.</summary>
     public static readonly IReadOnlyDictionary<string, string> Test =
         new Dictionary<string, string>
         {
@@ -26,9 +26,9 @@ public static class LicenseSigningKeys
         };
 
     /// <summary>
-    /// Dekóduje veřejné klíče z base64, u špatné délky klíč (KID) tiše
-    /// vynechá — ověření s takovým KID pak selže s
-    /// <c>Failure.UnknownKey</c> místo pádu při startu.
+    /// Decodes the public keys from base64; a key (KID) of the wrong length is silently
+    /// left out — a verification with such a KID then fails with
+    /// <c>Failure.UnknownKey</c> instead of a crash at start.
     /// </summary>
     public static IReadOnlyDictionary<string, byte[]> Table(
         IReadOnlyDictionary<string, string> base64)
@@ -49,7 +49,7 @@ public static class LicenseSigningKeys
             }
             catch (FormatException)
             {
-                // Nevalidní base64 → KID se v tabulce prostě neobjeví.
+                // Invalid base64 → the KID simply does not appear in the table.
             }
         }
 

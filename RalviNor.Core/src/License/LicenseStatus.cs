@@ -3,15 +3,15 @@ namespace RalviNor.Core.License;
 using System.Globalization;
 
 /// <summary>
-/// Un semnal concret pe care orice integrator de licență îl trebuie urmat. <c>Ok</c> e singurul caz
-/// pentru care aplicația se comportă normal; toate celelalte au o instrucțiune explicită de UI.
+/// A concrete signal that every licence integrator has to follow. <c>Ok</c> is the only case
+/// in which the application behaves normally; all others have an explicit UI instruction.
 /// </summary>
 public sealed record LicenseStatus
 {
-    /// <summary>Perioada gratuită, în zile de la prima pornire.</summary>
+    /// <summary>The free period, in days from the first start.</summary>
     public const int TrialDays = 14;
 
-    /// <summary>Sufixurile de pachet în ordine stabilă.</summary>
+    /// <summary>The package suffixes in a stable order.</summary>
     public static readonly string[] PackageOrder = ["coding", "medical", "legal"];
 
     public LicenseStatus()
@@ -20,50 +20,50 @@ public sealed record LicenseStatus
         Entitlements = RalviNor.Core.License.Entitlements.Free;
     }
 
-    /// <summary>Starea licenței Full; <see langword="null"/> când n-există o licență cunoscută.</summary>
+    /// <summary>The state of the Full licence; <see langword="null"/> when there is no known licence.</summary>
     public LicenseState? License { get; init; }
 
-    /// <summary>Motivul revocării lăsat de server, fără prefixul "revoked:"; <see langword="null"/> în rest.</summary>
+    /// <summary>The revocation reason the server left, without the "revoked:" prefix; <see langword="null"/> otherwise.</summary>
     public string? RevokedReason { get; init; }
 
-    /// <summary>Tokenul licenței Full; <see langword="null"/> când stările sunt
-    /// <c>DeviceRemoved</c> ori <c>Revoked</c>, unde nu există uz normal al lui.</summary>
+    /// <summary>The Full licence's token; <see langword="null"/> when the states are
+    /// <c>DeviceRemoved</c> or <c>Revoked</c>, where it has no normal use.</summary>
     public LicensePayload? LicensePayload { get; init; }
 
-    /// <summary>Major-ul desenat într-o licență Full respinsă pentru că aplicația e mai
-    /// nouă — <see langword="null"/> în rest.</summary>
+    /// <summary>The major drawn into a Full licence refused because the application is
+    /// newer — <see langword="null"/> otherwise.</summary>
     public int? LicenseOldMajor { get; init; }
 
-    /// <summary>Data până la care tokenul/tranziția beta e încă acceptat; <see langword="null"/> înseamnă nu există.</summary>
+    /// <summary>The date up to which the beta token/transition is still accepted; <see langword="null"/> means there is none.</summary>
     public DateTimeOffset? BetaUntil { get; init; }
 
-    /// <summary>Fereastra de beta e tranziția construită de client, nu un token trimis de server.</summary>
+    /// <summary>The beta window is the transition built by the client, not a token sent by the server.</summary>
     public bool BetaIsFallback { get; init; }
 
-    /// <summary>Fereastra internă beta s-a încheiat.</summary>
+    /// <summary>The internal beta window has ended.</summary>
     public bool BetaEnded { get; init; }
 
-    /// <summary>Există cel puțin o sursă de licență activă, din orice sursă.</summary>
+    /// <summary>There is at least one active licence source, of any kind.</summary>
     public bool Pro { get; init; }
 
-    /// <summary>Pachetul și data efectivă către care permite fiecare intrare — după colectarea
-    /// sursei cu valoarea lor cea mai mare. O dată mai mică nu o înlocuiește.</summary>
+    /// <summary>Each package and the effective date up to which it is allowed — after collecting
+    /// the source with their highest value. A lower date does not replace it.</summary>
     public IReadOnlyDictionary<string, string> Packages { get; init; }
 
-    /// <summary>Faza perioadei gratuite; <see langword="null"/> când perioada n-a început niciodată.</summary>
+    /// <summary>The phase of the free period; <see langword="null"/> when the period never started.</summary>
     public TrialPhase? Trial { get; init; }
 
-    /// <summary>Data expirării perioadei; doar când <see cref="Trial"/> e activ.</summary>
+    /// <summary>The date the period expires; only when <see cref="Trial"/> is active.</summary>
     public DateTimeOffset? TrialEnds { get; init; }
 
     public Entitlements Entitlements { get; init; }
 
-    /// <summary>Starea licenței Full.</summary>
+    /// <summary>The state of the Full licence.</summary>
     public enum LicenseState
     {
         Active,
 
-        /// <summary>Termenul de verificare a trecut ori ceasul a fost dat înapoi — se cere o verificare; nu blochează.</summary>
+        /// <summary>The check date has passed or the clock was turned back — a check is asked for; it does not block.</summary>
         NeedsCheck,
 
         GraceExpired,
@@ -75,7 +75,7 @@ public sealed record LicenseStatus
 
     public enum TrialPhase { Active, Expired }
 
-    /// <summary>Starea întreagă pentru cablaj, bind-uri și headline — o singură aritmetică peste ea.</summary>
+    /// <summary>The whole state for wiring, bindings and headline — one single arithmetic over it.</summary>
     public static LicenseStatus Evaluate(
         LicenseRecord record,
         LicensePayload? beta,
@@ -232,16 +232,16 @@ public sealed record LicenseStatus
         };
     }
 
-    /// <summary>Zilele rămase la <paramref name="now"/> — o zi începută se socotește ca zi rămasă; minimum 1.</summary>
+    /// <summary>The days left at <paramref name="now"/> — a day begun counts as a day left; at least 1.</summary>
     public int? TrialDaysLeft(DateTimeOffset now) =>
         Trial is TrialPhase.Active && TrialEnds is {} end
             ? Math.Max(1, (int)Math.Ceiling((end - now).TotalSeconds / 86_400))
             : null;
 
     /// <summary>
-    /// Indicatorul de cont din bara de titlu: licența expirată, revocată ori scoasă de pe dispozitiv
-    /// cere mereu atenție; verificarea restantă doar când tokenul expiră în mai puțin de trei zile;
-    /// starea nominală nu costă nimic.
+    /// The account indicator in the title bar: a licence expired, revoked or removed from the device
+    /// always asks for attention; an overdue check only when the token expires in less than three days;
+    /// the nominal state costs nothing.
     /// </summary>
     public bool NeedsAttention(DateTimeOffset now) =>
         License switch
@@ -257,7 +257,7 @@ public sealed record LicenseStatus
     /// </summary>
     private static string Day(DateTimeOffset date) => date.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    /// <summary>Sursa trial locală sintetică — <c>Upd</c> și pachetele țin până în ziua de sfârșit a perioadei.</summary>
+    /// <summary>The synthetic local trial source — <c>Upd</c> and the packages last until the period's last day.</summary>
     public static LicensePayload LocalTrial(DateTimeOffset end, AppVersion app, DateTimeOffset now)
     {
         var until = Day(end);
@@ -270,12 +270,12 @@ public sealed record LicenseStatus
         };
     }
 
-    /// <summary>Fereastra de beta internă, când serverul n-a trimis token beta.</summary>
+    /// <summary>The internal beta window, when the server sent no beta token.</summary>
     public static LicensePayload FallbackBeta(string device, DateTimeOffset end, DateTimeOffset now)
     {
         // An end at exactly midnight would otherwise be written as a day with no access left in
         // it.
-        var until = Day(end.AddSeconds(-1)); // ultima secundă se deschide deja în ziua următoare
+        var until = Day(end.AddSeconds(-1)); // the last second already opens into the next day
         return new LicensePayload
         {
             Typ = "beta", Lid = "beta", Dev = device, Ed = "pro",

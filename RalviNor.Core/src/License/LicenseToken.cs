@@ -7,44 +7,44 @@ using Org.BouncyCastle.Crypto.Signers;
 namespace RalviNor.Core.License;
 
 /// <summary>
-/// Ověření podepsaného licenčního tokenu <c>vf1.KID.payloadB64.sigB64</c>.
-/// Ed25519 podpis nad ASCII řetězcem <c>"vf1." + KID + "." + payloadB64</c>,
-/// payload i podpis jsou v raw-URL base64 (bez paddingu).
+/// Verification of the signed licence token <c>vf1.KID.payloadB64.sigB64</c>.
+/// An Ed25519 signature over the ASCII string <c>"vf1." + KID + "." + payloadB64</c>;
+/// payload and signature are in raw URL base64 (no padding).
 ///
-/// Klíče se předávají jako <c>KID → public key</c>, bez síťového I/O.
+/// The keys are passed as <c>KID → public key</c>, with no network I/O.
 /// </summary>
 public sealed record LicenseToken(string Raw, string Kid, LicensePayload Payload)
 {
-    /// <summary>Důvod zamítnutí tokenu.</summary>
+    /// <summary>Why a token was refused.</summary>
     public enum Failure
     {
-        /// <summary>Chybný formát tokenu.</summary>
+        /// <summary>The token's format is wrong.</summary>
         Format,
-        /// <summary>Neznámý KID.</summary>
+        /// <summary>Unknown KID.</summary>
         UnknownKey,
-        /// <summary>Kryptografická kontrola selhala.</summary>
+        /// <summary>The cryptographic check failed.</summary>
         Signature,
-        /// <summary>Podepsaný payload je poškozený.</summary>
+        /// <summary>The signed payload is damaged.</summary>
         Payload,
-        /// <summary>Token je pro jiné zařízení.</summary>
+        /// <summary>The token is for another device.</summary>
         OtherDevice
     }
 
-    /// <summary>Kontrola tokenu skončila zamítnutím; důvod je v <see cref="Reason"/>.</summary>
+    /// <summary>The token check ended in a refusal; the reason is in <see cref="Reason"/>.</summary>
     public sealed class Invalid(Failure reason) : Exception("License token rejected: " + reason)
     {
         public Failure Reason { get; } = reason;
     }
 
     /// <summary>
-    /// Ověří token a vrátí ho i s payloadem.
+    /// Verifies the token and returns it with its payload.
     /// </summary>
-    /// <param name="raw">Token ve tvaru <c>vf1.KID.payloadB64u.sigB64u</c>.</param>
-    /// <param name="keys">Veřejné klíče podle KID.</param>
+    /// <param name="raw">A token of the form <c>vf1.KID.payloadB64u.sigB64u</c>.</param>
+    /// <param name="keys">The public keys by KID.</param>
     /// <param name="device">
-    /// Očekávaný hash zařízení; <c>null</c> vypíná kontrolu <c>dev</c>.
+    /// The expected device hash; <c>null</c> turns off the <c>dev</c> check.
     /// </param>
-    /// <exception cref="Invalid">Token nelze ověřit.</exception>
+    /// <exception cref="Invalid">The token cannot be verified.</exception>
     public static LicenseToken Verify(
         string raw, IReadOnlyDictionary<string, byte[]> keys, string? device)
     {
@@ -71,7 +71,7 @@ public sealed record LicenseToken(string Raw, string Kid, LicensePayload Payload
             throw new Invalid(Failure.UnknownKey);
         }
 
-        // Podepsaný prefix obsahuje KID tak, jak je v tokenu.
+        // The signed prefix holds the KID as it stands in the token.
         byte[] message = System.Text.Encoding.ASCII.GetBytes("vf1." + kid + "." + parts[2]);
         // The signature is checked over the base64 text as received, before anything is decoded as
         // JSON, so a payload whose signature fails is never parsed.
@@ -107,7 +107,7 @@ public sealed record LicenseToken(string Raw, string Kid, LicensePayload Payload
         return new LicenseToken(raw, kid, payload);
     }
 
-    /// <summary>Jako <see cref="Verify"/>, ale při jakékoli chybě vrátí <c>null</c>.</summary>
+    /// <summary>Like <see cref="Verify"/>, but returns <c>null</c> on any error.</summary>
     public static LicensePayload? TryVerify(
         string? raw, IReadOnlyDictionary<string, byte[]> keys, string? device)
     {
@@ -127,7 +127,7 @@ public sealed record LicenseToken(string Raw, string Kid, LicensePayload Payload
         }
     }
 
-    /// <summary>Ed25519 verify přes BouncyCastle API (non-prehash).</summary>
+    /// <summary>Ed25519 verification through the BouncyCastle API (non-prehash).</summary>
     private static bool Ed25519Verify(byte[] publicKey, byte[] message, byte[] signature)
     {
         // Wrong lengths return false rather than letting BouncyCastle throw, so bad sizes surface
@@ -145,8 +145,8 @@ public sealed record LicenseToken(string Raw, string Kid, LicensePayload Payload
     }
 
     /// <summary>
-    /// Dekóduje raw URL-safe base64 (bez paddingu; <c>-_</c> místo <c>+/</c>).
-    /// <c>null</c> u neplatného vstupu.
+    /// Decodes raw URL-safe base64 (no padding; <c>-_</c> instead of <c>+/</c>).
+    /// <c>null</c> for invalid input.
     /// </summary>
     public static byte[]? Base64UrlDecode(string text)
     {

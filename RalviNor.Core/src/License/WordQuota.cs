@@ -4,15 +4,15 @@ using System.Text.Json.Serialization;
 using System.Threading;
 
 /// <summary>
-/// Plafonul săptămânal de consum de traducere (§7.3, §20.1) — rulează la nivelul aplicației, nu al
-/// job-ului: cu mai multe job-uri translate simultan, practic concurent (§22.3), plafonul e pe
-/// săptămână, nu pe rulare.
+/// The weekly cap on words used — it runs at the level of the application, not of the
+/// job: with several jobs running at the same time, practically concurrently, the cap is per
+/// week, not per run.
 /// </summary>
 public sealed class WordQuota
 {
     public enum Crossing { None, Warning, Reached }
 
-    /// <summary>Soclul pentru înregistrarea de mai jos.</summary>
+    /// <summary>The storage for the record below.</summary>
     public interface IStorage
     {
         Usage Load();
@@ -33,7 +33,7 @@ public sealed class WordQuota
         usage = storage.Load();
     }
 
-    /// <summary>Lunea, 00:00 ora locală — săptămâna deschisă cea mai recentă.</summary>
+    /// <summary>Monday, 00:00 local time — the most recent open week.</summary>
     public static DateTimeOffset WeekStart(DateTimeOffset date, TimeZoneInfo zone)
     {
         var local = TimeZoneInfo.ConvertTime(date, zone);
@@ -45,7 +45,7 @@ public sealed class WordQuota
         return new DateTimeOffset(monday, zone.GetUtcOffset(monday));
     }
 
-    /// <summary>Cuvinte numărate — tokenuri cu cel puțin o literă sau cifră.</summary>
+    /// <summary>Counted words — tokens with at least one letter or digit.</summary>
     public static int CountedWords(string text)
         => text.Split((char[]?) null, StringSplitOptions.RemoveEmptyEntries)
             .Count(token => token.Any(char.IsLetterOrDigit));
@@ -56,17 +56,17 @@ public sealed class WordQuota
         return UsedIn(usage, now);
     }
 
-    /// <summary>O săptămână trecută nu mai contează; una mai nouă decât cea curentă (ceas dat înapoi) se păstrează.</summary>
+    /// <summary>A past week no longer counts; one newer than the current one (clock turned back) is kept.</summary>
     private int UsedIn(Usage current, DateTimeOffset now) =>
         current.WeekStart is {} start && !(WeekStart(now, zone) > start) ? current.Words : 0;
 
-    /// <summary>Plafon nul ori absent: nelimitat — niciodată refuz, înregistrare neschimbată.</summary>
+    /// <summary>A null or absent cap: unlimited — never a refusal, the record unchanged.</summary>
     public bool CanStart(int? limit, DateTimeOffset now) => limit is not {} cap || Used(now) < cap;
 
-    /// <summary>Egal sau peste 80% din plafon — plafon nul: niciodată.</summary>
+    /// <summary>At or above 80% of the cap — a null cap: never.</summary>
     public bool ReachesWarning(int? limit, DateTimeOffset now) => limit is {} cap && Used(now) >= cap * 0.8;
 
-    /// <summary>Adaugă cuvintele unei traduceri; trecerea pragului de 80% sau a plafonului se semnalează o singură dată, prin valoarea de retur.</summary>
+    /// <summary>Adds the words of one use; crossing the 80% threshold or the cap is signalled once, through the return value.</summary>
     public Crossing Record(int words, int? limit, DateTimeOffset now)
     {
         // Zero or negative words change nothing and are not saved.
@@ -105,7 +105,7 @@ public sealed class WordQuota
         return before < threshold && after >= threshold ? Crossing.Warning : Crossing.None;
     }
 
-    /// <summary>Suprascrie numărul de cuvinte al săptămânii curente.</summary>
+    /// <summary>Overwrites the word count of the current week.</summary>
     public void Set(int words, DateTimeOffset now)
     {
         using var scope = gate.EnterScope();
@@ -113,12 +113,12 @@ public sealed class WordQuota
         storage.Save(usage);
     }
 
-    /// <summary>Starea pe disc: săptămâna deschisă, lunea 00:00 ora locală, plus cuvintele ei.</summary>
+    /// <summary>The state on disk: the open week, Monday 00:00 local time, plus its words.</summary>
     public sealed record Usage(
         [property: JsonPropertyName("weekStart")] DateTimeOffset? WeekStart = null,
         [property: JsonPropertyName("words")] int Words = 0);
 
-    /// <summary>Soclu în RAM pentru teste.</summary>
+    /// <summary>In-memory storage for tests.</summary>
     public sealed class MemoryStorage : IStorage
     {
         private Usage usage = new();

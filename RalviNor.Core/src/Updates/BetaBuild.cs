@@ -21,19 +21,19 @@ public static class BetaBuild
     /// </summary>
     public static readonly DateTimeOffset EarlyPriceEnd = new(2027, 2, 28, 23, 0, 0, TimeSpan.Zero);
 
-    // Stoppdatum lokalt.
+    // The stop date, local.
     public static readonly DateTime End = new(2027, 2, 1);
 
     public static bool IsBetaVersion(string? version, DateTime now)
     {
-        // Major==0 är alltid beta (provslinjen); 1.0 räknas som beta före säljstarten.
+        // Major==0 is always beta (the trial line); 1.0 counts as beta before the sales start.
         if (AppVersion.Parse(version) is not { } v) return false;
         // With this rule, 0.x is always beta, 1.0.x is beta only before SalesStart, 1.1 never is,
         // and an unparsable version is not beta.
         return v.Major == 0 || (v.Major == 1 && v.Minor == 0 && now < SalesStart);
     }
 
-    /// <summary>Stoppdatumet lokalt (= End).</summary>
+    /// <summary>The stop date, local (= End).</summary>
     public static DateTimeOffset FallbackEnd =>
         new(End, TimeZoneInfo.Local.GetUtcOffset(End));
 }
