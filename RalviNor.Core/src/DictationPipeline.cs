@@ -363,8 +363,8 @@ public sealed class DictationPipeline {
         var seen = options.Dictionary.Select(e => e.Term.ToLowerInvariant()).ToHashSet();
         // Project candidates come first, so they win the 50 slots over pack candidates. Terms
         // already in the user dictionary, and repeats differing only in case, are dropped.
-        return options.Project.Candidates(text, limit: 50)
-            .Concat(options.Packs.Candidates(text, limit: 50))
+        return options.Project.Candidates(text, limit: PackLexicon.CandidateLimit)
+            .Concat(options.Packs.Candidates(text, limit: PackLexicon.CandidateLimit))
             .Where(term => seen.Add(term.ToLowerInvariant()))
             .Take(50)
             .ToArray();
