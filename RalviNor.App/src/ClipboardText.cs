@@ -336,9 +336,6 @@ internal static class ClipboardText
         return selection;
     }
 
-    [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int key);
-
     /// <summary>Waits until no modifier is held, for at most about a second.</summary>
     private static async Task WaitForModifiersReleasedAsync()
     {
@@ -348,7 +345,7 @@ internal static class ClipboardText
         for (var i = 0; i < 20; i++)
         {
             // The high bit of GetAsyncKeyState means the key is held right now.
-            if (!modifiers.Any(k => (GetAsyncKeyState(k) & 0x8000) != 0))
+            if (!modifiers.Any(k => (Native.GetAsyncKeyState(k) & 0x8000) != 0))
             {
                 return;
             }
