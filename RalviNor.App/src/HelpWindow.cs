@@ -548,8 +548,7 @@ internal sealed class HelpWindow : Window
         {
             header.Children.Clear();
             footer.Children.Clear();
-            var title = HelpWindow.PageTitle(tour.Title);
-            header.Children.Add(title);
+            header.Children.Add(HelpWindow.PageTitle(tour.Title));
             field.Visibility = IsDone ? Visibility.Collapsed : Visibility.Visible;
             if (IsDone) { Done(); return; }
             header.Children.Add(Ui.Paragraph(tour.Intro));
@@ -612,16 +611,16 @@ internal sealed class HelpWindow : Window
         StackPanel Progress()
         {
             var box = new StackPanel { Spacing = 6 };
-            var number = tour.StepLabel;
+            var label = tour.StepLabel;
             // Each %d is replaced once, left to right: with "Step %d of %d", step index 2 and 7
             // steps, this gives "Step 3 of 7". A missing token is skipped.
             foreach (var (value, token) in new (int, string)[] { (index + 1, "%d"), (tour.Steps.Count, "%d") })
             {
-                var at = number.IndexOf(token, StringComparison.Ordinal);
+                var at = label.IndexOf(token, StringComparison.Ordinal);
                 // The slice skips exactly two characters, the length of "%d".
-                if (at >= 0) number = number[..at] + value + number[(at + 2)..];
+                if (at >= 0) label = label[..at] + value + label[(at + 2)..];
             }
-            box.Children.Add(new TextBlock { Text = number, FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = Ui.Secondary });
+            box.Children.Add(new TextBlock { Text = label, FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = Ui.Secondary });
             var bars = new Grid { ColumnSpacing = 6 };
             for (var i = 0; i < tour.Steps.Count; i++)
             {
