@@ -43,9 +43,9 @@ internal static class HistoryPage
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-        var intro = new TextBlock { Text = L.T("Verlauf"), FontSize = 28, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+        var title = new TextBlock { Text = L.T("Verlauf"), FontSize = 28, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
         var header = new StackPanel { Spacing = 10 };
-        header.Children.Add(intro);
+        header.Children.Add(title);
         // The secrecy note only appears when the history does not keep new dictations under the
         // current settings.
         if (!state.History.Keeps(state.Settings))
@@ -209,7 +209,7 @@ internal static class HistoryPage
     /// always match shown; RebuildList keeps both in step by clearing and refilling them together.
     /// </summary>
     static List<HistoryItem>? SelectedEntries() =>
-        list.SelectedItems.Cast<object>().Select(o => shown[list.Items.IndexOf(o)]).ToList();
+        list.SelectedItems.Select(o => shown[list.Items.IndexOf(o)]).ToList();
 
     static void ShowDetail()
     {
