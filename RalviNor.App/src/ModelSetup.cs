@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using RalviNor.Core;
 using RalviNor.Core.Net;
-using NET = RalviNor.Core.Net;
 
 namespace RalviNor.App;
 
@@ -122,7 +121,7 @@ internal sealed class ModelSetup
         catch (Exception error) when (error is not OperationCanceledException)
         {
             // A failed download marks its row as failed instead of throwing.
-            var message = error is NET.ModelDownloader.DownloadFailure ? error.Message
+            var message = error is ModelDownloader.DownloadFailure ? error.Message
                 : error.GetType().Name + ": " + error.Message;
             Log.Write("Modell-Download fehlgeschlagen: " + spec.Label + ": " + message);
             Set(new Item(spec, Status.Failed, items[spec.Id].Done, items[spec.Id].Total, message));
