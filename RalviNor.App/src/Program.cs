@@ -632,7 +632,7 @@ internal sealed class AppState : IDisposable
     public async Task LoadModelAsync()
     {
         var target = EffectiveModel;
-        // Nothing to do when the requested tier is already loaded, or when the tier is None and
+        // Nothing to do when the requested tier is already loaded, or when the tier is Off and
         // therefore needs no engine at all.
         if (loadedModel == target && (engine is not null || target == CleanupModel.Off)) return;
 
@@ -1009,7 +1009,7 @@ internal sealed class AppState : IDisposable
         bool fullRate = Entitlements.IsEnabled(FeatureId.CustomHotkeys);
         Keys.DictationKey = Settings.VirtualKey(Settings.Key);
         Keys.Shortcuts = Settings.ShortcutMap;
-        // Hands-free and command keys need the ExtraKeys feature; without it they are cleared.
+        // Hands-free and command keys need the CustomHotkeys feature; without it they are cleared.
         Keys.HandsFreeKey = fullRate && Settings.HandsFreeKey is { } free ? (uint)Settings.VirtualKey(free) : null;
         Keys.TapStartsHandsFree = Settings.TapStartsHandsFree;
         Keys.CommandKey = fullRate && Settings.CommandKey is { } command ? (uint)Settings.VirtualKey(command) : null;
@@ -1985,7 +1985,7 @@ internal sealed class AppState : IDisposable
     {
         while (State == Phase.Loading) await Task.Delay(200);
         // Waits until the model is loaded, or its status says it is missing or failed, or speech
-        // recognition failed to load; with tier None no wait.
+        // recognition failed to load; with tier Off no wait.
         while (EffectiveModel != CleanupModel.Off && engine is null && State != Phase.Failed
                && !ModelStatus.StartsWith("Modell fehlt") && !ModelStatus.StartsWith("konnte")
                && !ModelStatus.StartsWith("Download fehlgeschlagen"))
