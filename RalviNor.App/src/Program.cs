@@ -709,7 +709,7 @@ internal sealed class AppState : IDisposable
         ModelStatus = "lädt …";
         Changed();
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        DateTime session = DateTime.UtcNow;
+        DateTime loadStarted = DateTime.UtcNow;
         try
         {
             int threads = Math.Max(1, Environment.ProcessorCount / 2);
@@ -778,7 +778,7 @@ internal sealed class AppState : IDisposable
             Changed();
             _ = WarmAsync(engine);
             // Alte Modelle nur nach einem regulären Laden wegräumen, nie mit Aushilfe oder Umgebungsvariable.
-            if (fallback is null && env is null) _ = RemoveRetiredAsync(session);
+            if (fallback is null && env is null) _ = RemoveRetiredAsync(loadStarted);
         }
         catch (Exception ex)
         {
