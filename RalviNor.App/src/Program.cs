@@ -791,8 +791,7 @@ internal sealed class AppState : IDisposable
     /// <summary>Lädt das Modell der gewählten Stufe nach und wechselt danach darauf.</summary>
     async Task DownloadSuccessorAsync(CleanupModel model, ModelSpec spec)
     {
-        bool ok = await Models.EnsureAsync(spec);
-        if (!ok)
+        if (!await Models.EnsureAsync(spec))
         {
             Changed();
             return;
