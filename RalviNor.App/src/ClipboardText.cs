@@ -244,13 +244,13 @@ internal static class ClipboardText
     {
         // The token source and the text are published together so a later paste can cancel this
         // restore and take its text.
-        var window = new CancellationTokenSource();
-        pendingRestore = window;
+        var cancellation = new CancellationTokenSource();
+        pendingRestore = cancellation;
         pendingPrevious = previous;
 
         try
         {
-            await Task.Delay(delay, window.Token);
+            await Task.Delay(delay, cancellation.Token);
         }
         catch (OperationCanceledException)
         {
@@ -276,14 +276,14 @@ internal static class ClipboardText
     /// <summary>Claims a restore that a later paste owes early. Plain text only.</summary>
     private static string? TakePendingRestore()
     {
-        var window = pendingRestore;
+        var cancellation = pendingRestore;
 
-        if (window == null)
+        if (cancellation == null)
         {
             return null;
         }
 
-        window.Cancel();
+        cancellation.Cancel();
         pendingRestore = null;
 
         var previous = pendingPrevious;
