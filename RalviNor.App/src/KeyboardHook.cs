@@ -414,7 +414,7 @@ internal sealed class KeyboardHook : IDisposable
 			return Native.CallNextHookEx(hook, code, wParam, lParam);
 		}
 
-		var hold = vk == DictationKey || vk == HandsFreeKey || vk == CommandKey;
+		var gestureKey = vk == DictationKey || vk == HandsFreeKey || vk == CommandKey;
 		bool lockLight;
 		using (gate.EnterScope())
 		{
@@ -459,7 +459,7 @@ internal sealed class KeyboardHook : IDisposable
 				return new nint(1);
 			}
 
-			lockLight = hold && IsLockKey(vk);
+			lockLight = gestureKey && IsLockKey(vk);
 		}
 
 		// A lock key used as a gesture key is swallowed so its light and toggle state do not change.
@@ -472,7 +472,7 @@ internal sealed class KeyboardHook : IDisposable
 	}
 
 	private bool escapeHeld, escapeTaken;
-	private KeyboardHook.State pausedFrom;
+	private State pausedFrom;
 
 	private const uint
 		VK_ESCAPE = 0x1b,
