@@ -427,7 +427,7 @@ internal sealed class KeyboardHook : IDisposable
 				if (state == State.Holding)
 				{
 					ignoreUntilUpOf = DictationKey;
-					Post(Cancelled!);
+					Post(Cancelled);
 				}
 
 				state = State.Idle;
@@ -513,7 +513,7 @@ internal sealed class KeyboardHook : IDisposable
 			escapeTaken = true;
 			pausedFrom = state;
 			state = State.Paused;
-			Post(Paused!);
+			Post(Paused);
 			return;
 		}
 
@@ -530,7 +530,7 @@ internal sealed class KeyboardHook : IDisposable
 			}
 
 			state = State.Idle;
-			Post(Cancelled!);
+			Post(Cancelled);
 			return;
 		}
 
@@ -591,24 +591,24 @@ internal sealed class KeyboardHook : IDisposable
 						// One quiet tap is as good as the double tap, but it is also the most easily
 						// done by accident, so it has to be opted into rather than defaulted.
 						state = State.HandsFree;
-						Post(Tapped!);
+						Post(Tapped);
 						Post(() => Started?.Invoke(Gesture.HandsFree));
 					}
 					else if (time - pressedAt < TapLimit && !switchedToCommand)
 					{
 						tappedAt = time;
 						state = State.WaitingForSecondTap;
-						Post(Tapped!);
+						Post(Tapped);
 					}
 					else
 					{
-						Post(Finished!);
+						Post(Finished);
 					}
 				}
 				else if (down && IsCommandModifier(vk) && !switchedToCommand && time - pressedAt <= CommandModifierWindow)
 				{
 					switchedToCommand = true;
-					Post(SwitchedToCommand!);
+					Post(SwitchedToCommand);
 				}
 				else if (down && vk != DictationKey && !IsCommandModifier(vk))
 				{
@@ -616,7 +616,7 @@ internal sealed class KeyboardHook : IDisposable
 					// cancelled and the held key's release is ignored.
 					state = State.Idle;
 					ignoreUntilUpOf = DictationKey;
-					Post(Cancelled!);
+					Post(Cancelled);
 				}
 
 				break;
@@ -638,7 +638,7 @@ internal sealed class KeyboardHook : IDisposable
 					// taken as a new tap.
 					state = State.Idle;
 					ignoreUntilUpOf = DictationKey;
-					Post(Finished!);
+					Post(Finished);
 				}
 
 				break;
@@ -672,7 +672,7 @@ internal sealed class KeyboardHook : IDisposable
 				{
 					state = State.Idle;
 					ignoreUntilUpOf = vk;
-					Post(Finished!);
+					Post(Finished);
 				}
 
 				break;
@@ -681,7 +681,7 @@ internal sealed class KeyboardHook : IDisposable
 				if (vk == CommandKey && !down)
 				{
 					state = State.Idle;
-					Post(Finished!);
+					Post(Finished);
 				}
 
 				break;
@@ -696,7 +696,7 @@ internal sealed class KeyboardHook : IDisposable
 						// stop the resumed session.
 						state = pausedFrom;
 						ignoreUntilUpOf = vk;
-						Post(Resumed!);
+						Post(Resumed);
 					}
 
 					break;
@@ -810,7 +810,7 @@ internal sealed class KeyboardHook : IDisposable
 			// A press nobody saw is a dictation that never started; tell the user why.
 			if (held)
 			{
-				Post(MissedInElevatedWindow!);
+				Post(MissedInElevatedWindow);
 				return;
 			}
 
