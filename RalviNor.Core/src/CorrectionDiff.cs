@@ -31,8 +31,8 @@ namespace RalviNor.Core
             // Words the alignment paired off but whose casing the user changed to a
             // deliberate spelling count as corrections of their own.
             var casing = matches
-                .Where(m => oldWords[m.Item1] != newWords[m.Item2] && IsDistinctiveCasing(newWords[m.Item2]))
-                .Select(m => new Replacement(oldWords[m.Item1], newWords[m.Item2]))
+                .Where(m => oldWords[m.Old] != newWords[m.New] && IsDistinctiveCasing(newWords[m.New]))
+                .Select(m => new Replacement(oldWords[m.Old], newWords[m.New]))
                 .ToList();
 
             // Casing corrections are added here because the changed-word count may not include
@@ -80,7 +80,7 @@ namespace RalviNor.Core
         // LCS over tokens. Quadratic in sentence length, so inputs whose table
         // would be too large are not aligned at all.
         // Returns the differing runs and the positions of the words the two sides agree on.
-        public static (List<(int, int, int, int)> runs, List<(int, int)> matches) Align(string[] a, string[] b)
+        public static (List<(int OldStart, int OldEnd, int NewStart, int NewEnd)> runs, List<(int Old, int New)> matches) Align(string[] a, string[] b)
         {
             var runs = new List<(int, int, int, int)>();
             var matches = new List<(int, int)>();

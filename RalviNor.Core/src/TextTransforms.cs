@@ -27,7 +27,7 @@ public static class TextTransforms
         // Align gives up on texts too long to align; then nothing is known to match.
         if (runs.Count == 0 && matches.Count == 0 && !before.SequenceEqual(after))
             return Math.Max(before.Length, after.Length);
-        return runs.Sum(run => Math.Max(run.Item2 - run.Item1, run.Item4 - run.Item3));
+        return runs.Sum(run => Math.Max(run.OldEnd - run.OldStart, run.NewEnd - run.NewStart));
     }
 
     /// <summary>
