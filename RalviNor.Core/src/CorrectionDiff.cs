@@ -180,7 +180,7 @@ namespace RalviNor.Core
         /// trailing whitespace is removed.
         public static List<(char ch, int at)> Normalized(string text)
         {
-            var output = new List<(char, int)>();
+            var output = new List<(char ch, int at)>();
             for (int i = 0; i < text.Length; i++)
             {
                 var ch = text[i];
@@ -188,14 +188,14 @@ namespace RalviNor.Core
                 {
                     // Only the first whitespace character in a run is kept, so "a \t b" reads "a
                     // b".
-                    if (output.Count == 0 || output[^1].Item1 != ' ') output.Add((' ', i));
+                    if (output.Count == 0 || output[^1].ch != ' ') output.Add((' ', i));
                 }
                 else if (!Invisible.Contains(ch))
                     output.Add((ch, i));
             }
             // Only one space can lead or trail, since runs were already collapsed.
-            if (output.Count > 0 && output[0].Item1 == ' ') output.RemoveAt(0);
-            if (output.Count > 0 && output[^1].Item1 == ' ') output.RemoveAt(output.Count - 1);
+            if (output.Count > 0 && output[0].ch == ' ') output.RemoveAt(0);
+            if (output.Count > 0 && output[^1].ch == ' ') output.RemoveAt(output.Count - 1);
             return output;
         }
 
