@@ -145,7 +145,7 @@ public sealed class DictationPipeline {
                 && !(!translates && DroppedKeptWords(corrected, cleaned, english.Misheard))
             ) {
                 // Aliases run project first, then packs, matching the order in Prepare.
-                var final = options.Packs.ApplyAliases(options.Project.ApplyAliases(Spelled(cleaned, options)).Item1).Item1;
+                var final = options.Packs.ApplyAliases(options.Project.ApplyAliases(Spelled(cleaned, options)).Text).Text;
                 // After the dictionaries: this restores whichever spelling the
                 // spoken passage used, not how it is written elsewhere.
                 final = PackLexicon.RestoreLowercase(final, terms ?? Array.Empty<string>());
@@ -225,9 +225,9 @@ public sealed class DictationPipeline {
     private Prepared Prepare(string raw, PipelineOptions options, string? languageHint) {
         // Casing commands run before snippet expansion, so a snippet trigger is matched on text
         // that has already been re-cased.
-        var (snippets, fired) = TextTransforms.ExpandSnippets(options.Casing ? CasingCommands.Apply(raw) : raw, options.Snippets);
+        var (expanded, fired) = TextTransforms.ExpandSnippets(options.Casing ? CasingCommands.Apply(raw) : raw, options.Snippets);
         // Own dictionary before the built-in terms.
-        var (spelled, ownHits) = TextTransforms.ApplyDictionaryCounting(snippets, options.Dictionary);
+        var (spelled, ownHits) = TextTransforms.ApplyDictionaryCounting(expanded, options.Dictionary);
         var dictionaryText = TextTransforms.ApplyDictionary(spelled, BuiltIn(options));
         // When a snippet fired, project and pack aliases are skipped and add zero hits. Only the
         // two dictionary passes above can touch snippet text.
@@ -610,7 +610,7 @@ public sealed class DictationPipeline {
     /// aliases applied.
     /// </summary>
     public static string SubjectLine(string spoken, PipelineOptions options) =>
-        options.Packs.ApplyAliases(options.Project.ApplyAliases(Spelled(spoken, options)).Item1).Item1;
+        options.Packs.ApplyAliases(options.Project.ApplyAliases(Spelled(spoken, options)).Text).Text;
 
     /// <summary>
     /// Own and built-in dictionary passes, without the project or packs.
