@@ -146,18 +146,18 @@ public static partial class EmailLayout
         {
             // This is the name part between the greeting phrase and its delimiter. In the
             // NameAfterComma form it starts with a comma, which is stripped.
-            var phrase = Str.TrimSpaces(Str.TrimSpaces(outputText[greet.PhraseEnd..greet.End]).TrimStart(','));
+            var name = Str.TrimSpaces(Str.TrimSpaces(outputText[greet.PhraseEnd..greet.End]).TrimStart(','));
             var rest = outputText[(greet.End + 1)..].Trim();
             // A greeting with nothing after it is left in place, so the output never becomes
             // empty.
             if (rest.Length > 0)
             {
-                if (phrase.Length > 0
-                    && Spoken(phrase, sourceWords.Concat(instructionWords).ToArray()))
+                if (name.Length > 0
+                    && Spoken(name, sourceWords.Concat(instructionWords).ToArray()))
                 {
                     // An exclamation mark is kept; every other delimiter becomes a comma.
                     var separator = outputText[greet.End] == '!' ? "!" : ",";
-                    outputText = phrase + separator + "\n\n" + rest;
+                    outputText = name + separator + "\n\n" + rest;
                 }
                 else
                 {
