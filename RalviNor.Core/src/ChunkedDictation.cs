@@ -210,7 +210,7 @@ public sealed class ChunkedDictation
             }
             var messages = pipeline.ReadAheadMessages(open, options, language);
             if (messages is not null)
-                await pipeline.Cleaner!.ReadAheadAsync(
+                await pipeline.Cleaner.ReadAheadAsync(
                     messages.System, messages.UserPrefix, messages.User, cancellation.Token);
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -335,7 +335,7 @@ public sealed class ChunkedDictation
             using (gate.EnterScope())
             {
                 if (gated.VoiceLevel is { } heard)
-                    voiceLevel = voiceLevel is { } open ? Math.Max(open, heard) : heard;
+                    voiceLevel = voiceLevel is { } highest ? Math.Max(highest, heard) : heard;
                 if (gated.MutedSeconds > 0) checksMuted++;
             }
             words = gated.Words;
