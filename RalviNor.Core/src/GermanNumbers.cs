@@ -17,15 +17,15 @@ public static class GermanNumbers
         var phrase = Str.TrimSpaces(text);
         // Only the first "komma" splits the phrase. The whole part goes back through Value, so it
         // may be digits or words, and a failed whole part fails the entire phrase.
-        var decimalParts = Rx.Get(@"\s+komma\s+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Match(phrase);
-        if (decimalParts.Success)
+        var comma = Rx.Get(@"\s+komma\s+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant).Match(phrase);
+        if (comma.Success)
         {
-            var whole = Value(phrase[..decimalParts.Index]);
+            var whole = Value(phrase[..comma.Index]);
             if (whole is null)
             {
                 return null;
             }
-            var fraction = DigitsOrWords(phrase[(decimalParts.Index + decimalParts.Length)..]);
+            var fraction = DigitsOrWords(phrase[(comma.Index + comma.Length)..]);
             return fraction is null ? null : $"{whole},{fraction}";
         }
         // char.IsNumber holds vacuously for an empty string, which is why the next line turns
