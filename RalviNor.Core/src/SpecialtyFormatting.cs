@@ -112,8 +112,7 @@ public static class SpecialtyFormatting
 		var owned = new HashSet<int>();
 		foreach (var run in SpokenDigits.Runs(source))
 		{
-			var correspondence = SpokenDigits.Figure(run.Digits, output, owned);
-			if (correspondence is (var start, var end, var positions))
+			if (SpokenDigits.Figure(run.Digits, output, owned) is (var start, var end, var positions))
 			{
 				owned.UnionWith(positions);
 				// A matched run is removed from the dictated counts and its written counterpart
