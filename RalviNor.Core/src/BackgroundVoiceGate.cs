@@ -42,7 +42,7 @@ public static class BackgroundVoiceGate
     /// <summary>Quieter either side of a mute, so the thing that ends does not end on the
     /// frame it ends on. 160 is 10ms: shortening it to 5 (50 samples) lost 0.11% WER, well
     /// inside one transcript's noise floor. Where decays get lost is the speech envelope
-    /// clipping samples in the pack (ParakeetRecognizer.Trimmed), not the widths here.</summary>
+    /// clipping samples in the pack (VadSpeechTrimmer), not the widths here.</summary>
     public const int RampLength = 160;
 
     public sealed record GateResult(
