@@ -191,27 +191,27 @@ public sealed class PackLexicon {
         var result = text;
         foreach (var brand in terms.Where(t => t.Contains(' ') && char.IsLower(t[0]))) {
             var capitalized = Str.Capitalized(brand);
-            var occurrence = 0;
+            var searchFrom = 0;
             int found;
-            while ((found = result.IndexOf(capitalized, occurrence, StringComparison.Ordinal)) >= 0) {
+            while ((found = result.IndexOf(capitalized, searchFrom, StringComparison.Ordinal)) >= 0) {
                 var before = result[..found];
                 // A brand is lowered only after whitespace that follows a letter, digit, comma or
                 // semicolon. At the start of the text, or after a full stop, the capital is read
                 // as sentence case and kept.
-                var leads = before.Length > 0 && char.IsWhiteSpace(before[^1])
+                var midSentence = before.Length > 0 && char.IsWhiteSpace(before[^1])
                             && (char.IsLetter(before.TrimEnd().LastOrDefault()) || char.IsNumber(before.TrimEnd().LastOrDefault())
                                 || before.TrimEnd().LastOrDefault() is ',' or ';');
                 var afterIndex = found + capitalized.Length;
                 // A match that runs on into further letters is part of a longer word and is
                 // skipped.
-                var unfinished = afterIndex == result.Length || !char.IsLetter(result[afterIndex]);
-                if (leads && unfinished) {
+                var wholeWord = afterIndex == result.Length || !char.IsLetter(result[afterIndex]);
+                if (midSentence && wholeWord) {
                     result = result[..found] + brand + result[afterIndex..];
                     // The search resumes past the replaced or skipped text, so a replacement is
                     // never scanned again.
-                    occurrence = found + brand.Length;
+                    searchFrom = found + brand.Length;
                 }
-                else occurrence = found + capitalized.Length;
+                else searchFrom = found + capitalized.Length;
             }
         }
         return result;
@@ -256,9 +256,9 @@ public sealed class PackLexicon {
                 // looked up by first letter and every length two either side.
                 if (n == 1 && form.Length >= LongForm)
                     for (var length = form.Length - 2; length <= form.Length + 2; length++)
-                        foreach (var valid in longForms.GetValueOrDefault(Bucket(form, length)) ?? [])
-                            if (WithinTwoEdits(form, valid))
-                                Consider(compact.GetValueOrDefault(valid), 1);
+                        foreach (var spelling in longForms.GetValueOrDefault(Bucket(form, length)) ?? [])
+                            if (WithinTwoEdits(form, spelling))
+                                Consider(compact.GetValueOrDefault(spelling), 1);
 
                 // Any span of five or more letters reaches keys one edit away,
                 // bar a term one of whose hyphenated parts is this very spelling.
