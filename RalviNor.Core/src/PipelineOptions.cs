@@ -110,7 +110,7 @@ public sealed record PipelineOptions
                 // The "*" fallback gets no headings and no guard words because it has no language
                 // for the section corpus. Its specialty note is also always null, since
                 // SpecialtyNote only knows "de" and "en".
-                var header = language != "*";
+                var withHeadings = language != "*";
                 // English note keys carry the variant code as a suffix (package + "." + code), so
                 // a package whose notes lack that variant contributes nothing in English. The
                 // packs fall back to PackLexicon.Empty when the lexicons have no entry for the
@@ -119,8 +119,8 @@ public sealed record PipelineOptions
                 {
                     Packs = lexicons.GetValueOrDefault(language) ?? PackLexicon.Empty,
                     Specialty = SpecialtyNote(rules, notes, language, variant),
-                    Headings = header ? SectionHeadings.Names(rules, sections, language, variant) : [],
-                    HeadingsNotAfter = header ? SectionHeadings.NotAfter(sections, language, variant) : new HashSet<string>(),
+                    Headings = withHeadings ? SectionHeadings.Names(rules, sections, language, variant) : [],
+                    HeadingsNotAfter = withHeadings ? SectionHeadings.NotAfter(sections, language, variant) : new HashSet<string>(),
                 };
             });
 
