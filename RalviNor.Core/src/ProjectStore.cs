@@ -6,7 +6,7 @@ using System.Text.Json;
 
 /// <summary>
 /// Keeps coding projects on disk: one folder per project id, holding a project.json, a
-/// vocabulary.json of { t, c, f } entries, a dictionary.json and a snippets.json.
+/// vocabulary.json of { term, aliases } entries, a dictionary.json and a snippets.json.
 /// </summary>
 public sealed class ProjectStore
 {
@@ -244,7 +244,7 @@ public sealed class ProjectStore
         }
     }
 
-    /// <summary>Vocabulary entries are plain { t, c, f }; a lexicon reads packs, so wrap them in one.</summary>
+    /// <summary>Vocabulary entries are plain { term, aliases }; a lexicon reads packs, so wrap them in one.</summary>
     private static PackLexicon Lexicon(IReadOnlyList<WordPackEntry> entries) =>
         new([new WordPack("project", "coding", new Dictionary<string, string> { ["en"] = "project" }, 1, "en", entries, null)]);
 
