@@ -33,7 +33,7 @@ public static class Endpoints
     public static readonly Uri LicenseTest = new("https://license-test.dictation.example/");
     public static readonly Uri Packs = new("https://packs.dictation.example/v1/");
 
-    /// <summary>The public website. Not an allowed host, so it is only ever opened in the browser (decision 16).</summary>
+    /// <summary>The public website. Not an allowed host, so it is only ever opened in the browser.</summary>
     public static readonly Uri Website = new("https://dictation.example/");
 
     /// <summary>
@@ -41,10 +41,10 @@ public static class Endpoints
     /// </summary>
     public static readonly Uri CustomerAccount = new("https://dictation.example/konto");
 
-    /// <summary><c>/{major}/</c> under <see cref="Updates"/>, once the build knows its major (decision 61).</summary>
+    /// <summary><c>/{major}/</c> under <see cref="Updates"/>, once the build knows its major.</summary>
     public static Uri UpdatesFor(int major) => major > 0 ? new Uri(Updates, major + "/") : Updates;
 
-    /// <summary>The guide page for a package. The slugs follow the decision-49 URL scheme.</summary>
+    /// <summary>The guide page for a package.</summary>
     public static Uri Guide(string package, string language)
     {
         // Any package or language not listed falls through to the general docs page; only "de"
@@ -76,7 +76,7 @@ public static class Endpoints
 
     /// <summary>
     /// Whether the UI may open this link. Used by the Settings window's one exception to the
-    /// no-links rule (Lizenz > Tarife und Upgrade, decision 105) — an allowlist, not a blocklist,
+    /// no-links rule (Lizenz > Tarife und Upgrade) — an allowlist, not a blocklist,
     /// so a future edit cannot quietly open a link.
     /// </summary>
     public static bool IsAllowed(Uri uri) =>

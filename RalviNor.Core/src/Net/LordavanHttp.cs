@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 namespace RalviNor.Core.Net;
 
 /// <summary>
-/// The only way RalviNor's own code talks to the network (spec decision 26).
+/// The only way RalviNor's own code talks to the network.
 /// Fixed User-Agent, normalised Accept-Language, nothing random — and a handler that refuses
 /// to leave the allowlist at all, so a typo in a URL cannot send a recording somewhere it
 /// was not meant to go.
@@ -17,7 +17,7 @@ public static class LordavanHttp
     /// can show them. Headers, never content: a transcription request's body is audio.
     ///
     /// <paramref name="testOrigin"/> allows one extra origin for integration tests, which point the
-    /// app at a fixture server on localhost (decision 110). It is a constructor parameter, not an
+    /// app at a fixture server on localhost. It is a constructor parameter, not an
     /// environment variable, because those are trivially visible to other processes; production
     /// passes nothing and keeps the strict <see cref="Endpoints.AllowedHosts"/> guard.
     /// </summary>
