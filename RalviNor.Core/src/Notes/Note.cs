@@ -13,8 +13,8 @@ public sealed class Note
     public string Text { get; set; } = "";
 
     /// <summary>
-    /// Verdichtung per lokalem Sprachmodell — optional: der Faden behält den Rohtext, die Verdichtung ist ein Bonus
-    /// (ADR-0006). Null, solange keine berechnet ist.
+    /// Verdichtung per lokalem Sprachmodell — optional: der Faden behält den Rohtext, die Verdichtung ist ein Bonus.
+    /// Null, solange keine berechnet ist.
     /// </summary>
     [JsonPropertyName("summary")]
     public string Summary { get; set; }
@@ -23,7 +23,7 @@ public sealed class Note
     [JsonPropertyName("summaryAt"), JsonConverter(typeof(IsoDateConverter))]
     public DateTime? SummaryAt { get; set; }
 
-    /// <summary>Anlegen und Ändern einer Notiz sind zwei Uhren (ADR-0005)…</summary>
+    /// <summary>Anlegen und Ändern einer Notiz sind zwei Uhren…</summary>
     [JsonPropertyName("createdAt"), JsonConverter(typeof(IsoDateConverter))]
     public DateTime? CreatedAt { get; set; }
 
@@ -127,7 +127,7 @@ public sealed class Note
     }
 }
 
-/// <summary>Liest und schreibt das ISO-Datum in UTC — so spricht jedes Gerät dieselbe Sprache (ADR-0005).</summary>
+/// <summary>Liest und schreibt das ISO-Datum in UTC — so spricht jedes Gerät dieselbe Sprache.</summary>
 public sealed class IsoDateConverter : JsonConverter<DateTime?>
 {
     public override DateTime? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)

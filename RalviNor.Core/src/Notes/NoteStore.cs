@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace RalviNor.Core.Notes;
 
 /// <summary>
-/// Die Notizen dieses Geräts, wie sie auf Platte liegen (ADR-0005). Thread-sicher: mehrere Aufrufer greifen zeitgleich
+/// Die Notizen dieses Geräts, wie sie auf Platte liegen. Thread-sicher: mehrere Aufrufer greifen zeitgleich
 /// zu. Kein UI.
 /// </summary>
 public sealed class NoteStore
@@ -87,7 +87,7 @@ public sealed class NoteStore
 
     /// <summary>
     /// Der Abgleich mit einem anderen Gerät: fremd Neues einfügen, fremd Geändertes übernehmen, wenn es neuer ist. Das
-    /// Ältere gewinnt nie (ADR-0005).
+    /// Ältere gewinnt nie.
     /// </summary>
     public void Restore(IEnumerable<Note> restored)
     {
