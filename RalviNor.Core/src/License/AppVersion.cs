@@ -4,7 +4,7 @@ namespace RalviNor.Core.License;
 
 /// <summary>
 /// Parsing and comparison for RalviNor's version strings: the app's own <c>x.y.z</c> from
-/// AssemblyInformationVersion (spec decision 42) and the license token's clear-text
+/// AssemblyInformationVersion and the license token's clear-text
 /// <c>major</c> field.
 /// </summary>
 public readonly record struct AppVersion(int Major, int Minor, int Patch = 0)
@@ -33,14 +33,14 @@ public readonly record struct AppVersion(int Major, int Minor, int Patch = 0)
 
     /// <summary>
     /// A beta token pre-announces the coming major, so it only validates while the app
-    /// is still on the previous one (built after the pre-announcement — decision 46).
+    /// is still on the previous one (built after the pre-announcement).
     /// </summary>
     public bool AcceptsBetaTokens => Major == 0 || (Major == 1 && Minor == 0);
 
     /// <summary>
     /// "1.0.0-beta.12.253" shows as "1.0.0-beta.12 (Build 253)" — the build number, after the
     /// SemVer separator, is this machine's; the pack files alone cannot vouch for which exact
-    /// build (including its licence-minting constants) is installed (spec decision 56).
+    /// build (including its licence-minting constants) is installed.
     /// </summary>
     public static string Display(string version)
     {

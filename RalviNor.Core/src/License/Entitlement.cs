@@ -2,23 +2,23 @@
 namespace RalviNor.Core.License;
 
 /// <summary>
-/// Offline entitlement check (spec decision 46): one rule, evaluated locally with the token's
+/// Offline entitlement check: one rule, evaluated locally with the token's
 /// cut-offs — a feature is unlocked iff the token has not expired, the build's major does not
 /// exceed the token's, the feature's introduction fits one of its packages' cut-offs, and the
-/// package's grant is unexpired (decision 53). There is no per-feature flag to forget.
+/// package's grant is unexpired. There is no per-feature flag to forget.
 ///
 /// Every gated surface asks <see cref="IsAllowed(Feature,LicensePayload,AppVersion,DateTimeOffset)"/>
 /// (or <see cref="Features"/>) — never the token's package grants directly — which keeps the
-/// transition from decision 45's trial flags one swap in the feature gate service.
+/// transition from the trial flags one swap in the feature gate service.
 /// </summary>
 public static class Entitlement
 {
-    /// <summary>The token's cut-off for a package column (decision 53's table).</summary>
+    /// <summary>The token's cut-off for a package column.</summary>
     public static string? Cutoff(LicensePayload token, string package) =>
         package == "pro" ? token.Upd : token.Pkg.GetValueOrDefault(package);
 
     /// <summary>
-    /// Registry-driven check (spec decision 100): the feature's introduction date fits one of its
+    /// Registry-driven check: the feature's introduction date fits one of its
     /// packages' cut-offs and, unless the holder has subscribed, the grant has not lapsed. A feature
     /// the registry does not name is locked — the catalogue is what gives the grants a vocabulary.
     /// </summary>

@@ -13,7 +13,7 @@ public sealed record Feature(
     [property: JsonPropertyName("wave")] int? Wave = null);
 
 /// <summary>
-/// The shipped part of the feature-grant registry (spec decision 100). The registry's grants never
+/// The shipped part of the feature-grant registry. The registry's grants never
 /// leave the machine; what ships is this catalogue — which token field (package cutoff) unlocks a
 /// feature, when it was introduced, and in which wave — while everything that changes over time
 /// (a forced package update, an upgrade moment, a price change) stays on the server and travels in
